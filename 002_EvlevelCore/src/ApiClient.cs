@@ -74,6 +74,15 @@ public sealed partial class ApiClient
         }
     }
 
+    /// <summary>
+    /// Same endpoint as Card, but read into the lighter chat summary shape.
+    /// </summary>
+    public Task<ChatCardSummary> ChatCard(string id) =>
+        Request<ChatCardSummary>(HttpMethod.Get, $"cards/{Uri.EscapeDataString(id)}");
+
+    public Task<ChatTaskBoard> ChatTaskBoardLists(string boardId) =>
+        Request<ChatTaskBoard>(HttpMethod.Get, $"boards/{Uri.EscapeDataString(boardId)}");
+
     /// <summary>Request where the response body is irrelevant.</summary>
     public Task Send(HttpMethod method, string path, object? body = null,
         IDictionary<string, string>? query = null, CancellationToken ct = default)

@@ -134,7 +134,7 @@ public static class ListColors
 /// List-title conventions. A list whose title says "Done" counts as completed work.
 public static class ListKind
 {
-    public static bool IsDone(string title)
+    public static bool IsDone(string? title)
     {
         // A null title counts as not done. Matching is on substrings in any case, so "Shipped this
         // week" counts.

@@ -4,24 +4,12 @@ namespace Evlevel.Core;
 
 internal sealed record HttpCall(HttpMethod Method, string Url, string? Body, string Op);
 
-/// <summary>
-/// The member names are sent verbatim through ToString(), so renaming or recasing one changes the
-/// JSON the service receives.
-/// </summary>
-public enum Priority { low, medium, high, urgent }
-public enum CardType { issue, epic, product, task }
 public enum BoardStatus { active, archived }
 public enum Role { owner, admin, member, viewer, guest }
 public enum MemberStatus { pending, active, removed }
 public enum CardActivityKind { comment, system }
 
-/// <summary>
-/// Only product is renamed on the wire, to "product_defect". Every other card type is sent under
-/// its enum member name, so a new member needs a mapping here if the service spells it differently.
-/// </summary>
-public static class CardTypes { public static string Api(CardType t) => t == CardType.product ? "product_defect" : t.ToString(); }
-
-public sealed record Board(string Id, string Name, string OrganizationId, BoardStatus Status, int Position, DateTime? UpdatedAt);
+public sealed record Board(string Id, string Title, string OrganizationId, BoardStatus Status, int Position, DateTime? UpdatedAt);
 public sealed record BoardList(string Id, string BoardId, string Title, string? Color, int Position, int? WipLimit, bool Archived);
 public sealed record Card(string Id, string BoardId, string ListId, string? DisplayId, string Title, string? Description, Priority Priority, CardType Type, DateTime? StartDate, DateTime? DueDate, string? AssigneeId, List<string> LabelIds, int? StoryPoints, int Position);
 public sealed record BoardMember(string Id, string BoardId, string? UserId, Role Role, MemberStatus Status);

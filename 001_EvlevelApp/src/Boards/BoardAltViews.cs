@@ -44,7 +44,7 @@ public static class BoardAltViews
 		};
 		(string label, CardSortKey? key)[] heads =
 		[
-			("Title", CardSortKey.Title), ("List", CardSortKey.Status),
+			("Title", CardSortKey.Title), ("List", CardSortKey.None),
 			("Priority", CardSortKey.Priority), ("Due", CardSortKey.Due),
 			("Points", CardSortKey.Points), ("Assignees", null),
 		];
@@ -87,7 +87,7 @@ public static class BoardAltViews
 			foreach (var c in CardSorting.Sort(ctx.Sort, cs, ctx.Ascending, m.ListOrder))
 				rows.Children.Add(TableRow(ctx, c));
 		}
-		if (ctx.GroupBy == CardGroupBy.None)
+		if (ctx.GroupBy == GroupBy.None)
 			AddSortedRows(cards);
 		else
 			foreach (var g in Grouping.Groups(ctx.GroupBy, cards))

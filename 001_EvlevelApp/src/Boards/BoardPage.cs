@@ -236,7 +236,7 @@ public sealed class BoardPage : UserControl
             "list" => BoardAltViews.Table(ctx, visible),
             "calendar" => BoardAltViews.Calendar(ctx, visible),
             "timeline" => BoardAltViews.Timeline(ctx, visible),
-            _ => model.Lists.Count == 0 && ctx.GroupBy == Evlevel.Core.GroupBy.Status ? EmptyBoard() : KanbanView.Build(ctx),
+            _ => model.Lists.Count == 0 && ctx.GroupBy == Evlevel.Core.GroupBy.None ? EmptyBoard() : KanbanView.Build(ctx),
         };
     }
 
@@ -279,7 +279,7 @@ public sealed class BoardPage : UserControl
         if (f.ActiveCount > 0) filters.Res(Button.ForegroundProperty, "Accent");
         else filters.ClearValue(Button.ForegroundProperty);
 
-        Button group = BoardUi.ToolButton("layers", ctx.GroupBy == Evlevel.Core.GroupBy.Status ? null : ctx.GroupBy.ToString(),
+        Button group = BoardUi.ToolButton("layers", ctx.GroupBy == Evlevel.Core.GroupBy.None ? null : ctx.GroupBy.ToString(),
             () => { }, "Group by (swimlanes)");
         MenuFlyout md = new();
         foreach (Evlevel.Core.GroupBy g in Enum.GetValues<Evlevel.Core.GroupBy>())

@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -55,7 +56,7 @@ public static class JumpTo
             list.AddRange(chat.People.Keys.Where(p => !withDm.Contains(p) && !chat.Blocked.Contains(p) && p != chat.MeId)
                 .Select(p => new Entry("p" + p, chat.Name(p), "user-plus", async () =>
                 {
-                    if (await chat.StartDm(p) is { } id) app.Selection = new SidebarItem.ChannelItem(id);
+                    if (await chat.StartDm([p]) is { } id) app.Selection = new SidebarItem.ChannelItem(id);
                 })));
             var q = query.Text?.Trim() ?? "";
             // Empty query shows the 30 entries with the highest unread count; otherwise every

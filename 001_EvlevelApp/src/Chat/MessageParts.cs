@@ -367,7 +367,7 @@ namespace Evlevel.App.Chat
                 CornerRadius = new CornerRadius(99),
                 Margin = new Thickness(0, 0, 6, 4),
                 BorderThickness = new Thickness(0),
-            }.Res(Button.BackgroundProperty, "Surface2");
+            }.Res(Avalonia.Controls.Button.BackgroundProperty, "Surface2");
             ToolTip.SetTip(addButton, "Add reaction");
             var picker = EmojiPicker.Flyout(e => chat.React(m, e));
             addButton.Flyout = picker;

@@ -37,7 +37,7 @@ public static class UiKit
         return tb;
     }
 
-    public static Icon Icon(string kind, double size = 16, string brush = "Text3")
+    public static Icon Icon(string kind, double size = 16, string token = "Text3")
     {
         var icon = new Evlevel.App.Controls.Icon
         {
@@ -47,9 +47,13 @@ public static class UiKit
         };
         // A resource binding rather than a fixed brush, so the icon recolours when the theme
         // changes; a key missing from resources leaves the foreground unresolved.
-        icon.Bind(Evlevel.App.Controls.Icon.ForegroundProperty, icon.GetResourceObservable(brush));
+        icon.Bind(Evlevel.App.Controls.Icon.ForegroundProperty, icon.GetResourceObservable(token));
         return icon;
     }
+
+    /// <summary>ResourceBindings.Res as a plain static, for files that import UiKit statically.</summary>
+    public static T Res<T>(T control, AvaloniaProperty property, string key) where T : Control =>
+        ResourceBindings.Res(control, property, key);
 
     public static Button Button(string text, Action onClick, params string[] classes)
     {

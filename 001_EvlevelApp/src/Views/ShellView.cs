@@ -269,7 +269,7 @@ public sealed class ShellView : UserControl
         {
             var b = IconButton(icon, tip, run);
             b.Padding = new Thickness(4, 2);
-            Res(b, Button.ForegroundProperty, "Accent");
+            Res(b, Avalonia.Controls.Button.ForegroundProperty, "Accent");
             Grid.SetColumn(b, 1);
             grid.Children.Add(b);
         }
@@ -403,7 +403,7 @@ public sealed class ShellView : UserControl
             button.Classes.Set("selected", on);
             // The selected row takes a theme brush. Other rows are reset to transparent, so a row
             // that was selected before loses its background.
-            if (on) Res(button, Button.BackgroundProperty, "Surface3");
+            if (on) Res(button, Avalonia.Controls.Button.BackgroundProperty, "Surface3");
             else button.Background = Brushes.Transparent;
         }
     }

@@ -21,7 +21,9 @@ public static class SingleInstance
     /// <summary>True when this is the primary instance; otherwise hands the arguments over and returns false.</summary>
     public static bool Claim(string[] args)
     {
-        mutex = new Mutex(true, @"Local\" + Name, out var created);
+        // Local means the login session on Windows; elsewhere it would be the process session,
+        // which differs between a terminal and a browser, so the per-user name goes global there.
+        mutex = new Mutex(true, (OperatingSystem.IsWindows() ? @"Local\" : @"Global\") + Name, out var created);
         if (created) return true;
         try
         {

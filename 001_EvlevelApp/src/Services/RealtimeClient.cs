@@ -75,7 +75,7 @@ public sealed class RealtimeClient : IDisposable
             try { reached = await Session(); }
             catch (Exception e)
             {
-                DebugHooks.Log("socket " + e.Message);
+                if (!life.IsCancellationRequested) DebugHooks.Log("socket " + e.Message);
             }
             if (Online)
             {

@@ -60,6 +60,8 @@ public static class Notifier
             };
             w.PointerPressed += (_, _) => { w.Close(); Activated?.Invoke(route); };
             w.Closed += (_, _) => { shown.Remove(w); Place(); };
+            // Its height is known once it has sized itself to the text.
+            w.SizeChanged += (_, _) => Place();
             shown.Add(w);
             w.Show();
             Place();
@@ -67,16 +69,16 @@ public static class Notifier
         });
     }
 
-    /// <summary>Stacks the open popups upwards from the bottom right of the primary screen's working area.</summary>
+    /// <summary>Stacks the open popups upwards from the bottom right of the (primary) screen's working area.</summary>
     private static void Place()
     {
         var y = 0.0;
         foreach (var w in shown.AsEnumerable().Reverse())
         {
-            if (w.Screens.Primary is not { } screen) return;
+            if ((w.Screens.Primary ?? w.Screens.All.FirstOrDefault()) is not { } screen) return;
             var area = screen.WorkingArea;
             var scale = screen.Scaling;
-            var h = (w.Bounds.Height > 0 ? w.Bounds.Height : 90) * scale;
+            var h = w.ClientSize.Height * scale;
             y += h + 12 * scale;
             w.Position = new PixelPoint(area.Right - (int)((340 + 12) * scale), area.Bottom - (int)y);
         }

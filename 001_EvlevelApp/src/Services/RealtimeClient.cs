@@ -57,12 +57,15 @@ public sealed class RealtimeClient : IDisposable
     }
 
     /// <summary>The window came forward: if the link is down and waiting to retry, retry now.</summary>
-    public void Nudge() => backoff?.Cancel();
+    public void Nudge()
+    {
+        try { backoff?.Cancel(); }
+        catch (ObjectDisposedException) { /* the wait just ended */ }
+    }
 
     public void Dispose()
     {
         life.Cancel();
-        backoff?.Cancel();
         socket?.Abort();
     }
 
@@ -85,9 +88,13 @@ public sealed class RealtimeClient : IDisposable
             }
             if (life.IsCancellationRequested) return;
             if (reached) delay = 1;
-            backoff = CancellationTokenSource.CreateLinkedTokenSource(life.Token);
-            try { await Task.Delay(TimeSpan.FromSeconds(delay + Random.Shared.NextDouble() * delay / 2), backoff.Token); }
-            catch (OperationCanceledException) { }
+            using (var wait = CancellationTokenSource.CreateLinkedTokenSource(life.Token))
+            {
+                backoff = wait;
+                try { await Task.Delay(TimeSpan.FromSeconds(delay + Random.Shared.NextDouble() * delay / 2), wait.Token); }
+                catch (OperationCanceledException) { }
+                backoff = null;
+            }
             delay = Math.Min(delay * 2, 30);
         }
     }

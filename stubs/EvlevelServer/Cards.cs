@@ -197,12 +197,15 @@ public static partial class CardRoutes
         app.MapPost("/api/attachments", (HttpContext ctx) => BoardApi.Run(ctx, store, (me, b) =>
         {
             var c = store.CardFor(BoardApi.Str(b, "cardId") ?? "", me);
+            var key = BoardApi.Need(b, "s3Key");
+            if (!store.Blobs.ContainsKey(key)) throw new Fail(400, "The file hasn't been uploaded.");
             var a = new CardAttachment
             {
                 Id = store.NewId("ca"), Filename = BoardApi.Need(b, "filename"), FileUrl = BoardApi.Need(b, "url"),
                 FileSize = BoardApi.Int(b, "size"), MimeType = BoardApi.Str(b, "mimeType"), CreatedAt = DateTimeOffset.UtcNow, UploadedBy = store.Ref(me),
             };
             (c.Card.Attachments ??= []).Add(a);
+            store.AttachmentKeys[a.Id] = key;
             store.Log(c, me, "attachment.added", null, a.Filename);
             store.BoardChanged(hub, store.BoardOfCard(c));
             return a;
@@ -214,6 +217,7 @@ public static partial class CardRoutes
                 ?? throw new Fail(404, "Attachment not found.");
             var a = c.Card.Attachments!.First(a => a.Id == id);
             c.Card.Attachments!.Remove(a);
+            if (store.AttachmentKeys.Remove(id, out var key)) store.Blobs.Remove(key);
             store.Log(c, me, "attachment.removed", a.Filename);
             store.BoardChanged(hub, store.BoardOfCard(c));
             return null;

@@ -30,6 +30,8 @@ public sealed partial class Store
     public Dictionary<string, InWorkspace<Sprint>> Sprints { get; } = [];
     public Dictionary<string, InWorkspace<Epic>> Epics { get; } = [];
     public Dictionary<string, InWorkspace<Release>> Releases { get; } = [];
+    /// Card attachment id → the storage key of its file.
+    public Dictionary<string, string> AttachmentKeys { get; } = [];
     /// Board id → socket id → user id of everyone who has the board open.
     public Dictionary<string, Dictionary<string, string>> BoardViewers { get; } = [];
     private int cardNumber;
@@ -91,10 +93,12 @@ public sealed partial class Store
         foreach (var c in CardsIn(listId)) c.Position = i++;
     }
 
-    /// Deletes a card and every reference to it: sprints, releases, blockers.
+    /// Deletes a card and every reference to it: sprints, releases, blockers, its attachments' files.
     public void RemoveCard(string id)
     {
-        Cards.Remove(id);
+        if (Cards.Remove(id, out var gone))
+            foreach (var a in gone.Card.Attachments ?? [])
+                if (AttachmentKeys.Remove(a.Id, out var key)) Blobs.Remove(key);
         foreach (var s in Sprints.Values) s.Item.Cards?.RemoveAll(x => x.CardId == id);
         foreach (var r in Releases.Values) r.Item.Cards?.RemoveAll(x => x.CardId == id);
         foreach (var c in Cards.Values) c.Card.BlockedBy?.RemoveAll(x => x.BlockerId == id);

@@ -78,7 +78,7 @@ internal static class SocketEndpoint
                 lock (store.Gate) if (store.PresenceOf(hub, userId) == "offline") store.Away.Remove(userId);
                 Presence(store, hub, userId);
             }
-            if (ws.State == WebSocketState.Open)
+            if (ws.State is WebSocketState.Open or WebSocketState.CloseReceived)
                 try { await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None); } catch (WebSocketException) { }
         }
     }

@@ -232,15 +232,18 @@ public static class BoardPanels
         Window? w = null;
         var delete = UiKit.Button("Delete board", async () =>
         {
+            // The board's page is closed first, so the change event the delete sends cannot make it
+            // reload a board that is gone.
+            var was = app.Selection;
+            if (was is SidebarItem.BoardItem s && s.Id == board.Id) app.Selection = new SidebarItem.Home();
             try
             {
                 await app.Api.DeleteBoard(board.Id);
                 app.Boards.Remove(board);
-                if (app.Selection is SidebarItem.BoardItem s && s.Id == board.Id) app.Selection = new SidebarItem.Home();
                 w?.Close();
                 app.ShowToast($"Deleted “{board.Title}”", null);
             }
-            catch (Exception e) { app.ShowError(e); }
+            catch (Exception e) { app.Selection = was; app.ShowError(e); }
         }, "brand");
         delete.Res(Button.BackgroundProperty, "Err");
         w = Dialog($"Delete “{board.Title}”?", UiKit.Wrap("Its lists and cards are deleted with it. This can’t be undone.", "muted"), delete);
@@ -315,8 +318,10 @@ public static class BoardPanels
             await Load();
             await ctx.Model.Load();
         }
-        var w = UiKit.Dialog("Archived cards", BoardUi.V(12, UiKit.Text("Archived cards", "h2"),
-            new ScrollViewer { Content = rows, MaxHeight = 420, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled }), 480);
+        Window? w = null;
+        w = UiKit.Dialog("Archived cards", BoardUi.V(12, UiKit.Text("Archived cards", "h2"),
+            new ScrollViewer { Content = rows, MaxHeight = 420, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled },
+            BoardUi.Buttons(UiKit.Button("Close", () => w?.Close(), "quiet"))), 480);
         w.Opened += (_, _) => _ = Load();
         return w;
     }

@@ -594,8 +594,11 @@ public sealed class CardWindow : Window
     private static Control Head(string title, Control? action = null) =>
         BoardUi.Cols("*,Auto", 8, BoardUi.Section(title).With(t => t.VerticalAlignment = VerticalAlignment.Center), action);
 
-    private static Control Field(string label, Control value) =>
-        BoardUi.V(5, BoardUi.Section(label.ToUpperInvariant()), value);
+    private static Control Field(string label, Control value)
+    {
+        if (value is ComboBox) value.HorizontalAlignment = HorizontalAlignment.Stretch;
+        return BoardUi.V(5, BoardUi.Section(label.ToUpperInvariant()), value);
+    }
 
     /// <summary>A chip with an x that removes what it stands for.</summary>
     private Control Tag(string text, Color color, string what, Func<Task> remove)

@@ -7,6 +7,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Evlevel.App.Controls;
 using Evlevel.App.Ui;
 using Evlevel.Core;
@@ -21,10 +22,6 @@ public static class KanbanView
 
     /// <summary>A list header dragged onto another column carries this prefix before the list id.</summary>
     private const string ListPayload = "list:";
-
-    /// <summary>The add-a-card box to focus on the next build, once; a re-render for any other reason
-    /// must not pull the focus away from, say, the filter box.</summary>
-    private static string? focusAdd;
 
     public static Control Build(BoardContext ctx)
     {
@@ -60,7 +57,17 @@ public static class KanbanView
             HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
             VerticalScrollBarVisibility = ctx.GroupBy == GroupBy.None ? ScrollBarVisibility.Disabled : ScrollBarVisibility.Auto,
         };
-        return Restore(scroll, () => ctx.BoardScroll, v => ctx.BoardScroll = v);
+        var board = Restore(scroll, () => ctx.BoardScroll, v => ctx.BoardScroll = v);
+        // Who else has the board open, from the presence frames.
+        var others = ctx.Model.Viewers;
+        if (others.Count == 0) return board;
+        var names = string.Join(", ", others.Select(v => v.DisplayName ?? "Someone"));
+        var strip = BoardUi.H(6, UiKit.Icon("eye", 13, "Accent"),
+            BoardUi.Avatars(others.Select(v => (v.DisplayName ?? "Someone", v.AvatarUrl)), 20),
+            UiKit.Text(names + (others.Count == 1 ? " is" : " are") + " viewing this board", "small").With(t => t.VerticalAlignment = VerticalAlignment.Center));
+        strip.Margin = new Thickness(18, 10, 18, 0);
+        DockPanel.SetDock(strip, Dock.Top);
+        return new DockPanel { Children = { strip, board } };
     }
 
     /// <summary>Puts a scroll position back once the viewer is laid out, and records every later change.</summary>
@@ -186,7 +193,6 @@ public static class KanbanView
             {
                 ctx.AddingList = list.Id;
                 ctx.AddDraft = "";
-                focusAdd = list.Id;
                 ctx.Render();
             }, $"Add a card to {list.Title}", "ghost");
             open.HorizontalAlignment = HorizontalAlignment.Stretch;
@@ -204,7 +210,6 @@ public static class KanbanView
             if (text.Trim().Length == 0) return;
             // The row stays open for the next card; the reload after the create rebuilds it empty.
             ctx.AddDraft = "";
-            focusAdd = list.Id;
             _ = ctx.Model.AddCard(text, list.Id);
         }
         box.KeyDown += (_, e) =>
@@ -212,11 +217,14 @@ public static class KanbanView
             if (e.Key == Key.Enter) { Add(); e.Handled = true; }
             else if (e.Key == Key.Escape) { Close(); e.Handled = true; }
         };
-        if (focusAdd == list.Id)
+        // An open row keeps the focus across re-renders (a reload rebuilds it), but never takes it
+        // from another text box, such as the filter box.
+        box.AttachedToVisualTree += (_, _) => Dispatcher.UIThread.Post(() =>
         {
-            focusAdd = null;
-            box.AttachedToVisualTree += (_, _) => Dispatcher.UIThread.Post(() => { box.Focus(); box.CaretIndex = box.Text?.Length ?? 0; }, DispatcherPriority.Loaded);
-        }
+            if (TopLevel.GetTopLevel(box)?.FocusManager?.GetFocusedElement() is TextBox other && other != box && other.IsAttachedToVisualTree()) return;
+            box.Focus();
+            box.CaretIndex = box.Text?.Length ?? 0;
+        }, DispatcherPriority.Loaded);
         return BoardUi.V(6, box, BoardUi.H(6, UiKit.Button("Add card", Add, "brand"), UiKit.IconButton("x", "Cancel", Close, 14)));
     }
 

@@ -154,7 +154,7 @@ public sealed class Composer : UserControl
         tools.Margin = new Thickness(6, 0, 6, 6);
 
         previewScroll = new ScrollViewer { MaxHeight = 260, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
-                                           VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Padding = new Thickness(10,10,10,8) };
+                                           VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Margin = new Thickness(10,10,10,8) };
         var previewLabel = Ui.ResourceBindings.Res(new TextBlock
         { Text = "PREVIEW", FontSize = 9.5, FontWeight = FontWeight.Bold,
           HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top,

@@ -83,9 +83,13 @@ public sealed class MessageRow : UserControl
     {
         shown = State();
         var m = item.Model;
+        // The frame and the editor are reused: take them out of the tree they were last built into.
+        if (frame.Parent is Panel old) old.Children.Remove(frame);
+        if (editor?.Parent is Panel box) box.Children.Remove(editor);
         var col = new StackPanel();
         if (item.DayLabel is { } day) col.Children.Add(DaySeparator(day));
-        if (item.IsFirstNew) col.Children.Add(NewSeparator());
+        // A thread shows its root without the channel's "New" line.
+        if (item.IsFirstNew && !inThread) col.Children.Add(NewSeparator());
 
         var content = new StackPanel { Spacing = 4 };
         if (!item.Compact)
@@ -141,6 +145,8 @@ public sealed class MessageRow : UserControl
         if (editor != null) yield return Editor();
         else if (m.Type == "system") yield return UiKit.Wrap(MessageFormat.Plain(m.Body, Chat.Name), "muted");
         else if (m.Body.Length > 0) yield return MessageText.Build(app, m.Body, 14);
+        // A compact row has no header to carry the mark.
+        if (item.Compact && m.EditedAt != null && editor == null) yield return UiKit.Text("(edited)", "small");
         if (MessageParts.Attachments(app, m.Attachments ?? []) is { } files) yield return files;
         foreach (var p in m.Meta?.Previews ?? []) yield return MessageParts.LinkPreview(p);
         if (MessageParts.CardUnfurls(app, m.Body) is { } cards) yield return cards;

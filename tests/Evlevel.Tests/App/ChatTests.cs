@@ -1,0 +1,269 @@
+using Avalonia.Controls;
+using Avalonia.Controls.Documents;
+using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
+using Evlevel.App.Chat;
+using Evlevel.App.Platform;
+using Evlevel.App.ViewModels;
+using Evlevel.Core;
+using static Evlevel.Tests.HeadlessApp;
+
+namespace Evlevel.Tests;
+
+/// The chat jobs as a user works them: the channel view, its composer and rows, and the chat model,
+/// against the stand-in in-process.
+public class ChatTests
+{
+    static async Task<(AppViewModel App, Channel General)> Chat(StandInServer server, string userId = "u1")
+    {
+        var app = await SignedIn(server, userId);
+        await Until(() => app.Chat.Available && app.SocketOnline && app.Chat.Presence.Count > 0);
+        return (app, app.Chat.Channels.Single(c => c.Name == "general"));
+    }
+
+    /// Every text shown, runs of rich text included.
+    static List<string> Words(Avalonia.Visual root) => root.GetVisualDescendants().OfType<TextBlock>()
+        .SelectMany(t => t.Inlines is { Count: > 0 } runs ? runs.OfType<Run>().Select(r => r.Text ?? "") : [t.Text ?? ""]).ToList();
+
+    static async Task<Message> Latest(ApiClient api, string channel) => (await api.Messages(channel, null, 1)).Messages[0];
+
+    [AvaloniaFact]
+    public async Task A_message_typed_in_the_channel_reaches_the_other_member_and_their_answer_shows_in_the_view()
+    {
+        await using var server = await StandInServer.Start();
+        var (app, general) = await Chat(server);
+        var view = new ChannelView(app, general.Id);
+        var window = Shown(view);
+        await Until(() => Words(window).Contains("Welcome to Acme! Say hi here."));
+
+        view.MainComposer.Input.Text = "Lunch at *noon*, @Bo Park?";
+        view.MainComposer.Submit();
+        Assert.Equal("", view.MainComposer.Input.Text);
+        var bo = server.Client("u2");
+        await Until(async () => (await Latest(bo, general.Id)).Body == "Lunch at *noon*, <@u2>?");
+        await Until(() => app.Chat.Conversation(general.Id)!.All(m => !m.Model.IsPending));
+
+        await bo.SendMessage(general.Id, "Sure, see you **there**", "cl_bo");
+        await Until(() => Words(window).Contains("there"));
+        Assert.Contains("noon", Words(window));
+        app.SignOut();
+    }
+
+    [AvaloniaFact]
+    public async Task Up_arrow_opens_the_inline_editor_on_my_last_message_and_delete_leaves_a_tombstone()
+    {
+        await using var server = await StandInServer.Start();
+        var (app, general) = await Chat(server);
+        var window = Shown(new ChannelView(app, general.Id));
+        await Until(() => Words(window).Contains("Welcome to Acme! Say hi here."));
+        var mine = app.Chat.LastOwn(general.Id, null)!;
+
+        ChatUi.RequestEdit(mine.Id);
+        var editor = window.GetVisualDescendants().OfType<TextBox>().Single(t => t.Text == "Welcome to Acme! Say hi here.");
+        editor.Text = "Welcome to Acme, @Bo Park!";
+        Click(ButtonFor(window, "Save"));
+        var ann = server.Client("u1");
+        await Until(async () => (await ann.Messages(general.Id)).Messages.Any(m => m.Body == "Welcome to Acme, <@u2>!" && m.EditedAt != null));
+        await Until(() => Texts(window).Contains("(edited)") && Words(window).Contains("@Bo Park"));
+
+        app.Chat.Delete(app.Chat.LastOwn(general.Id, null)!);
+        await Until(() => Texts(window).Contains("This message was deleted."));
+        Assert.NotNull((await ann.Messages(general.Id)).Messages.Single(m => m.Id == mine.Id).DeletedAt);
+        app.SignOut();
+    }
+
+    [AvaloniaFact]
+    public async Task Reactions_pins_and_saves_toggle_on_the_server_and_show_in_the_row()
+    {
+        await using var server = await StandInServer.Start();
+        var (app, general) = await Chat(server);
+        var window = Shown(new ChannelView(app, general.Id));
+        await Until(() => app.Chat.Conversation(general.Id)!.Count > 0);
+        var item = app.Chat.Conversation(general.Id)!.First(m => m.Model.AuthorId == "u2");
+        var ann = server.Client("u1");
+
+        app.Chat.React(item.Model, "🎉");
+        await Until(() => Words(window).Contains("🎉 1"));
+        app.Chat.React(item.Model, "🎉");
+        await Until(() => item.Model.Reactions.Count == 0);
+
+        app.Chat.SetPinned(item.Model, true);
+        await Until(async () => (await ann.Pins(general.Id)).Any(p => p.Id == item.Id));
+        app.Chat.ToggleSaved(item.Model);
+        await Until(async () => (await ann.Saved("ws1")).Any(s => s.Id == item.Id));
+        Assert.True(item.Model.Saved);
+        Assert.True(item.Model.Pinned);
+        app.SignOut();
+    }
+
+    [AvaloniaFact]
+    public async Task Mark_unread_keeps_the_open_channel_unread_and_shows_the_new_line()
+    {
+        await using var server = await StandInServer.Start();
+        var (app, general) = await Chat(server);
+        var window = Shown(new ChannelView(app, general.Id));
+        await Until(() => app.Chat.Conversation(general.Id)!.Count > 0 && app.Chat.Reads[general.Id].UnreadCount == 0);
+        var bos = app.Chat.Conversation(general.Id)!.First(m => m.Model.AuthorId == "u2");
+
+        app.Chat.MarkUnread(bos.Model);
+        await Until(() => app.Chat.KeepUnread.Contains(general.Id));
+        Assert.True(bos.IsFirstNew);
+        app.Chat.MarkRead(general.Id);
+        Assert.True(app.Chat.Reads[general.Id].UnreadCount > 0);
+        Assert.Contains("New", Texts(window));
+        Assert.True((await server.Client("u1").ReadStates("ws1")).Single(r => r.ChannelId == general.Id).UnreadCount > 0);
+        app.SignOut();
+    }
+
+    [AvaloniaFact]
+    public async Task A_reply_in_a_thread_lands_in_the_thread_and_counts_on_the_root()
+    {
+        await using var server = await StandInServer.Start();
+        var (app, general) = await Chat(server);
+        var window = Shown(new ChannelView(app, general.Id));
+        await Until(() => app.Chat.Conversation(general.Id)!.Count > 0);
+        var root = app.Chat.Conversation(general.Id)![0];
+
+        Click(ButtonFor(window, "1 reply · Last reply " + Format.Relative(root.Model.LastReplyAt!.Value)));
+        Assert.Same(root, app.Chat.ThreadRoot);
+        await Until(() => Words(window).Contains("Hi all :wave:"));
+        app.Chat.Send("Glad to be here", general.Id, root.Id);
+        await Until(() => root.Model.ReplyCount == 2 && app.Chat.Thread(root.Id).Any(r => r.Model.Body == "Glad to be here" && !r.Model.IsPending));
+        Assert.Equal("Glad to be here", (await server.Client("u2").Replies(root.Id))[^1].Body);
+        app.SignOut();
+    }
+
+    [AvaloniaFact]
+    public async Task Forward_posts_the_message_in_another_conversation_and_remind_lists_it_for_later()
+    {
+        await using var server = await StandInServer.Start();
+        var (app, general) = await Chat(server);
+        await app.Chat.LoadLatest(general.Id);
+        var m = app.Chat.Conversation(general.Id)!.First(x => x.Model.AuthorId == "u2").Model;
+        var random = app.Chat.Channels.Single(c => c.Name == "random");
+        var ann = server.Client("u1");
+
+        Assert.True(await app.Chat.Forward(m, random.Id, "look, @Bo Park"));
+        var forwarded = await Latest(ann, random.Id);
+        Assert.Equal("look, <@u2>", forwarded.Body);
+        Assert.Equal(m.Id, forwarded.Meta!.Forwarded!.MessageId);
+
+        var at = DateTimeOffset.Now.AddMinutes(61);
+        app.Chat.Remind(m, at);
+        await Until(() => app.Toast == "I’ll remind you in 1 hour.");
+        Assert.Equal(m.Id, (await ann.Reminders("ws1")).Single().MessageId);
+        app.SignOut();
+    }
+
+    [AvaloniaFact]
+    public async Task Search_shows_the_hits_and_a_hit_opens_its_conversation_on_the_message()
+    {
+        await using var server = await StandInServer.Start();
+        var (app, _) = await Chat(server);
+        app.Chat.PendingSearch = "launch board";
+        var window = Shown(new SearchView(app));
+        await Until(() => Texts(window).Contains("1 result"));
+
+        Click(window.GetVisualDescendants().OfType<Button>().Single(b => Texts(b).Contains("Bo Park")));
+        var hit = (await server.Client("u1").Search("ws1", "launch board")).Single();
+        await Until(() => app.Selection is SidebarItem.ChannelItem c && c.Id == hit.ChannelId && app.Chat.FocusMessageId == hit.Id);
+        app.SignOut();
+    }
+
+    [AvaloniaFact]
+    public async Task A_DM_opens_once_and_a_channel_is_created_joined_and_left()
+    {
+        await using var server = await StandInServer.Start();
+        var (app, _) = await Chat(server);
+        var dm = await app.Chat.StartDm(["u3"]);
+        Assert.Equal(dm, await app.Chat.StartDm(["u3"]));
+        Assert.Contains(app.Chat.DirectMessages, d => d.Id == dm && d.Title == "Cy Diaz");
+
+        var id = await app.Chat.CreateChannel("design-crit", "Fridays", false);
+        Assert.Contains(app.Chat.PublicChannels, c => c.Id == id);
+        var (bo, _) = await Chat(server, "u2");
+        Assert.True(await bo.Chat.Join(id!));
+        Assert.Contains(bo.Chat.PublicChannels, c => c.Id == id);
+
+        app.Selection = new SidebarItem.ChannelItem(id!);
+        await app.Chat.LeaveChannel(id!);
+        Assert.DoesNotContain(app.Chat.PublicChannels, c => c.Id == id);
+        Assert.IsType<SidebarItem.Home>(app.Selection);
+        Assert.DoesNotContain("u1", (await server.Client("u2").Channels("ws1")).Single(c => c.Id == id).MemberIds);
+        bo.SignOut();
+        app.SignOut();
+    }
+
+    [AvaloniaFact]
+    public async Task A_file_uploads_with_progress_and_is_sent_with_the_message()
+    {
+        await using var server = await StandInServer.Start();
+        var (app, general) = await Chat(server);
+        var path = Path.Combine(HeadlessApp.DebugDir, "notes.txt");
+        await File.WriteAllTextAsync(path, "meeting notes");
+        var queue = new UploadQueue();
+
+        queue.Add([path], null, app.Api);
+        Assert.Equal("Files can’t be sent here.", queue.Error);
+        Assert.Empty(queue.Items);
+
+        queue.Add([path], "ws1", app.Api);
+        Assert.True(queue.Busy);
+        await Until(() => queue.Items.Single() is { State: UploadState.Done, Progress: 1 });
+        var ready = queue.Ready;
+        queue.Clear();
+        app.Chat.Send("", general.Id, null, ready);
+
+        var bo = server.Client("u2");
+        await Until(async () => (await Latest(bo, general.Id)).Attachments?.Count == 1);
+        var file = (await Latest(bo, general.Id)).Attachments!.Single();
+        Assert.Equal(("notes.txt", "text/plain", 13L), (file.Name, file.MimeType, file.Size));
+        Assert.Equal("meeting notes", await new HttpClient().GetStringAsync(file.Url));
+        app.SignOut();
+    }
+
+    [AvaloniaFact]
+    public async Task A_status_is_set_for_everyone_and_cleared()
+    {
+        await using var server = await StandInServer.Start();
+        var (app, _) = await Chat(server);
+        await app.Chat.SetStatus("🌴", "On holiday", StatusExpiry.For("never", DateTimeOffset.Now));
+        Assert.Equal("🌴 On holiday", app.Chat.MyStatus!.Label);
+        var bo = server.Client("u2");
+        Assert.Equal("On holiday", (await bo.Profiles("ws1")).Single(p => p.UserId == "u1").Status!.Text);
+
+        await app.Chat.ClearStatus();
+        Assert.Null(app.Chat.MyStatus);
+        Assert.Null((await bo.Profiles("ws1")).Single(p => p.UserId == "u1").Status);
+        app.SignOut();
+    }
+
+    [AvaloniaFact]
+    public async Task Message_text_draws_blocks_mentions_and_groups_and_the_preview_has_room()
+    {
+        await using var server = await StandInServer.Start();
+        var (app, general) = await Chat(server);
+        var group = app.Chat.Groups.Single();
+        var body = $"## Plan\n- [x] <@u2> done\n3. <!group:{group.Id}> next\n> <!here> quoted\n```sql\nselect 1\n```\n| a | b |\n|---|---|\n| 1 | 2 |";
+        var window = Shown(MessageText.Build(app, body, 14));
+        var texts = Words(window);
+        foreach (var t in new[] { "Plan", "3.", "sql", "select 1", "a", "2" }) Assert.Contains(t, texts);
+        Assert.Equal(["@Bo Park", "@design", "@here"], texts.Where(r => r.StartsWith('@')).ToList());
+
+        var composer = new Composer(app, general, null, new UploadQueue(), "Message", false);
+        Shown(composer);
+        composer.Input.Text = "Preview **this**";
+        composer.TogglePreview();
+        await Until(() => composer.GetVisualDescendants().OfType<TextBlock>()
+            .Any(t => t.Inlines?.OfType<Run>().Any(r => r.Text == "this") == true && t.Bounds.Height > 0 && t.Bounds.Height >= t.DesiredSize.Height));
+        app.SignOut();
+    }
+
+    [Fact]
+    public void Downloads_never_overwrite_and_stay_in_the_folder()
+    {
+        var taken = new HashSet<string> { Path.Combine("/d", "a.pdf"), Path.Combine("/d", "a (1).pdf") };
+        Assert.Equal(Path.Combine("/d", "a (2).pdf"), DownloadPath.Unique("/d", "a.pdf", taken.Contains));
+        Assert.Equal(Path.Combine("/d", "passwd"), DownloadPath.Unique("/d", "../../etc/passwd", taken.Contains));
+    }
+}

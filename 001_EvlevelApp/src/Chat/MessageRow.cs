@@ -230,13 +230,13 @@ public sealed class MessageRow : UserControl
         menu.Items.Add(ChatUi.Item("Copy link", () => Copy(Chat.Link(m).ToString()), "link"));
         menu.Items.Add(ChatUi.Item("Mark unread", () => Chat.MarkUnread(m)));
         var remind = new MenuItem { Header = "Remind me", Icon = new Controls.Icon { Kind = "alarm", Size = 14 } };
-        var now = DateTimeOffset.Now;
-        foreach (var (label, at) in new[]
+        // Worked out when picked: the menu is built with the row, maybe long before.
+        foreach (var (label, at) in new (string, Func<DateTimeOffset>)[]
                  {
-                     ("In 20 minutes", now.AddMinutes(20)), ("In 1 hour", now.AddHours(1)), ("In 3 hours", now.AddHours(3)),
-                     ("Tomorrow at 9:00", new DateTimeOffset(DateTime.Today.AddDays(1).AddHours(9))),
+                     ("In 20 minutes", () => DateTimeOffset.Now.AddMinutes(20)), ("In 1 hour", () => DateTimeOffset.Now.AddHours(1)),
+                     ("In 3 hours", () => DateTimeOffset.Now.AddHours(3)), ("Tomorrow at 9:00", () => new DateTimeOffset(DateTime.Today.AddDays(1).AddHours(9))),
                  })
-            remind.Items.Add(ChatUi.Item(label, () => Chat.Remind(m, at)));
+            remind.Items.Add(ChatUi.Item(label, () => Chat.Remind(m, at())));
         menu.Items.Add(remind);
         menu.Items.Add(ChatUi.Item(m.Pinned == true ? "Unpin" : "Pin to conversation", () => Chat.SetPinned(m, !(m.Pinned ?? false)), "pin"));
         menu.Items.Add(new Separator());

@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Evlevel.App.Chat;
 using Evlevel.App.Platform;
@@ -25,6 +26,21 @@ public class ChatTests
     static List<string> Words(Avalonia.Visual root) => root.GetVisualDescendants().OfType<TextBlock>()
         .SelectMany(t => t.Inlines is { Count: > 0 } runs ? runs.OfType<Run>().Select(r => r.Text ?? "") : [t.Text ?? ""]).ToList();
 
+    static bool Shows(Avalonia.Visual root, string text) => string.Concat(Words(root)).Contains(text);
+
+    /// Picks an item of a message row's More menu, as the hover bar's ⋯ button opens it.
+    static void Pick(Avalonia.Visual window, string text, params string[] path)
+    {
+        var row = window.GetVisualDescendants().OfType<MessageRow>().First(r => Shows(r, text));
+        var menu = (MenuFlyout)ButtonFor(row, "More actions").Flyout!;
+        menu.ShowAt(row);
+        IEnumerable<object> items = menu.Items.Cast<object>();
+        MenuItem? item = null;
+        foreach (var header in path) items = (item = items.OfType<MenuItem>().Single(m => m.Header as string == header)).Items.Cast<object>();
+        item!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+        menu.Hide();
+    }
+
     static async Task<Message> Latest(ApiClient api, string channel) => (await api.Messages(channel, null, 1)).Messages[0];
 
     [AvaloniaFact]
@@ -39,13 +55,36 @@ public class ChatTests
         view.MainComposer.Input.Text = "Lunch at *noon*, @Bo Park?";
         view.MainComposer.Submit();
         Assert.Equal("", view.MainComposer.Input.Text);
-        var bo = server.Client("u2");
-        await Until(async () => (await Latest(bo, general.Id)).Body == "Lunch at *noon*, <@u2>?");
+        await Until(async () => (await Latest(server.Client("u2"), general.Id)).Body == "Lunch at *noon*, <@u2>?");
         await Until(() => app.Chat.Conversation(general.Id)!.All(m => !m.Model.IsPending));
 
-        await bo.SendMessage(general.Id, "Sure, see you **there**", "cl_bo");
+        // Bo, in an app of his own: his typing shows under the conversation, then his answer in it.
+        var (bo, _) = await Chat(server, "u2");
+        bo.Chat.TypingNow(general.Id);
+        await Until(() => Texts(window).Contains("Bo Park is typing…"));
+        bo.Chat.Send("Sure, see you **there**", general.Id);
         await Until(() => Words(window).Contains("there"));
         Assert.Contains("noon", Words(window));
+        bo.SignOut();
+        app.SignOut();
+    }
+
+    [AvaloniaFact]
+    public async Task Scrolling_to_the_top_loads_the_older_page_above()
+    {
+        await using var server = await StandInServer.Start();
+        var bo = server.Client("u2");
+        var random = (await bo.Channels("ws1")).Single(c => c.Name == "random");
+        for (var i = 1; i <= 60; i++) await bo.SendMessage(random.Id, $"note {i}", $"cl_{i}");
+        var (app, _) = await Chat(server);
+        var window = Shown(new ChannelView(app, random.Id));
+        await Until(() => Words(window).Contains("note 60"));
+        Assert.Equal(50, app.Chat.Conversation(random.Id)!.Count);
+
+        var scroll = window.GetVisualDescendants().OfType<ScrollViewer>().First(s => s.Extent.Height > s.Viewport.Height);
+        scroll.Offset = new Avalonia.Vector(0, 0);
+        await Until(() => app.Chat.Conversation(random.Id)!.Count == 61 && !app.Chat.HasOlder(random.Id));
+        Assert.Equal("Anyone up for lunch?", app.Chat.Conversation(random.Id)![0].Model.Body);
         app.SignOut();
     }
 
@@ -66,7 +105,9 @@ public class ChatTests
         await Until(async () => (await ann.Messages(general.Id)).Messages.Any(m => m.Body == "Welcome to Acme, <@u2>!" && m.EditedAt != null));
         await Until(() => Texts(window).Contains("(edited)") && Words(window).Contains("@Bo Park"));
 
-        app.Chat.Delete(app.Chat.LastOwn(general.Id, null)!);
+        Pick(window, "@Bo Park", "Delete…");
+        await Until(() => window.OwnedWindows.Count == 1);
+        Click(ButtonFor(window.OwnedWindows[0], "Delete"));
         await Until(() => Texts(window).Contains("This message was deleted."));
         Assert.NotNull((await ann.Messages(general.Id)).Messages.Single(m => m.Id == mine.Id).DeletedAt);
         app.SignOut();
@@ -105,7 +146,8 @@ public class ChatTests
         await Until(() => app.Chat.Conversation(general.Id)!.Count > 0 && app.Chat.Reads[general.Id].UnreadCount == 0);
         var bos = app.Chat.Conversation(general.Id)!.First(m => m.Model.AuthorId == "u2");
 
-        app.Chat.MarkUnread(bos.Model);
+        await Until(() => Shows(window, "the launch board is ready for review."));
+        Pick(window, "the launch board is ready for review.", "Mark unread");
         await Until(() => app.Chat.KeepUnread.Contains(general.Id));
         Assert.True(bos.IsFirstNew);
         app.Chat.MarkRead(general.Id);
@@ -138,19 +180,26 @@ public class ChatTests
     {
         await using var server = await StandInServer.Start();
         var (app, general) = await Chat(server);
-        await app.Chat.LoadLatest(general.Id);
+        var window = Shown(new ChannelView(app, general.Id));
+        app.ShowDialog += name => Evlevel.App.Pages.CreateDialog(name, app)!.ShowDialog(window);
+        const string text = "the launch board is ready for review.";
+        await Until(() => Shows(window, text));
         var m = app.Chat.Conversation(general.Id)!.First(x => x.Model.AuthorId == "u2").Model;
         var random = app.Chat.Channels.Single(c => c.Name == "random");
         var ann = server.Client("u1");
 
-        Assert.True(await app.Chat.Forward(m, random.Id, "look, @Bo Park"));
+        Pick(window, text, "Forward…");
+        var dialog = window.OwnedWindows.Single();
+        Click(ButtonFor(dialog, "#random"));
+        dialog.GetVisualDescendants().OfType<TextBox>().Last().Text = "look, @Bo Park";
+        Click(ButtonFor(dialog, "Forward"));
+        await Until(() => app.Toast == "Forwarded" && window.OwnedWindows.Count == 0);
         var forwarded = await Latest(ann, random.Id);
         Assert.Equal("look, <@u2>", forwarded.Body);
         Assert.Equal(m.Id, forwarded.Meta!.Forwarded!.MessageId);
 
-        var at = DateTimeOffset.Now.AddMinutes(61);
-        app.Chat.Remind(m, at);
-        await Until(() => app.Toast == "I’ll remind you in 1 hour.");
+        Pick(window, text, "Remind me", "In 20 minutes");
+        await Until(() => app.Toast == "I’ll remind you in 20 minutes.");
         Assert.Equal(m.Id, (await ann.Reminders("ws1")).Single().MessageId);
         app.SignOut();
     }
@@ -239,19 +288,39 @@ public class ChatTests
     }
 
     [AvaloniaFact]
-    public async Task Message_text_draws_blocks_mentions_and_groups_and_the_preview_has_room()
+    public async Task Message_text_draws_blocks_and_names_mentions_groups_and_broadcasts()
+    {
+        await using var server = await StandInServer.Start();
+        var (app, _) = await Chat(server);
+        var group = app.Chat.Groups.Single();
+        var body = $"## Plan\n- [x] <@u2> done\n3. <!group:{group.Id}> next\n> <!here> quoted\n```sql\nselect 1\n```\n| a | b |\n|---|---|\n| 1 | 2 |";
+        var texts = Words(Shown(MessageText.Build(app, body, 14)));
+        foreach (var t in new[] { "Plan", "3.", "sql", "select 1", "a", "2" }) Assert.Contains(t, texts);
+        Assert.Equal(["@Bo Park", "@design", "@here"], texts.Where(r => r.StartsWith('@')).ToList());
+        app.SignOut();
+    }
+
+    [AvaloniaFact]
+    public async Task The_composer_completes_a_mention_inserts_a_code_block_keeps_the_draft_and_previews_with_room()
     {
         await using var server = await StandInServer.Start();
         var (app, general) = await Chat(server);
-        var group = app.Chat.Groups.Single();
-        var body = $"## Plan\n- [x] <@u2> done\n3. <!group:{group.Id}> next\n> <!here> quoted\n```sql\nselect 1\n```\n| a | b |\n|---|---|\n| 1 | 2 |";
-        var window = Shown(MessageText.Build(app, body, 14));
-        var texts = Words(window);
-        foreach (var t in new[] { "Plan", "3.", "sql", "select 1", "a", "2" }) Assert.Contains(t, texts);
-        Assert.Equal(["@Bo Park", "@design", "@here"], texts.Where(r => r.StartsWith('@')).ToList());
-
         var composer = new Composer(app, general, null, new UploadQueue(), "Message", false);
         Shown(composer);
+        composer.Input.Text = "hi @bo";
+        composer.Input.CaretIndex = 6;
+        Dispatcher.UIThread.RunJobs();
+        composer.Submit();
+        Assert.Equal("hi @Bo Park ", composer.Input.Text);
+
+        var code = (MenuFlyout)ButtonFor(composer, "Code block — pick a language").Flyout!;
+        code.ShowAt(composer);
+        code.Items.OfType<MenuItem>().Single(m => m.Header as string == "C#").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+        Assert.Equal("hi @Bo Park \n```csharp\n\n```", composer.Input.Text);
+        Assert.Equal("csharp", app.Settings.Get("codeLang"));
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(composer.Input.Text, new Composer(app, general, null, new UploadQueue(), "Message", false).Input.Text);
+
         composer.Input.Text = "Preview **this**";
         composer.TogglePreview();
         await Until(() => composer.GetVisualDescendants().OfType<TextBlock>()

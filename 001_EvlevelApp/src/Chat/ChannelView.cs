@@ -537,6 +537,8 @@ public sealed class ChannelView : UserControl
         composer ??= new Composer(app, c, null, uploads, c.IsDm ? "Message " + Chat.Title(c) : "Message #" + c.Name, true);
 
         typing.Text = Evlevel.Core.TypingText.For(Chat.Typers(id));
+        // Back from the blocked bar: the typing line and composer still sit in the footer built before it.
+        (composer.Parent as Panel)?.Children.Clear();
         footer.Content = new StackPanel { Margin = new Thickness(0, 0, 0, 12), Children = { typing, composer } };
     }
 

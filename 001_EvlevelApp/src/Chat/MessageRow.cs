@@ -244,7 +244,10 @@ public sealed class MessageRow : UserControl
         if (app.Workspace?.HasProjects == true)
             menu.Items.Add(ChatUi.Item("Create task…", () => app.Show("createTask:" + ChatUi.Hand(m)), "checklist"));
         if (!mine && !m.IsBot)
+        {
             menu.Items.Add(ChatUi.Item("Report…", () => app.Show("report:" + ChatUi.Hand(m)), "flag"));
+            if (!Chat.Blocked.Contains(m.AuthorId)) menu.Items.Add(ChatUi.Item($"Block {Chat.Name(m.AuthorId)}", () => Chat.Block(m.AuthorId)));
+        }
         if (mine || Chat.IsAdmin) menu.Items.Add(new Separator());
         if (mine) menu.Items.Add(ChatUi.Item("Edit", OpenEditor, "pencil"));
         if (mine || Chat.IsAdmin) menu.Items.Add(ChatUi.Item("Delete…", () => _ = ConfirmDelete(m), "trash"));

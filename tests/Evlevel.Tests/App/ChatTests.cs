@@ -158,6 +158,24 @@ public class ChatTests
     }
 
     [AvaloniaFact]
+    public async Task Blocking_from_a_message_swaps_the_DM_composer_for_an_unblock_bar()
+    {
+        await using var server = await StandInServer.Start();
+        var (app, _) = await Chat(server);
+        var dm = app.Chat.Channels.Single(c => c.IsDm);
+        var window = Shown(new ChannelView(app, dm.Id));
+        await Until(() => Shows(window, "Got a minute for a quick call?"));
+
+        Pick(window, "Got a minute for a quick call?", "Block Bo Park");
+        await Until(() => Texts(window).Contains("You blocked Bo Park."));
+        Assert.Equal("u2", (await server.Client("u1").Blocks()).Single().User.Id);
+        Click(ButtonFor(window, "Unblock"));
+        await Until(() => window.GetVisualDescendants().OfType<Composer>().Any());
+        Assert.Empty(await server.Client("u1").Blocks());
+        app.SignOut();
+    }
+
+    [AvaloniaFact]
     public async Task A_reply_in_a_thread_lands_in_the_thread_and_counts_on_the_root()
     {
         await using var server = await StandInServer.Start();

@@ -202,10 +202,14 @@ public sealed class MessageRow : UserControl
             b.Click += (_, _) => Chat.React(m, e);
             row.Children.Add(b);
         }
-        var add = UiKit.IconButton("smile", "Add reaction", () => { }, 15);
-        var picker = EmojiPicker.Flyout(e => Chat.React(m, e));
-        Track(picker);
-        add.Flyout = picker;
+        // The picker is built when asked for, not with every row.
+        Button? add = null;
+        add = UiKit.IconButton("smile", "Add reaction", () =>
+        {
+            var picker = EmojiPicker.Flyout(e => Chat.React(m, e));
+            Track(picker);
+            picker.ShowAt(add!);
+        }, 15);
         row.Children.Add(add);
         if (openThread != null) row.Children.Add(UiKit.IconButton("message-square", "Reply in thread", openThread, 15));
         row.Children.Add(UiKit.IconButton("bookmark", m.Saved == true ? "Remove from saved items" : "Save for later", () => Chat.ToggleSaved(m), 15));

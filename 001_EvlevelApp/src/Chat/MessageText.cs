@@ -48,7 +48,10 @@ public static class MessageText
         foreach (var t in tokens.Append(new MessageToken.CodeBlock("")))
         {
             if (t is not MessageToken.CodeBlock cb) { run.Add(t); continue; }
-            if (run.Any(x => x is not MessageToken.Text { Value: var v } || v.Trim().Length > 0))
+            // The text either side of a block starts and ends at the block, without its spaces and line breaks.
+            if (run is [MessageToken.Text first, ..]) run[0] = new MessageToken.Text(first.Value.TrimStart());
+            if (run is [.., MessageToken.Text last]) run[^1] = new MessageToken.Text(last.Value.TrimEnd());
+            if (run.Any(x => x is not MessageToken.Text { Value: "" }))
                 col.Children.Add(Inline(app, [run.ToList()], size, selectable));
             run.Clear();
             if (cb.Value.Length > 0) col.Children.Add(CodeBox(cb.Value, "", size, selectable));

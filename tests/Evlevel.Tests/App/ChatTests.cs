@@ -311,9 +311,9 @@ public class ChatTests
         await using var server = await StandInServer.Start();
         var (app, _) = await Chat(server);
         var group = app.Chat.Groups.Single();
-        var body = $"## Plan\n- [x] <@u2> done\n3. <!group:{group.Id}> next\n> <!here> quoted\n```sql\nselect 1\n```\n| a | b |\n|---|---|\n| 1 | 2 |";
+        var body = $"## Plan\n- [x] <@u2> done\n3. <!group:{group.Id}> next\n> <!here> quoted\n```sql\nselect 1\n```\n| a | b |\n|---|---|\n| 1 | 2 |\n\nsee ```x = 1``` then";
         var texts = Words(Shown(MessageText.Build(app, body, 14)));
-        foreach (var t in new[] { "Plan", "3.", "sql", "select 1", "a", "2" }) Assert.Contains(t, texts);
+        foreach (var t in new[] { "Plan", "3.", "sql", "select 1", "a", "2", "see", "x = 1", "then" }) Assert.Contains(t, texts);
         Assert.Equal(["@Bo Park", "@design", "@here"], texts.Where(r => r.StartsWith('@')).ToList());
         app.SignOut();
     }

@@ -9,6 +9,7 @@ using static Evlevel.Tests.HeadlessApp;
 namespace Evlevel.Tests;
 
 /// The board and card jobs through BoardModel, CardOps, the board panels and the card sheet, on the stand-in.
+[Collection("App")]
 public class BoardTests
 {
     /// The stand-in and an app signed in to it as Ann; signing out on dispose closes the socket,
@@ -123,10 +124,16 @@ public class BoardTests
         page.Render();
         await Until(() => Texts(window).Contains("Attach files to cards") && !Texts(window).Contains("Fix the sign-in redirect"));
         _ = Evlevel.App.Pages.CardSheet; // registers the debug commands
-        // The drag hit-tests the rendered scene, so it must have been drawn once.
-        Avalonia.Headless.AvaloniaHeadlessPlatform.ForceRenderTimerTick();
-        Evlevel.App.Platform.DebugHooks.Commands["drag"](app, "Attach files to cards|Todo");
-        await Until(async () => (await server.Client("u1").Board("b1")).Lists[0].Cards.Count == 3);
+        // The drag hit-tests the rendered scene, so it is drawn first; a board refresh arriving
+        // between the drawing and the drag leaves the scene stale, so the drag is tried again.
+        await Until(async () =>
+        {
+            if ((await server.Client("u1").Board("b1")).Lists[0].Cards.Count == 3) return true;
+            Avalonia.Headless.AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            Evlevel.App.Platform.DebugHooks.Commands["drag"](app, "Attach files to cards|Todo");
+            await Task.Delay(300);
+            return false;
+        });
         var todo = (await server.Client("u1").Board("b1")).Lists[0].Cards.Select(c => c.Title);
         Assert.Equal(["Fix the sign-in redirect", "Attach files to cards", "Write the release notes"], todo);
         window.Close();

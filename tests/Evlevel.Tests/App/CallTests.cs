@@ -9,6 +9,7 @@ namespace Evlevel.Tests;
 
 /// Calls as the app runs them here, off Windows: the ring of a call someone else starts, its end,
 /// and the hand-over of your own calls to the chat web app.
+[Collection("App")]
 public class CallTests
 {
     [AvaloniaFact]

@@ -13,6 +13,7 @@ namespace Evlevel.Tests;
 
 /// The chat jobs as a user works them: the channel view, its composer and rows, and the chat model,
 /// against the stand-in in-process.
+[Collection("App")]
 public class ChatTests
 {
     static async Task<(AppViewModel App, Channel General)> Chat(StandInServer server, string userId = "u1")

@@ -11,6 +11,7 @@ using static Evlevel.Tests.HeadlessApp;
 namespace Evlevel.Tests;
 
 /// Home (my work) and Activity as the user works them, on the app model and the stand-in.
+[Collection("App")]
 public class HomeActivityTests
 {
     [AvaloniaFact]

@@ -8,6 +8,7 @@ namespace Evlevel.Tests;
 
 /// The session as AppViewModel runs it against the stand-in: browser sign-in, a stored session and
 /// its end, workspaces, and the realtime link into chat.
+[Collection("App")]
 public class SessionTests
 {
     [AvaloniaFact]

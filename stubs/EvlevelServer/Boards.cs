@@ -1,5 +1,4 @@
 // Stand-in for the Evlevel service: boards, lists and cards over /api/, and who has a board open.
-using System.Globalization;
 using System.Text.Json;
 using Evlevel.Core;
 
@@ -15,59 +14,11 @@ public static partial class StandIn
     }
 }
 
-/// What the board, card and planning routes share: the locked call and reading request fields.
-public static class BoardApi
-{
-    /// Runs a handler under the store's lock with the signed-in user and the JSON body, and serializes
-    /// its result with the Core's JSON options before the lock is let go; null answers 204.
-    public static async Task Run(HttpContext ctx, Store store, Func<string, JsonElement, object?> handler)
-    {
-        var body = await ctx.Request.Body();
-        IResult result;
-        lock (store.Gate)
-        {
-            result = handler(ctx.Me(), body) switch
-            {
-                null => Results.NoContent(),
-                IResult r => r,
-                var x => Results.Text(Json.Write(x), "application/json"),
-            };
-        }
-        await result.ExecuteAsync(ctx);
-    }
-
-    /// The literal JSON null, for "there is none".
-    public static readonly IResult Null = Results.Text("null", "application/json");
-
-    public static bool Has(JsonElement b, string key) => b.ValueKind == JsonValueKind.Object && b.TryGetProperty(key, out _);
-
-    private static JsonElement? Get(JsonElement b, string key) =>
-        b.ValueKind == JsonValueKind.Object && b.TryGetProperty(key, out var v) && v.ValueKind != JsonValueKind.Null ? v : null;
-
-    public static string? Str(JsonElement b, string key) => Get(b, key) is { } v
-        ? v.ValueKind == JsonValueKind.String ? v.GetString() : v.GetRawText() : null;
-
-    /// A field that must be non-blank text; 400 otherwise.
-    public static string Need(JsonElement b, string key) =>
-        Str(b, key) is { } s && s.Trim().Length > 0 ? s.Trim() : throw new Fail(400, $"{key} is required.");
-
-    public static int? Int(JsonElement b, string key) => Get(b, key) is not { } v ? null
-        : v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var n) || int.TryParse(Str(b, key), out n) ? n
-        : throw new Fail(400, $"{key} must be a whole number.");
-
-    public static bool? Bool(JsonElement b, string key) => Get(b, key) is not { } v ? null
-        : v.ValueKind is JsonValueKind.True or JsonValueKind.False ? v.GetBoolean() : throw new Fail(400, $"{key} must be true or false.");
-
-    public static DateTimeOffset? Date(JsonElement b, string key) => Str(b, key) is not { } s ? null
-        : DateTimeOffset.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var d) ? d
-        : throw new Fail(400, $"{key} is not a date.");
-}
-
 public static class BoardRoutes
 {
     public static void Map(WebApplication app, Store store, Hub hub)
     {
-        Task Run(HttpContext ctx, Func<string, JsonElement, object?> h) => BoardApi.Run(ctx, store, h);
+        Task Run(HttpContext ctx, Func<string, JsonElement, object?> h) => RequestJson.Run(ctx, store, h);
 
         // A board's create, rename and delete also reach the workspace, whose board list changes.
         void Changed(Board b)
@@ -85,8 +36,8 @@ public static class BoardRoutes
 
         app.MapPost("/api/boards", (HttpContext ctx) => Run(ctx, (me, body) =>
         {
-            var ws = store.WorkspaceOf(BoardApi.Str(body, "workspaceId") ?? "", me).Id;
-            var b = new Board(store.NewId("b"), BoardApi.Need(body, "title"), ws, BoardStatus.active,
+            var ws = store.WorkspaceOf(RequestJson.Str(body, "workspaceId") ?? "", me).Id;
+            var b = new Board(store.NewId("b"), RequestJson.Need(body, "title"), ws, BoardStatus.active,
                 store.Boards.Values.Count(x => x.OrganizationId == ws), DateTime.UtcNow);
             store.Boards[b.Id] = b;
             store.BoardLabels[b.Id] = Store.DefaultLabels(store.NewId);
@@ -98,7 +49,7 @@ public static class BoardRoutes
 
         app.MapPatch("/api/boards/{id}", (HttpContext ctx, string id) => Run(ctx, (me, body) =>
         {
-            var b = store.Boards[id] = store.BoardFor(id, me) with { Title = BoardApi.Need(body, "title"), UpdatedAt = DateTime.UtcNow };
+            var b = store.Boards[id] = store.BoardFor(id, me) with { Title = RequestJson.Need(body, "title"), UpdatedAt = DateTime.UtcNow };
             Changed(b);
             return b;
         }));
@@ -130,10 +81,10 @@ public static class BoardRoutes
 
         app.MapPost("/api/lists", (HttpContext ctx) => Run(ctx, (me, body) =>
         {
-            var b = store.BoardFor(BoardApi.Str(body, "boardId") ?? "", me);
+            var b = store.BoardFor(RequestJson.Str(body, "boardId") ?? "", me);
             var list = new CardList
             {
-                Id = store.NewId("l"), Title = BoardApi.Need(body, "title"), Color = BoardApi.Str(body, "color"),
+                Id = store.NewId("l"), Title = RequestJson.Need(body, "title"), Color = RequestJson.Str(body, "color"),
                 Position = store.Lists.Values.Where(l => l.BoardId == b.Id).Select(l => l.List.Position).DefaultIfEmpty(-1).Max() + 1,
             };
             store.Lists[list.Id] = new ListRow(b.Id, list);
@@ -143,8 +94,8 @@ public static class BoardRoutes
 
         app.MapPatch("/api/lists/reorder", (HttpContext ctx) => Run(ctx, (me, body) =>
         {
-            var b = store.BoardFor(BoardApi.Str(body, "boardId") ?? "", me);
-            var order = BoardApi.Has(body, "orderedIds") && body.GetProperty("orderedIds").ValueKind == JsonValueKind.Array
+            var b = store.BoardFor(RequestJson.Str(body, "boardId") ?? "", me);
+            var order = RequestJson.Has(body, "orderedIds") && body.GetProperty("orderedIds").ValueKind == JsonValueKind.Array
                 ? body.GetProperty("orderedIds").EnumerateArray().Select(e => e.GetString()).ToList()
                 : throw new Fail(400, "orderedIds is required.");
             // Lists the order leaves out keep their order after the ones it names.
@@ -158,9 +109,9 @@ public static class BoardRoutes
         app.MapPatch("/api/lists/{id}", (HttpContext ctx, string id) => Run(ctx, (me, body) =>
         {
             var l = store.ListFor(id, me);
-            if (BoardApi.Has(body, "title")) l.List.Title = BoardApi.Need(body, "title");
-            if (BoardApi.Has(body, "color")) l.List.Color = BoardApi.Str(body, "color");
-            if (BoardApi.Has(body, "wipLimit")) l.List.WipLimit = BoardApi.Int(body, "wipLimit");
+            if (RequestJson.Has(body, "title")) l.List.Title = RequestJson.Need(body, "title");
+            if (RequestJson.Has(body, "color")) l.List.Color = RequestJson.Str(body, "color");
+            if (RequestJson.Has(body, "wipLimit")) l.List.WipLimit = RequestJson.Int(body, "wipLimit");
             store.BoardChanged(hub, l.BoardId);
             return l.List;
         }));
@@ -199,8 +150,8 @@ public static class BoardRoutes
         // description) come here.
         app.MapPost("/api/cards", (HttpContext ctx) => Run(ctx, (me, body) =>
         {
-            var list = store.ListFor(BoardApi.Str(body, "listId") ?? "", me);
-            var c = store.NewCard(list, BoardApi.Need(body, "title"));
+            var list = store.ListFor(RequestJson.Str(body, "listId") ?? "", me);
+            var c = store.NewCard(list, RequestJson.Need(body, "title"));
             Apply(store, c, body, me, log: false);
             store.Log(c, me, "card.created");
             store.BoardChanged(hub, list.BoardId);
@@ -224,9 +175,9 @@ public static class BoardRoutes
         {
             var c = store.CardFor(id, me);
             var from = store.Lists[c.Card.ListId];
-            var to = store.ListFor(BoardApi.Str(body, "listId") ?? "", me);
+            var to = store.ListFor(RequestJson.Str(body, "listId") ?? "", me);
             var order = store.CardsIn(to.List.Id).Where(x => x != c).ToList();
-            order.Insert(Math.Clamp(BoardApi.Int(body, "toIndex") ?? order.Count, 0, order.Count), c);
+            order.Insert(Math.Clamp(RequestJson.Int(body, "toIndex") ?? order.Count, 0, order.Count), c);
             c.Card.ListId = to.List.Id;
             for (var i = 0; i < order.Count; i++) order[i].Position = i;
             store.Renumber(from.List.Id);
@@ -252,7 +203,7 @@ public static class BoardRoutes
 
         void Presence(ClientEvent ev, bool join)
         {
-            var id = BoardApi.Str(ev.Data, "boardId") ?? "";
+            var id = RequestJson.Str(ev.Data, "boardId") ?? "";
             lock (store.Gate)
             {
                 if (!store.Boards.TryGetValue(id, out var b) || !store.IsMember(b.OrganizationId, ev.UserId)) return;
@@ -288,7 +239,7 @@ public static class BoardRoutes
         var c = row.Card;
         void Field<T>(string key, Func<T> read, T old, Action<T> set, Func<T, string> type)
         {
-            if (!BoardApi.Has(body, key)) return;
+            if (!RequestJson.Has(body, key)) return;
             var value = read();
             if (EqualityComparer<T>.Default.Equals(value, old)) return;
             set(value);
@@ -296,18 +247,18 @@ public static class BoardRoutes
         }
         static string? Show(object? v) => v switch { DateTimeOffset d => Json.Iso(d), null => null, _ => v.ToString() };
 
-        Field("title", () => BoardApi.Need(body, "title"), c.Title, v => c.Title = v, _ => "card.title_changed");
-        Field("description", () => BoardApi.Str(body, "description"), c.Description, v => c.Description = v, _ => "card.description_changed");
-        Field("priority", () => Priorities.Parse(BoardApi.Str(body, "priority"))?.ToString(), c.PriorityName, v => c.PriorityName = v, _ => "card.priority_changed");
-        Field("type", () => CardTypes.Parse(BoardApi.Str(body, "type")).Api(), c.Type, v => c.Type = v, _ => "card.type_changed");
-        Field("isArchived", () => BoardApi.Bool(body, "isArchived") ?? false, c.IsArchived == true, v => c.IsArchived = v, v => v ? "card.archived" : "card.unarchived");
-        Field("dueDate", () => BoardApi.Date(body, "dueDate"), c.DueDate, v => c.DueDate = v, _ => "card.due_date_changed");
-        Field("startDate", () => BoardApi.Date(body, "startDate"), c.StartDate, v => c.StartDate = v, _ => "card.start_date_changed");
-        Field("completedAt", () => BoardApi.Date(body, "completedAt"), c.CompletedAt, v => c.CompletedAt = v, v => v is null ? "card.uncompleted" : "card.completed");
-        Field("storyPoints", () => BoardApi.Int(body, "storyPoints"), c.StoryPoints, v => c.StoryPoints = v, _ => "card.story_points_changed");
-        Field("estimate", () => BoardApi.Int(body, "estimate"), c.Estimate, v => c.Estimate = v, _ => "card.estimate_changed");
-        Field("timeSpent", () => BoardApi.Int(body, "timeSpent"), c.TimeSpent, v => c.TimeSpent = v, _ => "card.time_spent_changed");
-        Field("recurrenceRule", () => BoardApi.Str(body, "recurrenceRule"), c.RecurrenceRule is { } r ? Json.Write(r) : null,
+        Field("title", () => RequestJson.Need(body, "title"), c.Title, v => c.Title = v, _ => "card.title_changed");
+        Field("description", () => RequestJson.Str(body, "description"), c.Description, v => c.Description = v, _ => "card.description_changed");
+        Field("priority", () => Priorities.Parse(RequestJson.Str(body, "priority"))?.ToString(), c.PriorityName, v => c.PriorityName = v, _ => "card.priority_changed");
+        Field("type", () => CardTypes.Parse(RequestJson.Str(body, "type")).Api(), c.Type, v => c.Type = v, _ => "card.type_changed");
+        Field("isArchived", () => RequestJson.Bool(body, "isArchived") ?? false, c.IsArchived == true, v => c.IsArchived = v, v => v ? "card.archived" : "card.unarchived");
+        Field("dueDate", () => RequestJson.Date(body, "dueDate"), c.DueDate, v => c.DueDate = v, _ => "card.due_date_changed");
+        Field("startDate", () => RequestJson.Date(body, "startDate"), c.StartDate, v => c.StartDate = v, _ => "card.start_date_changed");
+        Field("completedAt", () => RequestJson.Date(body, "completedAt"), c.CompletedAt, v => c.CompletedAt = v, v => v is null ? "card.uncompleted" : "card.completed");
+        Field("storyPoints", () => RequestJson.Int(body, "storyPoints"), c.StoryPoints, v => c.StoryPoints = v, _ => "card.story_points_changed");
+        Field("estimate", () => RequestJson.Int(body, "estimate"), c.Estimate, v => c.Estimate = v, _ => "card.estimate_changed");
+        Field("timeSpent", () => RequestJson.Int(body, "timeSpent"), c.TimeSpent, v => c.TimeSpent = v, _ => "card.time_spent_changed");
+        Field("recurrenceRule", () => RequestJson.Str(body, "recurrenceRule"), c.RecurrenceRule is { } r ? Json.Write(r) : null,
             v => c.RecurrenceRule = v is null ? null : Json.Parse<RecurrenceRule>(body.GetProperty("recurrenceRule")), _ => "card.recurrence_changed");
     }
 }

@@ -2,7 +2,7 @@
 // there is no media server, so joining hands back the chat web app's call page and a token.
 using System.Security.Cryptography;
 using Evlevel.Core;
-using static Evlevel.Server.ChatJson;
+using static Evlevel.Server.RequestJson;
 
 namespace Evlevel.Server;
 

@@ -11,7 +11,7 @@ public static partial class CardRoutes
     public static void Map(WebApplication app, Store store, Hub hub)
     {
         // Changes one card and tells its board.
-        Task OnCard(HttpContext ctx, string id, Action<CardRow, string, JsonElement> change) => BoardApi.Run(ctx, store, (me, body) =>
+        Task OnCard(HttpContext ctx, string id, Action<CardRow, string, JsonElement> change) => RequestJson.Run(ctx, store, (me, body) =>
         {
             var c = store.CardFor(id, me);
             change(c, me, body);
@@ -24,7 +24,7 @@ public static partial class CardRoutes
 
         app.MapPost("/api/cards/{id}/checklist", (HttpContext ctx, string id) => OnCard(ctx, id, (c, me, b) =>
         {
-            var text = BoardApi.Need(b, "text");
+            var text = RequestJson.Need(b, "text");
             if (c.Card.Checklists.Count == 0) c.Card.Checklists.Add(new Checklist { Id = store.NewId("cl"), Title = "Checklist" });
             var items = c.Card.Checklists[0].Items;
             items.Add(new ChecklistItem { Id = store.NewId("ci"), Title = text, Position = items.Select(i => i.Position).DefaultIfEmpty(-1).Max() + 1 });
@@ -37,7 +37,7 @@ public static partial class CardRoutes
         app.MapPatch("/api/cards/{id}/checklist/{item}", (HttpContext ctx, string id, string item) => OnCard(ctx, id, (c, me, b) =>
         {
             var i = Item(c, item);
-            var done = BoardApi.Bool(b, "done") ?? throw new Fail(400, "done is required.");
+            var done = RequestJson.Bool(b, "done") ?? throw new Fail(400, "done is required.");
             if (i.IsComplete == done) return;
             i.IsComplete = done;
             store.Log(c, me, done ? "checklist.item_completed" : "checklist.item_uncompleted", null, i.Title);
@@ -56,7 +56,7 @@ public static partial class CardRoutes
         {
             c.Card.Comments.Add(new Comment
             {
-                Id = store.NewId("cm"), Body = BoardApi.Need(b, "body"), CreatedAt = DateTimeOffset.UtcNow, Author = store.Ref(me), AuthorId = me,
+                Id = store.NewId("cm"), Body = RequestJson.Need(b, "body"), CreatedAt = DateTimeOffset.UtcNow, Author = store.Ref(me), AuthorId = me,
             });
             store.Log(c, me, "comment.added");
             foreach (var a in c.Card.Assignees.Where(a => a.UserId != me))
@@ -67,7 +67,7 @@ public static partial class CardRoutes
 
         app.MapPost("/api/cards/{id}/assignees", (HttpContext ctx, string id) => OnCard(ctx, id, (c, me, b) =>
         {
-            var user = BoardApi.Need(b, "userId");
+            var user = RequestJson.Need(b, "userId");
             if (!store.IsMember(store.WorkspaceOfCard(c), user)) throw new Fail(400, "They aren't in this workspace.");
             if (c.Card.Assignees.Any(a => a.UserId == user)) return;
             c.Card.Assignees.Add(new Assignee { UserId = user, User = store.Ref(user) });
@@ -84,7 +84,7 @@ public static partial class CardRoutes
 
         app.MapPost("/api/cards/{id}/labels", (HttpContext ctx, string id) => OnCard(ctx, id, (c, me, b) =>
         {
-            var labelId = BoardApi.Need(b, "labelId");
+            var labelId = RequestJson.Need(b, "labelId");
             var label = store.BoardLabels.GetValueOrDefault(store.BoardOfCard(c))?.FirstOrDefault(l => l.Id == labelId)
                 ?? throw new Fail(404, "Label not found.");
             if (c.Card.Labels.Any(l => l.LabelId == labelId)) return;
@@ -102,7 +102,7 @@ public static partial class CardRoutes
 
         app.MapPost("/api/cards/{id}/blockers", (HttpContext ctx, string id) => OnCard(ctx, id, (c, me, b) =>
         {
-            var blocker = store.CardFor(BoardApi.Need(b, "blockingCardId"), me);
+            var blocker = store.CardFor(RequestJson.Need(b, "blockingCardId"), me);
             if (blocker == c) throw new Fail(400, "A card can't block itself.");
             if ((c.Card.BlockedBy ??= []).Any(x => x.BlockerId == blocker.Card.Id)) throw new Fail(400, "That card already blocks this one.");
             c.Card.BlockedBy.Add(new BlockerLink { BlockerId = blocker.Card.Id });
@@ -117,7 +117,7 @@ public static partial class CardRoutes
 
         // ---------- Wiki pages ----------
 
-        app.MapGet("/api/wiki/workspaces/{ws}/search", (HttpContext ctx, string ws, string? q) => BoardApi.Run(ctx, store, (me, _) =>
+        app.MapGet("/api/wiki/workspaces/{ws}/search", (HttpContext ctx, string ws, string? q) => RequestJson.Run(ctx, store, (me, _) =>
         {
             store.WorkspaceOf(ws, me);
             return store.WikiPages.Values.Where(p => p.WorkspaceId == ws && p.Item.Title.Contains(q ?? "", StringComparison.OrdinalIgnoreCase))
@@ -126,7 +126,7 @@ public static partial class CardRoutes
 
         app.MapPost("/api/cards/{id}/wiki-links", (HttpContext ctx, string id) => OnCard(ctx, id, (c, me, b) =>
         {
-            var page = store.WikiPages.GetValueOrDefault(BoardApi.Need(b, "wikiPageId")) is { } p && p.WorkspaceId == store.WorkspaceOfCard(c)
+            var page = store.WikiPages.GetValueOrDefault(RequestJson.Need(b, "wikiPageId")) is { } p && p.WorkspaceId == store.WorkspaceOfCard(c)
                 ? p.Item : throw new Fail(404, "Wiki page not found.");
             if ((c.Card.WikiLinks ??= []).Any(l => l.PageId == page.Id)) return;
             c.Card.WikiLinks.Add(new WikiLink { Id = store.NewId("wl"), PageId = page.Id, Page = page });
@@ -147,7 +147,7 @@ public static partial class CardRoutes
             var path = $"/api/cards/{{id}}/{provider.Path()}";
             app.MapPost(path, (HttpContext ctx, string id) => OnCard(ctx, id, (c, me, b) =>
             {
-                var url = BoardApi.Need(b, "url");
+                var url = RequestJson.Need(b, "url");
                 var m = Uri.TryCreate(url, UriKind.Absolute, out var u) ? PullPath().Match(u.AbsolutePath) : Match.Empty;
                 if (!m.Success) throw new Fail(400, $"That isn't a link to a {provider.Label()} pull request.");
                 var (repo, number) = (m.Groups[1].Value.Replace("/_git/", "/"), int.Parse(m.Groups[2].Value));
@@ -176,33 +176,33 @@ public static partial class CardRoutes
         foreach (var (verb, status) in new[] { ("approve", "APPROVED"), ("reject", "REJECTED") })
             app.MapPost($"/api/cards/{{id}}/{verb}", (HttpContext ctx, string id) => OnCard(ctx, id, (c, me, b) =>
             {
-                (c.Card.ApprovalStatus, c.Card.ApprovalNotes) = (status, BoardApi.Str(b, "notes"));
+                (c.Card.ApprovalStatus, c.Card.ApprovalNotes) = (status, RequestJson.Str(b, "notes"));
                 store.Log(c, me, status == "APPROVED" ? "card.approved" : "card.rejected", null, c.Card.ApprovalNotes);
             }));
 
         // ---------- Attachments: presign a /storage URL, PUT there, then confirm ----------
 
         app.MapGet("/api/attachments/card/{id}", (HttpContext ctx, string id) =>
-            BoardApi.Run(ctx, store, (me, _) => store.CardFor(id, me).Card.Attachments ?? []));
+            RequestJson.Run(ctx, store, (me, _) => store.CardFor(id, me).Card.Attachments ?? []));
 
-        app.MapPost("/api/attachments/presign", (HttpContext ctx) => BoardApi.Run(ctx, store, (me, b) =>
+        app.MapPost("/api/attachments/presign", (HttpContext ctx) => RequestJson.Run(ctx, store, (me, b) =>
         {
-            store.CardFor(BoardApi.Str(b, "cardId") ?? "", me);
-            var name = SafeName().Replace(BoardApi.Need(b, "filename"), "_");
+            store.CardFor(RequestJson.Str(b, "cardId") ?? "", me);
+            var name = SafeName().Replace(RequestJson.Need(b, "filename"), "_");
             var key = $"{store.NewId("att")}-{name}";
             var url = $"{ctx.Request.Scheme}://{ctx.Request.Host}/storage/{key}";
             return new PresignedUpload { UploadUrl = url, S3Key = key, FileUrl = url };
         }));
 
-        app.MapPost("/api/attachments", (HttpContext ctx) => BoardApi.Run(ctx, store, (me, b) =>
+        app.MapPost("/api/attachments", (HttpContext ctx) => RequestJson.Run(ctx, store, (me, b) =>
         {
-            var c = store.CardFor(BoardApi.Str(b, "cardId") ?? "", me);
-            var key = BoardApi.Need(b, "s3Key");
+            var c = store.CardFor(RequestJson.Str(b, "cardId") ?? "", me);
+            var key = RequestJson.Need(b, "s3Key");
             if (!store.Blobs.ContainsKey(key)) throw new Fail(400, "The file hasn't been uploaded.");
             var a = new CardAttachment
             {
-                Id = store.NewId("ca"), Filename = BoardApi.Need(b, "filename"), FileUrl = BoardApi.Need(b, "url"),
-                FileSize = BoardApi.Int(b, "size"), MimeType = BoardApi.Str(b, "mimeType"), CreatedAt = DateTimeOffset.UtcNow, UploadedBy = store.Ref(me),
+                Id = store.NewId("ca"), Filename = RequestJson.Need(b, "filename"), FileUrl = RequestJson.Need(b, "url"),
+                FileSize = RequestJson.Int(b, "size"), MimeType = RequestJson.Str(b, "mimeType"), CreatedAt = DateTimeOffset.UtcNow, UploadedBy = store.Ref(me),
             };
             (c.Card.Attachments ??= []).Add(a);
             store.AttachmentKeys[a.Id] = key;
@@ -211,7 +211,7 @@ public static partial class CardRoutes
             return a;
         }));
 
-        app.MapDelete("/api/attachments/{id}", (HttpContext ctx, string id) => BoardApi.Run(ctx, store, (me, _) =>
+        app.MapDelete("/api/attachments/{id}", (HttpContext ctx, string id) => RequestJson.Run(ctx, store, (me, _) =>
         {
             var c = store.Cards.Values.FirstOrDefault(c => c.Card.Attachments?.Any(a => a.Id == id) == true && store.IsMember(store.WorkspaceOfCard(c), me))
                 ?? throw new Fail(404, "Attachment not found.");

@@ -1,7 +1,7 @@
 // Stand-in for the Evlevel service: chat. Conversations, messages, threads, reactions, read
 // states, saved messages, reminders, blocks, profiles and uploads, with their realtime events.
 using Evlevel.Core;
-using static Evlevel.Server.ChatJson;
+using static Evlevel.Server.RequestJson;
 
 namespace Evlevel.Server;
 

@@ -7,7 +7,7 @@ public static class PlanningRoutes
 {
     public static void Map(WebApplication app, Store store, Hub hub)
     {
-        Task Run(HttpContext ctx, Func<string, System.Text.Json.JsonElement, object?> h) => BoardApi.Run(ctx, store, h);
+        Task Run(HttpContext ctx, Func<string, System.Text.Json.JsonElement, object?> h) => RequestJson.Run(ctx, store, h);
         string WsOf(string? ws, string me) => store.WorkspaceOf(ws ?? "", me).Id;
         void CardChanged(CardRow c) => store.BoardChanged(hub, store.BoardOfCard(c));
 
@@ -53,17 +53,17 @@ public static class PlanningRoutes
         {
             var ws = WsOf(workspaceId, me);
             return store.Sprints.Values.FirstOrDefault(s => s.WorkspaceId == ws && s.Item.Status == "ACTIVE") is { } s
-                ? SprintView(s.Item) : BoardApi.Null;
+                ? SprintView(s.Item) : RequestJson.Null;
         }));
 
         app.MapPost("/api/sprints", (HttpContext ctx) => Run(ctx, (me, b) =>
         {
-            var ws = WsOf(BoardApi.Str(b, "workspaceId"), me);
+            var ws = WsOf(RequestJson.Str(b, "workspaceId"), me);
             var s = new Sprint
             {
-                Id = store.NewId("s"), Name = BoardApi.Need(b, "name"), Goal = BoardApi.Str(b, "goal"), Status = BoardApi.Str(b, "status") ?? "ACTIVE",
-                StartDate = BoardApi.Date(b, "startDate") ?? throw new Fail(400, "startDate is required."),
-                EndDate = BoardApi.Date(b, "endDate") ?? throw new Fail(400, "endDate is required."), Cards = [],
+                Id = store.NewId("s"), Name = RequestJson.Need(b, "name"), Goal = RequestJson.Str(b, "goal"), Status = RequestJson.Str(b, "status") ?? "ACTIVE",
+                StartDate = RequestJson.Date(b, "startDate") ?? throw new Fail(400, "startDate is required."),
+                EndDate = RequestJson.Date(b, "endDate") ?? throw new Fail(400, "endDate is required."), Cards = [],
             };
             if (s.Status == "ACTIVE" && store.Sprints.Values.Any(x => x.WorkspaceId == ws && x.Item.Status == "ACTIVE"))
                 throw new Fail(409, "A sprint is already running. Close it first.");
@@ -74,15 +74,15 @@ public static class PlanningRoutes
         app.MapPatch("/api/sprints/{id}", (HttpContext ctx, string id) => Run(ctx, (me, b) =>
         {
             var s = SprintFor(id, me).Item;
-            if (BoardApi.Has(b, "goal")) s.Goal = BoardApi.Str(b, "goal");
-            if (BoardApi.Has(b, "status")) s.Status = BoardApi.Need(b, "status");
+            if (RequestJson.Has(b, "goal")) s.Goal = RequestJson.Str(b, "goal");
+            if (RequestJson.Has(b, "status")) s.Status = RequestJson.Need(b, "status");
             return SprintView(s);
         }));
 
         app.MapPost("/api/sprints/{id}/cards", (HttpContext ctx, string id) => Run(ctx, (me, b) =>
         {
             var s = SprintFor(id, me);
-            var c = store.CardFor(BoardApi.Need(b, "cardId"), me);
+            var c = store.CardFor(RequestJson.Need(b, "cardId"), me);
             if (store.WorkspaceOfCard(c) != s.WorkspaceId) throw new Fail(400, "That card is in another workspace.");
             if (s.Item.Contains(c.Card.Id)) return null;
             (s.Item.Cards ??= []).Add(new Sprint.SprintCard { CardId = c.Card.Id });
@@ -109,12 +109,12 @@ public static class PlanningRoutes
         // The fields an epic's body carries: an absent field stays, null clears.
         void EditEpic(Epic e, System.Text.Json.JsonElement b)
         {
-            if (BoardApi.Has(b, "title")) e.Title = BoardApi.Need(b, "title");
-            if (BoardApi.Has(b, "description")) e.Description = BoardApi.Str(b, "description");
-            if (BoardApi.Has(b, "color")) e.Color = BoardApi.Str(b, "color");
-            if (BoardApi.Has(b, "status")) e.Status = BoardApi.Need(b, "status");
-            if (BoardApi.Has(b, "startDate")) e.StartDate = BoardApi.Date(b, "startDate");
-            if (BoardApi.Has(b, "targetDate")) e.TargetDate = BoardApi.Date(b, "targetDate");
+            if (RequestJson.Has(b, "title")) e.Title = RequestJson.Need(b, "title");
+            if (RequestJson.Has(b, "description")) e.Description = RequestJson.Str(b, "description");
+            if (RequestJson.Has(b, "color")) e.Color = RequestJson.Str(b, "color");
+            if (RequestJson.Has(b, "status")) e.Status = RequestJson.Need(b, "status");
+            if (RequestJson.Has(b, "startDate")) e.StartDate = RequestJson.Date(b, "startDate");
+            if (RequestJson.Has(b, "targetDate")) e.TargetDate = RequestJson.Date(b, "targetDate");
         }
 
         app.MapGet("/api/epics", (HttpContext ctx, string? workspaceId) => Run(ctx, (me, _) =>
@@ -128,7 +128,7 @@ public static class PlanningRoutes
         {
             var ws = WsOf(workspaceId, me);
             store.RequirePro(ws, me);
-            var e = new Epic { Id = store.NewId("e"), Title = BoardApi.Need(b, "title") };
+            var e = new Epic { Id = store.NewId("e"), Title = RequestJson.Need(b, "title") };
             EditEpic(e, b);
             store.Epics[e.Id] = new InWorkspace<Epic>(ws, e);
             return EpicView(e);
@@ -214,12 +214,12 @@ public static class PlanningRoutes
 
         app.MapPost("/api/releases", (HttpContext ctx) => Run(ctx, (me, b) =>
         {
-            var ws = WsOf(BoardApi.Str(b, "workspaceId"), me);
+            var ws = WsOf(RequestJson.Str(b, "workspaceId"), me);
             store.RequirePro(ws, me);
             var r = new Release
             {
-                Id = store.NewId("r"), Name = BoardApi.Need(b, "name"), Version = BoardApi.Str(b, "version"),
-                TargetDate = BoardApi.Date(b, "targetDate"), Cards = [],
+                Id = store.NewId("r"), Name = RequestJson.Need(b, "name"), Version = RequestJson.Str(b, "version"),
+                TargetDate = RequestJson.Date(b, "targetDate"), Cards = [],
             };
             store.Releases[r.Id] = new InWorkspace<Release>(ws, r);
             return r;
@@ -228,7 +228,7 @@ public static class PlanningRoutes
         app.MapPatch("/api/releases/{id}", (HttpContext ctx, string id) => Run(ctx, (me, b) =>
         {
             var r = ReleaseFor(id, me);
-            var status = BoardApi.Need(b, "status");
+            var status = RequestJson.Need(b, "status");
             r.Status = Release.Statuses.Contains(status) ? status : throw new Fail(400, $"{status} isn't a release status.");
             return ReleaseView(r);
         }));
@@ -244,7 +244,7 @@ public static class PlanningRoutes
         app.MapPost("/api/releases/{id}/cards", (HttpContext ctx, string id) => Run(ctx, (me, b) =>
         {
             var r = ReleaseFor(id, me);
-            var c = ReleaseCard(id, BoardApi.Need(b, "cardId"), me);
+            var c = ReleaseCard(id, RequestJson.Need(b, "cardId"), me);
             if (r.Cards?.Any(x => x.CardId == c.Card.Id) == true) return null;
             (r.Cards ??= []).Add(new Release.ReleaseCard { CardId = c.Card.Id });
             store.Log(c, me, "release.linked", null, r.Name);

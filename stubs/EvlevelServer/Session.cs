@@ -4,7 +4,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using Evlevel.Core;
-using static Evlevel.Server.ChatJson;
+using static Evlevel.Server.RequestJson;
 
 namespace Evlevel.Server;
 

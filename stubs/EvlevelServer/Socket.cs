@@ -6,7 +6,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Evlevel.Core;
-using static Evlevel.Server.ChatJson;
+using static Evlevel.Server.RequestJson;
 
 namespace Evlevel.Server;
 

@@ -211,7 +211,7 @@ public sealed class CardWindow : Window
             try
             {
                 await using var data = File.OpenRead(path);
-                await app.Api.UploadAttachment(cardId, name, Mime(path), data, data.Length,
+                await app.Api.UploadAttachment(cardId, name, Services.MimeTypes.Of(path), data, data.Length,
                     new Progress<double>(p => Dispatcher.UIThread.Post(() => progress.Value = p)));
             }
             catch (Exception e) { app.ShowError(e); }
@@ -219,20 +219,6 @@ public sealed class CardWindow : Window
         }
         await Reload();
     }
-
-    private static string Mime(string path) => Path.GetExtension(path).ToLowerInvariant() switch
-    {
-        ".png" => "image/png",
-        ".jpg" or ".jpeg" => "image/jpeg",
-        ".gif" => "image/gif",
-        ".webp" => "image/webp",
-        ".pdf" => "application/pdf",
-        ".txt" or ".md" or ".log" => "text/plain",
-        ".csv" => "text/csv",
-        ".json" => "application/json",
-        ".zip" => "application/zip",
-        _ => "application/octet-stream",
-    };
 
     // ——— rendering —————————————————————————————————————————————————————————————————————————
 

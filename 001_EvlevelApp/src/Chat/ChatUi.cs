@@ -35,17 +35,7 @@ public static class ChatUi
     }
 
     /// <summary>Child i goes to column i; a null leaves its column empty.</summary>
-    public static Grid Columns(string columnDefinitions, params Control?[] children)
-    {
-        var g = new Grid { ColumnDefinitions = new ColumnDefinitions(columnDefinitions) };
-        for (var i = 0; i < children.Length; i++)
-        {
-            if (children[i] is not { } c) continue;
-            Grid.SetColumn(c, i);
-            g.Children.Add(c);
-        }
-        return g;
-    }
+    public static Grid Columns(string columnDefinitions, params Control?[] children) => Boards.BoardUi.Cols(columnDefinitions, 0, children);
 
     public static MenuItem Item(string header, Action run, string? icon = null)
     {
@@ -64,7 +54,7 @@ public static class ChatUi
     public static IBrush Tint(string key, double opacity) => new SolidColorBrush(ColorOf(key), opacity);
 
     /// <summary>A theme colour, resolved against the current theme.</summary>
-    public static Color ColorOf(string key) => (UiKit.Brush(key) as ISolidColorBrush)?.Color ?? Colors.Gray;
+    public static Color ColorOf(string key) => Boards.BoardUi.C(key);
 
     /// <summary>A right-aligned row of buttons.</summary>
     public static StackPanel Buttons(params Control[] buttons) => With(Row(8, buttons), s =>

@@ -72,7 +72,7 @@ public sealed class UploadQueue
             var (bitmap, width, height) = ImageOf(path);
             Start(new UploadItem
             {
-                Path = path, Name = System.IO.Path.GetFileName(path), MimeType = MimeType(path),
+                Path = path, Name = System.IO.Path.GetFileName(path), MimeType = MimeTypes.Of(path),
                 Size = new FileInfo(path).Length, Width = width, Height = height, Preview = bitmap,
             });
         }
@@ -169,7 +169,7 @@ public sealed class UploadQueue
     /// <summary>Size and a thumbnail for images; nothing for other files or what will not decode.</summary>
     static (Bitmap?, int?, int?) ImageOf(string path)
     {
-        if (!MimeType(path).StartsWith("image/")) return (null, null, null);
+        if (!MimeTypes.Of(path).StartsWith("image/")) return (null, null, null);
         try
         {
             var bmp = new Bitmap(path);
@@ -177,17 +177,4 @@ public sealed class UploadQueue
         }
         catch { return (null, null, null); }
     }
-
-    static string MimeType(string path) => System.IO.Path.GetExtension(path).ToLowerInvariant() switch
-    {
-        ".png" => "image/png", ".jpg" or ".jpeg" => "image/jpeg", ".gif" => "image/gif", ".webp" => "image/webp",
-        ".bmp" => "image/bmp", ".svg" => "image/svg+xml", ".pdf" => "application/pdf", ".txt" or ".log" => "text/plain",
-        ".md" => "text/markdown", ".csv" => "text/csv", ".json" => "application/json", ".zip" => "application/zip",
-        ".doc" => "application/msword", ".docx" => "application/vnd.openxmlformats-officedocument.wordprocessingml.document",
-        ".xlsx" => "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet",
-        ".pptx" => "application/vnd.openxmlformats-officedocument.presentationml.presentation",
-        ".mp4" => "video/mp4", ".mov" => "video/quicktime", ".webm" => "video/webm",
-        ".mp3" => "audio/mpeg", ".wav" => "audio/wav", ".m4a" => "audio/mp4", ".ogg" => "audio/ogg",
-        _ => "application/octet-stream",
-    };
 }

@@ -154,6 +154,8 @@ public static class ChatDialogs {
             root.Children.Add(input);
             root.Children.Add(Hint("People who already use Evlevel join right away. Everyone else gets an email with a link to join."));
             root.Children.Add(problems);
+            // a retry comes back here while send still sits in the first form's button row
+            (send.Parent as Panel)?.Children.Remove(send);
             root.Children.Add(ChatUi.Buttons(Quiet("Cancel", () => w!.Close()), send));
             Refresh();
             // Focus is posted to run after the dispatcher's current work, once the rebuilt form is

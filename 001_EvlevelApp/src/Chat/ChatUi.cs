@@ -35,7 +35,7 @@ public static class ChatUi
     }
 
     /// <summary>Child i goes to column i; a null leaves its column empty.</summary>
-    public static Grid Columns(string columnDefinitions, params Control?[] children) => Boards.BoardUi.Cols(columnDefinitions, 0, children);
+    public static Grid Columns(string columnDefinitions, params Control?[] children) => Boards.BoardUi.Cols(columnDefinitions, 8, children);
 
     public static MenuItem Item(string header, Action run, string? icon = null)
     {

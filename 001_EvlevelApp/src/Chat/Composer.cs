@@ -44,6 +44,8 @@ public sealed class Composer : UserControl
         Background = Brushes.Transparent,
         BorderThickness = new Thickness(0),
         Padding = new Thickness(12, 10, 12, 6),
+        // the Formatting menu takes the focus and wraps the selection made before it
+        ClearSelectionOnLostFocus = false,
     };
 
     readonly Border box;

@@ -189,7 +189,8 @@ public sealed class MessageList : UserControl
 
     void BringToEnd(int left)
     {   // re-apply on later passes: late container-measure arrivals can
-        // pull the offset back up
+        // pull the offset back up; a jump that released the stick ends them
+        if (!stick) return;
         scroll?.ScrollToEnd();
         // Counts down from 3, so the end is re-applied at most four times in total.
         if (left > 0) Dispatcher.UIThread.Post(() => BringToEnd(left - 1),

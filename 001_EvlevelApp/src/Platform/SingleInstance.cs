@@ -109,5 +109,5 @@ public static class SingleInstance
     }
 
     private static string DesktopEntry() => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "applications", "evlevel-url.desktop");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "applications", "evlevel-url.desktop");
 }

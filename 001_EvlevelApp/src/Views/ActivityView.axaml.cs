@@ -60,9 +60,12 @@ public sealed class ActivityView : UserControl
                         // Removed only after the server delete succeeds; on failure the row stays
                         // and the error is shown.
                         app.Notifications.Remove(n);
+                        app.UpdateBadge();
                     }
                     catch (Exception e) { app.ShowError(e); }
                 }, 14);
+                // the row is a button too: the delete click stops here
+                del.Click += (_, e) => e.Handled = true;
                 Grid.SetColumn(del, 2);
                 row.Children.Add(del);
 

@@ -66,9 +66,10 @@ public partial class MainWindow : Window
         var id = App.OpenCardId;
         if (id is not null && Pages.CardSheet is { } build)
         {
-            cardSheet?.Close();
+            var old = cardSheet;
             var sheet = build(App, id);
             cardSheet = sheet;
+            old?.Close();
             sheet.Closed += (_, _) =>
             {
                 // A replaced sheet closes after the field already holds the new one; this check

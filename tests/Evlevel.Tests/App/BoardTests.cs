@@ -144,6 +144,12 @@ public class BoardTests
     {
         await using var session = await Session.Start();
         var (server, app) = (session.Server, session.App);
+        // Opening a card while another's sheet is open swaps the sheet in the main window.
+        var main = new Evlevel.App.Views.MainWindow { DataContext = app }; main.Show();
+        app.OpenCardId = "ACME-4"; await Until(() => main.OwnedWindows.Count == 1);
+        app.OpenCardId = "ACME-2"; await Until(() => main.OwnedWindows is [CardWindow { Title: "Write the release notes" }]);
+        Assert.Equal("ACME-2", app.OpenCardId);
+        app.OpenCardId = null; await Until(() => main.OwnedWindows.Count == 0);
         var sheet = await Sheet(app, "ACME-2");
         Assert.Equal("Write the release notes", sheet.Title);
         var due = new DateTimeOffset(2027, 3, 1, 12, 0, 0, TimeSpan.Zero);

@@ -227,7 +227,8 @@ public class ChatTests
     public async Task Search_shows_the_hits_and_a_hit_opens_its_conversation_on_the_message()
     {
         await using var server = await StandInServer.Start();
-        var (app, _) = await Chat(server);
+        var (app, general) = await Chat(server);
+        for (var i = 1; i <= 60; i++) await server.Client("u2").SendMessage(general.Id, $"note {i}", $"cl_{i}");
         app.Chat.PendingSearch = "launch board";
         var window = Shown(new SearchView(app));
         await Until(() => Texts(window).Contains("1 result"));
@@ -235,6 +236,10 @@ public class ChatTests
         Click(window.GetVisualDescendants().OfType<Button>().Single(b => Texts(b).Contains("Bo Park")));
         var hit = (await server.Client("u1").Search("ws1", "launch board")).Single();
         await Until(() => app.Selection is SidebarItem.ChannelItem c && c.Id == hit.ChannelId && app.Chat.FocusMessageId == hit.Id);
+        // The conversation opens on the hit, above the latest page, and stays there.
+        var scroll = Shown(new ChannelView(app, hit.ChannelId)).GetVisualDescendants().OfType<MessageList>().Single().GetVisualDescendants().OfType<ScrollViewer>().First();
+        await Until(() => app.Chat.FocusMessageId == null); await Task.Delay(500);
+        Assert.True(scroll.Offset.Y < scroll.Extent.Height - scroll.Viewport.Height - 48);
         app.SignOut();
     }
 

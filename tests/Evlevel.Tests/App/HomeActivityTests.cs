@@ -74,12 +74,13 @@ public class HomeActivityTests
         Assert.Equal(0, app.UnreadNotifications);
         await Until(async () => (await ann.Notifications()).All(n => n.IsRead));
 
-        // Delete on the older row removes it from the list and the server.
-        var older = app.Notifications[1];
-        var row = window.GetVisualDescendants().OfType<Button>().First(b => Texts(b).Contains(older.Message));
+        // Delete on the card's row removes it from the list and the server, and opens nothing.
+        app.OpenCardId = null;
+        var row = window.GetVisualDescendants().OfType<Button>().First(b => Texts(b).Contains(fresh.Message));
         Click(ButtonFor(row, "Delete"));
         await Until(() => app.Notifications.Count == 1);
-        Assert.DoesNotContain(await ann.Notifications(), n => n.Id == older.Id);
+        Assert.DoesNotContain(await ann.Notifications(), n => n.Id == fresh.Id);
+        Assert.Null(app.OpenCardId);
         app.SignOut();
     }
 }

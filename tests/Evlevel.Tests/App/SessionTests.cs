@@ -1,5 +1,8 @@
 using System.Net;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
+using Evlevel.App.Chat;
 using Evlevel.App.ViewModels;
 using Evlevel.Core;
 using static Evlevel.Tests.HeadlessApp;
@@ -55,6 +58,16 @@ public class SessionTests
         Assert.Contains(app.Boards, b => b.Title == "Product");
         Assert.True(app.CanInvite);
         await Until(() => app.SocketOnline);
+        // Inviting a member already in fails for that address alone, and Retry brings back the form with it.
+        var invite = ChatDialogs.Invite(app); invite.Show();
+        var emails = invite.GetVisualDescendants().OfType<TextBox>().Single(); emails.Text = "dana@newco.example, bo@example.com";
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Click(ButtonFor(invite, "Invite 2 people"));
+        await Until(() => invite.GetVisualDescendants().OfType<Button>().Any(b => b.Content as string == "Retry 1 failed"));
+        Click(ButtonFor(invite, "Retry 1 failed"));
+        Assert.Equal("bo@example.com", emails.Text);
+        Assert.True(ButtonFor(invite, "Send invite").IsEnabled);
+        invite.Close();
 
         // The server forgets every token: the next request answers 401.
         lock (server.Store.Gate) server.Store.Tokens.Clear();

@@ -340,6 +340,11 @@ public class BoardTests
         Assert.Equal("2.0", (await api.CardReleases("ACME-1")).Single().Name);
         await sheet.RemoveFromRelease(release.Id);
         Assert.Empty(await api.CardReleases("ACME-1"));
+        // The status picked on the release's page reaches the server.
+        Click(ButtonFor(releases, "2.0"));
+        await Until(() => releases.GetVisualDescendants().OfType<ComboBox>().Any());
+        releases.GetVisualDescendants().OfType<ComboBox>().Single().SelectedIndex = 2;
+        await Until(async () => (await api.Releases("ws1")).Single().Status == "SHIPPED");
         Assert.Null(app.Error);
     }
 }

@@ -195,7 +195,7 @@ public class ChatTests
     }
 
     [AvaloniaFact]
-    public async Task Forward_posts_the_message_in_another_conversation_and_remind_lists_it_for_later()
+    public async Task Forward_posts_the_message_in_another_conversation_remind_lists_it_for_later_and_create_task_files_it()
     {
         await using var server = await StandInServer.Start();
         var (app, general) = await Chat(server);
@@ -220,6 +220,14 @@ public class ChatTests
         Pick(window, text, "Remind me", "In 20 minutes");
         await Until(() => app.Toast == "I’ll remind you in 20 minutes.");
         Assert.Equal(m.Id, (await ann.Reminders("ws1")).Single().MessageId);
+
+        Pick(window, text, "Create task…");
+        dialog = window.OwnedWindows.Single();
+        dialog.GetVisualDescendants().OfType<ComboBox>().First().SelectedIndex = 0;
+        await Until(() => ButtonFor(dialog, "Create task").IsEnabled);
+        Click(ButtonFor(dialog, "Create task"));
+        await Until(() => app.Toast == "Task created");
+        Assert.Contains((await ann.Board("b1")).Lists[0].Cards, c => c.Title.EndsWith(text));
         app.SignOut();
     }
 

@@ -18,7 +18,7 @@ public static class ActivityText
         "card.priority_changed"        => $"changed priority {(old == null ? "" : $"from {Capitalize(old)} ")}to {Capitalize(@new ?? "none")}",
         "card.due_date_changed"        => @new == null ? "removed the due date" : $"set the due date to {FormatDate(@new)}",
         "card.start_date_changed"      => @new == null ? "removed the start date" : $"set the start date to {FormatDate(@new)}",
-        "card.estimate_changed"        => $"changed the estimate to {@new ?? "none"}h",
+        "card.estimate_changed"        => $"changed the estimate to {(@new == null ? "none" : @new + "h")}",
         "card.type_changed"            => $"changed the type to {CardTypes.Label(CardTypes.Parse(@new))}",
         "card.archived"                => "archived this card",
         "card.unarchived"              => "restored this card",
@@ -58,10 +58,10 @@ public static class ActivityText
     internal static string FormatDate(string? s)
     {
         if (s == null) return "none";
-        // A string without an offset is read as UTC and then shown in local time. Unparseable
-        // input is returned as given.
+        // A string without an offset is read as UTC and then shown in local time; a date with no
+        // time part is shown as that day. Unparseable input is returned as given.
         return DateTimeOffset.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var d)
-            ? d.ToLocalTime().ToString("d MMM yyyy", CultureInfo.CurrentCulture)
+            ? (s.Contains(':') ? d.ToLocalTime() : d).ToString("d MMM yyyy", CultureInfo.CurrentCulture)
             : s;
     }
 }

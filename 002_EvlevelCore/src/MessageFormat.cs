@@ -72,7 +72,7 @@ public static partial class MessageFormat
         // Longest names go first, so "@Ann Lee" is replaced before "@Ann" can take a prefix of it.
         var s = text;
         foreach (var (id, name) in people.Where(p => p.Name.Length > 0).OrderByDescending(p => p.Name.Length))
-            s = s.Replace("@" + name, $"<@{id}>");
+            s = ReplaceWord(s, "@" + name, $"<@{id}>");
         // Group references resolve before @channel/@here, so a group literally named "channel" still wins.
         foreach (var (id, name) in (groups ?? []).Where(g => g.Name.Length > 0).OrderByDescending(g => g.Name.Length))
             s = ReplaceWord(s, "@" + name, $"<!group:{id}>");

@@ -51,9 +51,9 @@ public class ChatMarkupTests
     [Fact]
     public void Mentions_are_encoded_longest_first_and_decoded_for_editing()
     {
-        var body = MessageFormat.EncodeMentions("@Ann Lee and @Ann ask @design @here", [("u1", "Ann Lee"), ("u2", "Ann")], [("g1", "design")]);
-        Assert.Equal("<@u1> and <@u2> ask <!group:g1> <!here>", body);
-        Assert.Equal("@Ann Lee and @Ann ask @group @here", MessageFormat.Editable(body, id => id == "u1" ? "Ann Lee" : "Ann", _ => null));
+        var body = MessageFormat.EncodeMentions("@Ann Lee and @Ann ask @design @here @Annabel", [("u1", "Ann Lee"), ("u2", "Ann")], [("g1", "design")]);
+        Assert.Equal("<@u1> and <@u2> ask <!group:g1> <!here> @Annabel", body);
+        Assert.Equal("@Ann Lee and @Ann ask @group @here @Annabel", MessageFormat.Editable(body, id => id == "u1" ? "Ann Lee" : "Ann", _ => null));
     }
 
     [Fact]

@@ -398,12 +398,14 @@ public static class BoardAltViews
 			todayX - 1, HeaderHeight);
 
 		var hscroll = new ScrollViewer { Content = canvas, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled };
-		// The offset is saved on every scroll, so a re-render comes back to the same place.
+		// The offset is saved on every scroll, so a re-render comes back to the same place. The
+		// offset saved before this render is read here, as the first layout saves one too.
+		var saved = ctx.TimelineScroll;
 		hscroll.ScrollChanged += (_, _) => ctx.TimelineScroll = hscroll.Offset.X;
 		// The post runs at Loaded priority so the viewport width is known. With no saved offset,
 		// today is centred, but never at a negative offset.
 		hscroll.AttachedToVisualTree += (_, _) => Dispatcher.UIThread.Post(() =>
-			hscroll.Offset = new(ctx.TimelineScroll ?? Math.Max(0, todayX - hscroll.Viewport.Width / 2), 0),
+			hscroll.Offset = new(saved ?? Math.Max(0, todayX - hscroll.Viewport.Width / 2), 0),
 			DispatcherPriority.Loaded);
 		var chart = BoardUi.Cols("Auto,*", 0, due, hscroll);
 		// The chart is omitted when no card is scheduled, leaving only the unscheduled chips.

@@ -411,13 +411,14 @@ public sealed class BoardModel
         catch (Exception e) { App.ShowError(e); }
     }
 
-    /// <summary>Sets the sprint goal.</summary>
+    /// <summary>Sets the sprint goal, rolling back on error.</summary>
     public async Task SaveGoal(string goal)
     {
         if (Sprint is not { } s) return;
+        var before = s.Goal;
         s.Goal = goal; Notify();
         try { await Api.UpdateSprint(s.Id, goal, null); }
-        catch (Exception e) { App.ShowError(e); }
+        catch (Exception e) { s.Goal = before; App.ShowError(e); Notify(); }
     }
 
     public async Task CloseSprint()

@@ -103,9 +103,10 @@ public sealed class BoardPage : UserControl
         // The filter flyout's content is built when it opens, so it can re-evaluate
         // against the current Filter each time.
         Flyout flyout = new() { Placement = PlacementMode.BottomEdgeAlignedRight };
-        // The inner callback rebuilds the popover in place so it reflects a filter change while
-        // the flyout stays open; the outer handler rebuilds it on every opening.
-        flyout.Opening += (_, _) => flyout.Content = BoardPanels.FilterPopover(ctx, () => flyout.Content = BoardPanels.FilterPopover(ctx));
+        // The callback rebuilds the popover in place, with itself as the callback again, so it
+        // reflects every filter change while the flyout stays open; Opening rebuilds it too.
+        void FillFilters() => flyout.Content = BoardPanels.FilterPopover(ctx, FillFilters);
+        flyout.Opening += (_, _) => FillFilters();
         filtersButton.Flyout = flyout;
 
         model.Changed += Render;

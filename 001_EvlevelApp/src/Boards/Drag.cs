@@ -72,6 +72,8 @@ public static class Drag
         c.PointerMoved += (_, e) =>
         {
             if (start is not { } p0) return;
+            // A press whose release was lost with the capture is over once the button is up.
+            if (!e.GetCurrentPoint(c).Properties.IsLeftButtonPressed) { Reset(); return; }
             var top = TopLevel.GetTopLevel(c);
             if (top == null) return;
             var p = e.GetPosition(top);

@@ -33,6 +33,8 @@ public sealed class HomePage : UserControl
     /// or nothing while it is null.
     /// </summary>
     private MyWork? work;
+    /// <summary>The workspace <see cref="work"/> was loaded for.</summary>
+    private string? workFor;
     private bool loading = true;
 
     public HomePage(AppViewModel app)
@@ -83,9 +85,11 @@ public sealed class HomePage : UserControl
         // With no workspace selected nothing is fetched and the current render stays.
         if (wid == null) return;
         loading = true;
-        // On failure `work` keeps the previous good payload -- blanking it would turn a transient
-        // network blip into an apparently-empty home page.
-        try { work = await app.Api.MyWork(wid); } catch (Exception e) { if (work == null) app.ShowError(e); }
+        // On failure `work` keeps the previous good payload of the same workspace -- blanking it
+        // would turn a transient network blip into an apparently-empty home page. Another
+        // workspace's cards are dropped and the error shown.
+        try { work = await app.Api.MyWork(wid); workFor = wid; }
+        catch (Exception e) { if (work == null || workFor != wid) { work = null; app.ShowError(e); } }
         // Reset even after a failure, so a failed first load leaves an empty area rather than a
         // spinner forever.
         loading = false;

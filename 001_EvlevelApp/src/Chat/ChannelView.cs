@@ -199,6 +199,8 @@ public sealed class ChannelView : UserControl
         app.PropertyChanged += OnApp;
         app.Calls.PropertyChanged += OnCalls;
         Chat.CallChanged += OnCallChanged;
+        // Detach unhooked the message list; dropped first, as Build may already have hooked it.
+        if (Chat.Conversation(id) is { } conv) { conv.CollectionChanged -= OnMessages; conv.CollectionChanged += OnMessages; }
         // Re-entering the visual tree after Detach reset opened must tell the model again that
         // this channel is being looked at.
         if (channel != null) OpenOnce();

@@ -468,6 +468,8 @@ public sealed class Composer : UserControl
         // marker ends up in front of it.
         if (sel1 != sel2 && sel2 <= text.Length && back == 0 && snippet.EndsWith(' '))
             snippet += text[sel1..sel2];
+        // Any other block goes in after the selection, which stays as it is.
+        else if (sel1 != sel2) Input.SelectionStart = Input.SelectionEnd = Input.CaretIndex = a = Math.Clamp(sel2, 0, text.Length);
         // A newline goes in front unless the insert point is already at the start of a line.
         var inserted = (a > 0 && text[a - 1] != '\n' ? "\n" : "") + snippet;
         Insert(inserted);

@@ -44,8 +44,13 @@ public static class Downloader
             // Both files and folders count as taken, so the name never collides with an existing
             // directory.
             var dest = DownloadPath.Unique(Folder, a.Name, p => File.Exists(p) || Directory.Exists(p));
-            await using (var file = File.Create(dest))
-                await resp.Content.CopyToAsync(file);
+            try
+            {
+                await using (var file = File.Create(dest))
+                    await resp.Content.CopyToAsync(file);
+            }
+            // A body cut off partway is not left behind looking like a finished download.
+            catch { File.Delete(dest); throw; }
             app.ShowToast($"Saved {Path.GetFileName(dest)} to Downloads");
             Reveal(dest);
         }

@@ -43,6 +43,8 @@ public sealed class MessageList : UserControl
         heads = headers.Count;
         foreach (var h in headers) rows.Add(h);
         foreach (var m in source) rows.Add(m);
+        // Content that is there from the start is shown from the end on attach below.
+        initial = source.Count == 0;
         items = new ItemsControl
         {
             ItemsSource = rows,
@@ -65,11 +67,15 @@ public sealed class MessageList : UserControl
         Content = items;
         // must detach or the chat list (static) pins every closed thread
         source.CollectionChanged += OnSource;
-        // Unsubscribing on detach keeps the source collection from holding this control alive.
+        // Unsubscribing on detach keeps the source collection from holding this control alive;
+        // attaching again subscribes again and catches up on what changed in between.
         DetachedFromVisualTree += (_, _) => source.CollectionChanged -= OnSource;
         // opening a chat = viewing it from the END
         AttachedToVisualTree += (_, _) =>
         {
+            source.CollectionChanged -= OnSource;
+            source.CollectionChanged += OnSource;
+            if (!rows.Skip(heads).SequenceEqual(source)) OnSource(source, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
             if (source.Count > 0) ToBottom();
         };
     }

@@ -115,11 +115,12 @@ namespace Evlevel.App.Chat
             // The checks run top to bottom and the first match wins, so their order decides the
             // icon.
             var mime = a.MimeType ?? "";
+            // Spreadsheets and presentations come first, as their office types contain "document".
             string icon = a.IsVideo ? "film" : a.IsAudio ? "music"
-                : (mime.Contains("pdf") || mime.StartsWith("text/") || mime.Contains("word") || mime.Contains("document")) ? "file-text"
-                : (mime.Contains("zip") || mime.Contains("compressed")) ? "file-zip"
                 : (mime.Contains("sheet") || mime.Contains("csv") || mime.Contains("excel")) ? "table"
                 : (mime.Contains("presentation") || mime.Contains("powerpoint")) ? "presentation"
+                : (mime.Contains("pdf") || mime.StartsWith("text/") || mime.Contains("word") || mime.Contains("document")) ? "file-text"
+                : (mime.Contains("zip") || mime.Contains("compressed")) ? "file-zip"
                 : "file";
 
             // A name without an extension gives an empty string. That entry, like an empty size,

@@ -99,9 +99,11 @@ public static class DebugHooks
     {
         var path = Path.Combine(Dir!, "command.txt");
         if (!File.Exists(path)) return;
-        var command = File.ReadAllText(path).Trim();
-        // Deleted before running so a command executes once even if it throws.
-        File.Delete(path);
+        string command;
+        // Deleted before running so a command executes once even if it throws. A file that is
+        // locked or still being written is read on a later tick.
+        try { command = File.ReadAllText(path).Trim(); File.Delete(path); }
+        catch (IOException) { return; }
         if (command.Length == 0) return;
 
         // At most three parts, so the last argument keeps its spaces, e.g. "select channel general
@@ -141,13 +143,13 @@ public static class DebugHooks
                 if (arg is not null) { app.ThemeChoice = arg; return; }
                 break;
             case "url":
-                if (arg is not null) { app.HandleUrl(new Uri(arg)); return; }
+                if (Uri.TryCreate(arg, UriKind.Absolute, out var uri)) { app.HandleUrl(uri); return; }
                 break;
             case "send":
                 // Sends everything after "send " verbatim, spaces included, to the channel
                 // currently selected; with no channel selected the command is dropped to custom
                 // handlers.
-                if (app.Selection is SidebarItem.ChannelItem cc) { app.Chat.Send(command[5..], cc.Id); return; }
+                if (arg is not null && app.Selection is SidebarItem.ChannelItem cc) { app.Chat.Send(command[5..], cc.Id); return; }
                 break;
             case "thread":
                 if (arg is not null && Find(app, arg) is { } tm) { app.Chat.ThreadRoot = tm; return; }

@@ -663,7 +663,7 @@ public sealed partial class ChatModel : ObservableObject
         RefreshBadges();
         PeopleChanged?.Invoke();
         try { await api.Unblock(userId); }
-        catch (Exception e) { Blocked.Add(userId); app.ShowError(e); }
+        catch (Exception e) { Blocked.Add(userId); RefreshBadges(); app.ShowError(e); }
     }
 
     public async Task<string?> CreateChannel(string name, string? topic, bool isPrivate)

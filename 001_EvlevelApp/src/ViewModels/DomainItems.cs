@@ -31,8 +31,12 @@ public sealed partial class ChannelItem : ObservableObject
     {
         Model = c;
         OnPropertyChanged(nameof(Model));
-        // Icon is computed from Model.Kind, so it must be re-raised when the model is replaced.
+        // Icon, the DM kinds and the unread badge are computed from the model, so they must be
+        // re-raised when it is replaced.
         OnPropertyChanged(nameof(Icon));
+        OnPropertyChanged(nameof(IsPersonDm));
+        OnPropertyChanged(nameof(IsGroupDm));
+        Badges();
     }
 
     private void Badges()

@@ -10,6 +10,9 @@ namespace Evlevel.App.Views;
 
 public sealed class ActivityView : UserControl
 {
+    /// <summary>Removes the latest build's handler from the model.</summary>
+    private Action? unhook;
+
     public ActivityView()
     {
         DataContextChanged += (_, _) =>
@@ -90,9 +93,11 @@ public sealed class ActivityView : UserControl
                 list.Children.Add(UiKit.Card(wrap, 0));
             }
         }
-        // The view never unsubscribes, so every DataContext change adds another handler and
-        // another full rebuild on each collection change.
-        app.Notifications.CollectionChanged += (_, _) => Refresh();
+        // Only the latest build listens, so a DataContext set again leaves no stale handler behind.
+        unhook?.Invoke();
+        System.Collections.Specialized.NotifyCollectionChangedEventHandler changed = (_, _) => Refresh();
+        app.Notifications.CollectionChanged += changed;
+        unhook = () => app.Notifications.CollectionChanged -= changed;
         Refresh();
 
         var toolbar = new Grid

@@ -27,6 +27,12 @@ public sealed class ShellView : UserControl
     private readonly StackPanel accountBar;
     private SidebarItem shownPage;
     private bool navQueued;
+    /// <summary>The app channel's logo, loaded once for every sidebar rebuild.</summary>
+    private static readonly Lazy<Avalonia.Media.Imaging.Bitmap> Logo = new(() =>
+    {
+        using var stream = AssetLoader.Open(new System.Uri("avares://Evlevel/Assets/evlevel-256.png"));
+        return new Avalonia.Media.Imaging.Bitmap(stream);
+    });
 
     public ShellView()
     {
@@ -39,14 +45,20 @@ public sealed class ShellView : UserControl
 
         DataContextChanged += (_, __) =>
         {
-            // Build runs every time DataContext becomes an AppViewModel. Before that, the view has
-            // no content.
-            if (DataContext is AppViewModel a) { app = a; Build(); }
+            // Build runs every time DataContext becomes another AppViewModel; the same one set
+            // again keeps the view as it is. Before that, the view has no content.
+            if (DataContext is AppViewModel a && a != app) { app = a; Build(); }
         };
+        // The application outlives this view, so its theme handler is held only while shown.
+        AttachedToVisualTree += (_, __) => { if (Application.Current is { } theme) theme.ActualThemeVariantChanged += OnThemeChanged; };
+        DetachedFromVisualTree += (_, __) => { if (Application.Current is { } theme) theme.ActualThemeVariantChanged -= OnThemeChanged; };
     }
 
     private void Build()
     {
+        // A second build takes the kept parts out of the old layout before placing them again.
+        foreach (var kept in new Control[] { workspaceButton, updateBanner, accountBar, nav, errorBar, page, toastBox })
+            if (kept.Parent is Panel panel) panel.Children.Remove(kept); else if (kept.Parent is Decorator decorator) decorator.Child = null;
         var sidebar = Res(new DockPanel { Width = 260 }, Panel.BackgroundProperty, "Surface");
         sidebar.Children.Add(Dock(new Border { Padding = new Thickness(10, 10, 10, 6), Child = workspaceButton }, Avalonia.Controls.Dock.Top));
         sidebar.Children.Add(Dock(new StackPanel
@@ -86,8 +98,6 @@ public sealed class ShellView : UserControl
         // Each collection or property of the model that affects a region is wired to the builder
         // for that region.
         app!.PropertyChanged += OnApp;
-        if (Application.Current is { } theme)
-            theme.ActualThemeVariantChanged += (_, __) => Avalonia.Threading.Dispatcher.UIThread.Post(Redraw);
         app.Chat.PropertyChanged += (_, e) => { if (e.PropertyName is nameof(ChatModel.Available) or nameof(ChatModel.Role)) RebuildNav(); if (e.PropertyName is nameof(ChatModel.MyStatus) or nameof(ChatModel.DndOn)) BuildAccount(); };
         app.Chat.PublicChannels.CollectionChanged += (_, __) => RebuildNav();
         app.Chat.DirectMessages.CollectionChanged += (_, __) => RebuildNav();
@@ -101,6 +111,8 @@ public sealed class ShellView : UserControl
         BuildWorkspaceButton(); BuildAccount(); BuildUpdateBanner();
         RebuildNav(); ShowPage(); SyncError(); SyncToast();
     }
+
+    private void OnThemeChanged(object? sender, EventArgs e) { if (app is not null) Avalonia.Threading.Dispatcher.UIThread.Post(Redraw); }
 
     private void Redraw()
     {
@@ -354,7 +366,7 @@ public sealed class ShellView : UserControl
         // else falls back to the channel's icon.
         Control lead = c.Model.Kind switch
         {
-            "app" => new Image { Source = new Avalonia.Media.Imaging.Bitmap(AssetLoader.Open(new System.Uri("avares://Evlevel/Assets/evlevel-256.png"), null)), Width = 18, Height = 18 },
+            "app" => new Image { Source = Logo.Value, Width = 18, Height = 18 },
             "dm" when c.IsPersonDm => new Avatar { NameText = app!.Chat.Name(c.PartnerId ?? ""), Url = app.Chat.AvatarUrl(c.PartnerId ?? ""), Size = 18, Presence = c.Presence },
             _ => UiKit.Icon(c.Icon, 15, "Text3")
         };

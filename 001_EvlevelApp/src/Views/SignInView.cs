@@ -14,10 +14,13 @@ namespace Evlevel.App.Views;
 /// <summary>Shown while signed out: sign-in happens in the browser.</summary>
 public sealed class SignInView : UserControl
 {
+    /// <summary>Removes the latest build's handler from the view model.</summary>
+    private Action? unhook;
+
     public SignInView()
     {
-        // The view is rebuilt from scratch on every DataContext change, so a view model set twice
-        // gets a second PropertyChanged handler and the old one keeps firing.
+        // The view is rebuilt from scratch on every DataContext change; each build replaces the
+        // previous one's PropertyChanged handler.
         DataContextChanged += (_, _) => Build();
     }
 
@@ -77,7 +80,10 @@ public sealed class SignInView : UserControl
         }
 
         // Only Phase and Error affect this screen; other property changes are ignored.
-        app.PropertyChanged += (_, e) => { if (e.PropertyName is nameof(AppViewModel.Phase) or nameof(AppViewModel.Error)) Sync(); };
+        unhook?.Invoke();
+        System.ComponentModel.PropertyChangedEventHandler changed = (_, e) => { if (e.PropertyName is nameof(AppViewModel.Phase) or nameof(AppViewModel.Error)) Sync(); };
+        app.PropertyChanged += changed;
+        unhook = () => app.PropertyChanged -= changed;
         // Applies the current state once, since no change event has fired yet for a freshly built
         // view.
         Sync();

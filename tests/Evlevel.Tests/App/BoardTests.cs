@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using Evlevel.App.Boards;
 using Evlevel.App.ViewModels;
@@ -136,6 +137,15 @@ public class BoardTests
         });
         var todo = (await server.Client("u1").Board("b1")).Lists[0].Cards.Select(c => c.Title);
         Assert.Equal(["Fix the sign-in redirect", "Attach files to cards", "Write the release notes"], todo);
+
+        // Two changes in a row in the open Filters flyout both show in it.
+        var filters = (Flyout)page.GetVisualDescendants().OfType<Button>().Single(b => b.Flyout is Flyout).Flyout!;
+        filters.ShowAt(page);
+        CheckBox Box(string text) => ((Control)filters.Content!).GetLogicalDescendants().OfType<CheckBox>().Single(c => c.Content as string == text);
+        Box("Overdue").IsChecked = true;
+        Box("Due today").IsChecked = true;
+        Assert.Equal((DueFilter.Today, false), (page.Context.Filter.Due, Box("Overdue").IsChecked == true));
+        filters.Hide();
         window.Close();
     }
 

@@ -78,14 +78,34 @@ public class ChatTests
         var random = (await bo.Channels("ws1")).Single(c => c.Name == "random");
         for (var i = 1; i <= 60; i++) await bo.SendMessage(random.Id, $"note {i}", $"cl_{i}");
         var (app, _) = await Chat(server);
-        var window = Shown(new ChannelView(app, random.Id));
+        var view = new ChannelView(app, random.Id);
+        var window = Shown(view);
         await Until(() => Words(window).Contains("note 60"));
         Assert.Equal(50, app.Chat.Conversation(random.Id)!.Count);
 
+        // Taken off screen and put back, the view still follows its conversation: the older page
+        // shows in its list, and a jump waiting for that page lands.
+        window.Content = null;
+        window.Content = view;
+        app.Chat.FocusMessageId = (await bo.Messages(random.Id, null, 100)).Messages.Single(m => m.Body == "note 5").Id;
+        Dispatcher.UIThread.RunJobs();
         var scroll = window.GetVisualDescendants().OfType<ScrollViewer>().First(s => s.Extent.Height > s.Viewport.Height);
         scroll.Offset = new Avalonia.Vector(0, 0);
         await Until(() => app.Chat.Conversation(random.Id)!.Count == 61 && !app.Chat.HasOlder(random.Id));
         Assert.Equal("Anyone up for lunch?", app.Chat.Conversation(random.Id)![0].Model.Body);
+        await Until(() => app.Chat.FocusMessageId == null);
+        Assert.Equal(62, window.GetVisualDescendants().OfType<ItemsControl>().Single(i => i.ItemCount > 1).ItemCount);
+
+        // A view opened again on the loaded conversation keeps the reader's place, scrolled up,
+        // when a message arrives.
+        window.Content = new ChannelView(app, random.Id);
+        await Until(() => (scroll = window.GetVisualDescendants().OfType<ScrollViewer>().FirstOrDefault(s => s.Extent.Height > s.Viewport.Height)!) is { Offset.Y: > 0 });
+        await Task.Delay(200);
+        scroll.Offset = new Avalonia.Vector(0, 0);
+        await bo.SendMessage(random.Id, "note 61", "cl_61");
+        await Until(() => app.Chat.Conversation(random.Id)!.Count == 62);
+        await Task.Delay(200);
+        Assert.Equal(0, scroll.Offset.Y);
         app.SignOut();
     }
 
@@ -352,6 +372,15 @@ public class ChatTests
         Assert.Equal("csharp", app.Settings.Get("codeLang"));
         Dispatcher.UIThread.RunJobs();
         Assert.Equal(composer.Input.Text, new Composer(app, general, null, new UploadQueue(), "Message", false).Input.Text);
+
+        // A divider goes in after selected text, which stays.
+        composer.Input.Text = "keep me";
+        composer.Input.SelectAll();
+        var format = (MenuFlyout)ButtonFor(composer, "Formatting").Flyout!;
+        format.ShowAt(composer);
+        format.Items.OfType<MenuItem>().Single(m => m.Header as string == "Divider   ---").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+        format.Hide();
+        Assert.Equal("keep me\n---\n", composer.Input.Text);
 
         composer.Input.Text = "Preview **this**";
         composer.TogglePreview();

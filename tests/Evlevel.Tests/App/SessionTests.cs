@@ -58,6 +58,12 @@ public class SessionTests
         Assert.Contains(app.Boards, b => b.Title == "Product");
         Assert.True(app.CanInvite);
         await Until(() => app.SocketOnline);
+        // The shell given another model lays out its parts again around it.
+        var shell = new Evlevel.App.Views.ShellView { DataContext = app };
+        var frame = Shown(shell);
+        shell.DataContext = new AppViewModel(server.Config);
+        Assert.Contains("Evlevel", Texts(shell));
+        frame.Close();
         // Inviting a member already in fails for that address alone, and Retry brings back the form with it.
         var invite = ChatDialogs.Invite(app); invite.Show();
         var emails = invite.GetVisualDescendants().OfType<TextBox>().Single(); emails.Text = "dana@newco.example, bo@example.com";

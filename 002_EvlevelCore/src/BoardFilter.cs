@@ -21,7 +21,7 @@ public static class DueFilters
 /// Which cards a board shows. Filters only — nothing here reorders or regroups
 /// anything — and nil/empty on any axis means that axis doesn't filter.
 /// </summary>
-public sealed partial class BoardFilter
+public sealed class BoardFilter
 {
     /// Search, matched against the title, description and label names.
     public string Query { get; set; } = "";
@@ -36,6 +36,9 @@ public sealed partial class BoardFilter
 
     /// Narrow to cards I'm the assignee of.
     public bool OnlyMine { get; set; }
+
+    /// The filter chips that are on, one per selected value; search and My cards are not chips.
+    public int ActiveCount => Assignees.Count + Priorities.Count + Labels.Count + (Due is null ? 0 : 1) + (BlockedOnly ? 1 : 0);
 
     /// True if any filter chip, the search field or the My-cards intent is on.
     public bool IsActive => ActiveCount > 0 || Query.Trim().Length > 0 || OnlyMine;

@@ -8,12 +8,6 @@ public sealed record CardGroup(string Key, string Title, List<CardSummary> Cards
 
 public enum DueStatus { Completed, None, Upcoming, Today, Overdue }
 
-public sealed partial class BoardFilter
-{
-    /// The filter chips that are on, one per selected value; search and My cards are not chips.
-    public int ActiveCount => Assignees.Count + Priorities.Count + Labels.Count + (Due is null ? 0 : 1) + (BlockedOnly ? 1 : 0);
-}
-
 /// A card as a chat unfurl shows it. Priority is the server's name, such as "HIGH".
 public sealed class ChatCardSummary
 {

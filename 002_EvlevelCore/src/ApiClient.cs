@@ -63,7 +63,7 @@ public sealed partial class ApiClient
             // An empty body is parsed as "{}", so an object T comes back default-constructed
             // rather than null; a list T on an empty body still fails and surfaces as
             // ApiException(0).
-            return JsonSerializer.Deserialize<T>(string.IsNullOrEmpty(text) ? "{}" : text, Core.Json.Options)!;
+            return JsonSerializer.Deserialize<T>(string.IsNullOrEmpty(text) ? "{}" : text, Json.Options)!;
         }
         catch (JsonException ex)
         {
@@ -111,7 +111,7 @@ public sealed partial class ApiClient
         {
             // A string body is taken as JSON that is already serialized and sent as is; anything
             // else goes through Json.Write.
-            var json = body is string s ? s : Core.Json.Write(body);
+            var json = body is string s ? s : Json.Write(body);
             req.Content = new StringContent(json, Encoding.UTF8, "application/json");
         }
 

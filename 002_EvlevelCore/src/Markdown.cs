@@ -99,19 +99,19 @@ public static partial class Markdown
         return runs;
     }
 
-    [System.Text.RegularExpressions.GeneratedRegex(@"^(#{1,6})\s+(.*)$")]
-    private static partial System.Text.RegularExpressions.Regex HeadingRx();
-    [System.Text.RegularExpressions.GeneratedRegex(@"^[-*+]\s+\[([ xX])\]\s*(.*)$")]
-    private static partial System.Text.RegularExpressions.Regex TaskRx();
-    [System.Text.RegularExpressions.GeneratedRegex(@"^[-*+]\s+(.*)$")]
-    private static partial System.Text.RegularExpressions.Regex BulletRx();
-    [System.Text.RegularExpressions.GeneratedRegex(@"^(\d+)[.)]\s+(.*)$")]
-    private static partial System.Text.RegularExpressions.Regex NumberRx();
+    [GeneratedRegex(@"^(#{1,6})\s+(.*)$")]
+    private static partial Regex HeadingRx();
+    [GeneratedRegex(@"^[-*+]\s+\[([ xX])\]\s*(.*)$")]
+    private static partial Regex TaskRx();
+    [GeneratedRegex(@"^[-*+]\s+(.*)$")]
+    private static partial Regex BulletRx();
+    [GeneratedRegex(@"^(\d+)[.)]\s+(.*)$")]
+    private static partial Regex NumberRx();
     /// <summary>
     /// Alternatives are tried left to right at each position, so code wins over emphasis and "**"
     /// is taken as bold before single '*' italic. The lookarounds stop '*' or '_' inside words such
     /// as snake_case from starting italics.
     /// </summary>
-    [System.Text.RegularExpressions.GeneratedRegex(@"`(?<code>[^`]+)`|\*\*(?<bold>[^*]+)\*\*|__(?<bold2>[^_]+)__|(?<![\w*])\*(?<it>[^*\s][^*]*)\*(?!\w)|(?<!\w)_(?<it2>[^_\s][^_]*)_(?!\w)|\[(?<label>[^\]]+)\]\((?<url>[^)\s]+)\)|(?<bare>https?://[^\s)]+)")]
-    private static partial System.Text.RegularExpressions.Regex InlineRx();
+    [GeneratedRegex(@"`(?<code>[^`]+)`|\*\*(?<bold>[^*]+)\*\*|__(?<bold2>[^_]+)__|(?<![\w*])\*(?<it>[^*\s][^*]*)\*(?!\w)|(?<!\w)_(?<it2>[^_\s][^_]*)_(?!\w)|\[(?<label>[^\]]+)\]\((?<url>[^)\s]+)\)|(?<bare>https?://[^\s)]+)")]
+    private static partial Regex InlineRx();
 }

@@ -27,15 +27,15 @@ public static class Mention
     }
 
     /// <summary>Prefix match over the whole display name or any of its words.</summary>
-    public static System.Collections.Generic.List<T> Matches<T>(
-        System.Collections.Generic.IEnumerable<T> people, System.Func<T, string> name, string query, int limit = 6)
+    public static List<T> Matches<T>(
+        IEnumerable<T> people, Func<T, string> name, string query, int limit = 6)
     {
         var q = query.ToLowerInvariant();
         // An empty query lists everyone, capped by limit.
         var hits = q.Length == 0 ? people : people.Where(p =>
         {
             var n = name(p).ToLowerInvariant();
-            return n.StartsWith(q) || n.Split(' ', System.StringSplitOptions.RemoveEmptyEntries).Any(w => w.StartsWith(q));
+            return n.StartsWith(q) || n.Split(' ', StringSplitOptions.RemoveEmptyEntries).Any(w => w.StartsWith(q));
         });
         return hits.Take(limit).ToList();
     }

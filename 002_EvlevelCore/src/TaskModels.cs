@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace Evlevel.Core;
 
 /// A member assigned to a card.
@@ -254,7 +256,7 @@ public sealed class CardSummary
     /// The raw string is what gets serialized, so a priority this code doesn't know survives a
     /// round trip. The Priority property only reads and writes it.
     /// </summary>
-    [System.Text.Json.Serialization.JsonPropertyName("priority")]
+    [JsonPropertyName("priority")]
     public string? PriorityName { get; set; }
 
     /// Card type. The API sends one of its own names; null is treated as a task.
@@ -271,18 +273,18 @@ public sealed class CardSummary
     public string? EpicEntityId { get; set; }
     public RecurrenceRule? RecurrenceRule { get; set; }
     public List<BlockerLink>? BlockedBy { get; set; }
-    [System.Text.Json.Serialization.JsonPropertyName("_count")]
+    [JsonPropertyName("_count")]
     public CardCounts? Count { get; set; }
 
     /// <summary>
     /// The setter stores the enum name, such as "HIGH", and null clears it. The getter gives null
     /// for text it can't parse.
     /// </summary>
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public Priority? Priority { get => Priorities.Parse(PriorityName); set => PriorityName = value?.ToString(); }
 
     /// The card's type; anything unrecognised is treated as a task.
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public CardType Kind => CardTypes.Parse(Type);
 
     /// True when an undone card is past its due date.
@@ -385,7 +387,7 @@ public sealed class CardDetail
     public string ListId { get; set; } = "";
     public string Title { get; set; } = "";
     public string? Description { get; set; }
-    [System.Text.Json.Serialization.JsonPropertyName("priority")]
+    [JsonPropertyName("priority")]
     public string? PriorityName { get; set; }
 
     /// Card type. The API sends one of its own names; null is treated as a task.
@@ -419,17 +421,17 @@ public sealed class CardDetail
     /// <summary>
     /// Same mapping as CardSummary.Priority: unknown text reads as null.
     /// </summary>
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public Priority? Priority { get => Priorities.Parse(PriorityName); set => PriorityName = value?.ToString(); }
 
     /// The card's type; anything unrecognised is treated as a task.
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public CardType Kind => CardTypes.Parse(Type);
 
     /// <summary>
     /// An explicit BoardId wins over the nested Board.
     /// </summary>
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public string? BoardKey => BoardId ?? Board?.Id;
 
     /// Every pull-request link, tagged with the provider that owns it.
@@ -451,7 +453,7 @@ public sealed class MyWorkCard
     public string BoardId { get; set; } = "";
     public string BoardTitle { get; set; } = "";
     public string ListTitle { get; set; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("priority")]
+    [JsonPropertyName("priority")]
     public string? PriorityName { get; set; }
     public DateTimeOffset? DueDate { get; set; }
     public DateTimeOffset? CompletedAt { get; set; }
@@ -459,6 +461,6 @@ public sealed class MyWorkCard
     /// <summary>
     /// Read-only here; the stored string is never rewritten.
     /// </summary>
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public Priority? Priority => Priorities.Parse(PriorityName);
 }

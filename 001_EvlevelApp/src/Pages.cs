@@ -1,8 +1,14 @@
 using Avalonia;
+using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
 using Avalonia.VisualTree;
 using Evlevel.App.Ui;
 using Evlevel.App.ViewModels;
+using Evlevel.Core;
 
 namespace Evlevel.App;
 
@@ -45,7 +51,7 @@ public static class Pages
         // Searches every loaded channel conversation first, then the open thread if there is one,
         // and returns the first message whose id matches. Channels whose conversation is null are
         // skipped, and an unknown id yields null, so the commands that use it do nothing.
-        static Evlevel.Core.Message? FindMessage(AppViewModel a, string id) => a.Chat.Channels
+        static Message? FindMessage(AppViewModel a, string id) => a.Chat.Channels
             .Select(c => a.Chat.Conversation(c.Id)).Where(l => l != null).SelectMany(l => l)
             .Concat(a.Chat.ThreadRoot is { } root ? a.Chat.Thread(root.Id) : new System.Collections.ObjectModel.ObservableCollection<MessageItem>())
             .FirstOrDefault(m => m.Id == id)?.Model;
@@ -95,14 +101,14 @@ public static class Pages
             if (TopDialog()?.GetVisualDescendants().OfType<Button>()
                 .FirstOrDefault(b => b.IsEffectivelyEnabled
                     && ((b.Content as string == label) || b.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == label)))
-                is { } btn) btn.RaiseEvent(new global::Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+                is { } btn) btn.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         };
         d["closedialogs"] = (_, _) =>
         {
             // The list is copied with ToList before closing because closing a window changes the
             // Windows collection during the loop.
-            if (global::Avalonia.Application.Current?.ApplicationLifetime
-                is global::Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime l)
+            if (Application.Current?.ApplicationLifetime
+                is IClassicDesktopStyleApplicationLifetime l)
                 foreach (var w in l.Windows.Where(w => w != l.MainWindow).ToList()) w.Close();
         };
     }
@@ -112,11 +118,11 @@ public static class Pages
     /// dialog. This returns null when no dialog is open or the app is not running a classic desktop
     /// lifetime.
     /// </summary>
-    private static Avalonia.Controls.Window? TopDialog() =>
-        (Avalonia.Application.Current?.ApplicationLifetime
-            as global::Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?
-        .Windows.LastOrDefault(w => w != (Avalonia.Application.Current.ApplicationLifetime
-            as global::Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.MainWindow
+    private static Window? TopDialog() =>
+        (Application.Current?.ApplicationLifetime
+            as IClassicDesktopStyleApplicationLifetime)?
+        .Windows.LastOrDefault(w => w != (Application.Current.ApplicationLifetime
+            as IClassicDesktopStyleApplicationLifetime)?.MainWindow
             && w.IsVisible);
 
     private static void RegisterBoards()
@@ -149,7 +155,7 @@ public static class Pages
         d["filters"] = (_, _) => Boards.BoardPage.Current?.OpenFilters();
         d["group"] = (_, arg) =>
         {
-            if (Boards.BoardPage.Current is { } page && Enum.TryParse(arg, true, out Evlevel.Core.GroupBy g))
+            if (Boards.BoardPage.Current is { } page && Enum.TryParse(arg, true, out GroupBy g))
             { page.Context.GroupBy = g; page.Render(); }
         };
         d["move"] = (app, arg) =>
@@ -171,8 +177,8 @@ public static class Pages
         // Remembers the control chosen by the "focus" command so later "type" and "key" commands
         // still have a target when the focus manager reports nothing. The fallback is used only
         // while that control is still in the visual tree.
-        Avalonia.Controls.Control? lastFocused = null;
-        Avalonia.Input.IInputElement? InputFocus() =>
+        Control? lastFocused = null;
+        IInputElement? InputFocus() =>
             Boards.BoardUi.Owner()?.FocusManager?.GetFocusedElement()
             ?? (lastFocused?.IsAttachedToVisualTree() == true ? lastFocused : null);
 
@@ -181,17 +187,17 @@ public static class Pages
         {
             // Only the "ctrl+" prefix is understood. "ctrl+Enter" sends Enter with Control, and
             // the name after the prefix must parse as an Avalonia Key, otherwise nothing is sent.
-            var mod = arg.StartsWith("ctrl+", StringComparison.OrdinalIgnoreCase) ? Avalonia.Input.KeyModifiers.Control : 0;
+            var mod = arg.StartsWith("ctrl+", StringComparison.OrdinalIgnoreCase) ? KeyModifiers.Control : 0;
             var name = mod == 0 ? arg : arg[5..];
-            if (!Enum.TryParse(name, true, out Avalonia.Input.Key k)) return;
-            var el = (InputFocus() as Avalonia.Interactivity.Interactive) ?? Boards.BoardUi.Owner();
-            el?.RaiseEvent(new Avalonia.Input.KeyEventArgs { RoutedEvent = Avalonia.Input.InputElement.KeyDownEvent, Key = k, KeyModifiers = mod });
+            if (!Enum.TryParse(name, true, out Key k)) return;
+            var el = (InputFocus() as Interactive) ?? Boards.BoardUi.Owner();
+            el?.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = k, KeyModifiers = mod });
         };
         d["focus"] = (_, arg) =>
         {
             if (Boards.BoardUi.Owner() is not { } o) return;
             var c = o.GetVisualDescendants().OfType<Control>()
-                .FirstOrDefault(x => Avalonia.Automation.AutomationProperties.GetName(x) == arg);
+                .FirstOrDefault(x => AutomationProperties.GetName(x) == arg);
             // A button found by automation name has its command run directly, not a click raised,
             // and it is then focused as well.
             if (c is Button b) b.Command?.Execute(null);
@@ -202,12 +208,12 @@ public static class Pages
         {
             if (Boards.BoardUi.Owner() is not { } o) return;
             Control? c = o.GetVisualDescendants().OfType<Button>().FirstOrDefault(x =>
-                Avalonia.Automation.AutomationProperties.GetName(x) == arg || x.Content as string == arg);
-            c?.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+                AutomationProperties.GetName(x) == arg || x.Content as string == arg);
+            c?.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         };
         d["upload"] = (_, arg) => Boards.CardWindow.Current?.UploadPaths([arg]);
         d["filterdialog"] = (_, _) =>
-        { if (Boards.BoardPage.Current is { } p) Boards.BoardUi.ShowModal(Ui.UiKit.Dialog("Filters", Boards.BoardPanels.FilterPopover(p.Context)), null); };
+        { if (Boards.BoardPage.Current is { } p) Boards.BoardUi.ShowModal(UiKit.Dialog("Filters", Boards.BoardPanels.FilterPopover(p.Context)), null); };
         d["cardscroll"] = (_, arg) =>
         {
             var a = arg.Split(' ');
@@ -222,38 +228,38 @@ public static class Pages
             // The argument has the form "card name|column title", and both halves are required.
             var a = arg.Split('|');
             if (a.Length != 2 || Boards.BoardPage.Current is not { } page
-                || global::Avalonia.Controls.TopLevel.GetTopLevel(page) is not { } top) return;
+                || TopLevel.GetTopLevel(page) is not { } top) return;
             var all = page.GetVisualDescendants().OfType<Border>().ToList();
-            var from = all.FirstOrDefault(b => b.Classes.Contains("card") && global::Avalonia.Automation.AutomationProperties.GetName(b) == a[0]);
+            var from = all.FirstOrDefault(b => b.Classes.Contains("card") && AutomationProperties.GetName(b) == a[0]);
             // The drop target is the first border 272 units wide that contains a text block equal
             // to the given column title.
             var to = all.FirstOrDefault(b => b.Width == 272 && b.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == a[1]));
             if (from is null || to is null) { Platform.DebugHooks.Log("drag: not found"); return; }
-            var pointer = new global::Avalonia.Input.Pointer(global::Avalonia.Input.Pointer.GetNextFreeId(),
-                global::Avalonia.Input.PointerType.Mouse, true);
+            var pointer = new Pointer(Pointer.GetNextFreeId(),
+                PointerType.Mouse, true);
             // The start point lies 20,20 inside the card and the end point 130,70 inside the
             // target column. Both are converted into top-level coordinates because the pointer
             // events are raised in that space.
-            var p0 = from.TranslatePoint(new global::Avalonia.Point(20, 20), top)!.Value;
-            var p1 = to.TranslatePoint(new global::Avalonia.Point(130, 70), top)!.Value;
-            var down = new global::Avalonia.Input.PointerPointProperties(global::Avalonia.Input.RawInputModifiers.LeftMouseButton,
-                global::Avalonia.Input.PointerUpdateKind.LeftButtonPressed);
-            var move = new global::Avalonia.Input.PointerPointProperties(global::Avalonia.Input.RawInputModifiers.LeftMouseButton,
-                global::Avalonia.Input.PointerUpdateKind.Other);
-            var up = new global::Avalonia.Input.PointerPointProperties(global::Avalonia.Input.RawInputModifiers.None,
-                global::Avalonia.Input.PointerUpdateKind.LeftButtonReleased);
-            from.RaiseEvent(new global::Avalonia.Input.PointerPressedEventArgs(from, pointer, top, p0, 0, down,
-                global::Avalonia.Input.KeyModifiers.None, 1));
+            var p0 = from.TranslatePoint(new Point(20, 20), top)!.Value;
+            var p1 = to.TranslatePoint(new Point(130, 70), top)!.Value;
+            var down = new PointerPointProperties(RawInputModifiers.LeftMouseButton,
+                PointerUpdateKind.LeftButtonPressed);
+            var move = new PointerPointProperties(RawInputModifiers.LeftMouseButton,
+                PointerUpdateKind.Other);
+            var up = new PointerPointProperties(RawInputModifiers.None,
+                PointerUpdateKind.LeftButtonReleased);
+            from.RaiseEvent(new PointerPressedEventArgs(from, pointer, top, p0, 0, down,
+                KeyModifiers.None, 1));
             // Five intermediate moves step from start to end in fifths, so drag logic that waits
             // for a movement threshold sees real motion before the release.
             for (var i = 1; i <= 5; i++)
             {
                 var pt = p0 + (p1 - p0) * (i / 5.0);
-                from.RaiseEvent(new global::Avalonia.Input.PointerEventArgs(global::Avalonia.Input.InputElement.PointerMovedEvent,
-                    from, pointer, top, pt, 0, move, global::Avalonia.Input.KeyModifiers.None));
+                from.RaiseEvent(new PointerEventArgs(InputElement.PointerMovedEvent,
+                    from, pointer, top, pt, 0, move, KeyModifiers.None));
             }
-            from.RaiseEvent(new global::Avalonia.Input.PointerReleasedEventArgs(from, pointer, top, p1, 0, up,
-                global::Avalonia.Input.KeyModifiers.None, global::Avalonia.Input.MouseButton.Left));
+            from.RaiseEvent(new PointerReleasedEventArgs(from, pointer, top, p1, 0, up,
+                KeyModifiers.None, MouseButton.Left));
         };
     }
 
@@ -290,7 +296,7 @@ public static class Pages
 
     public static Control Placeholder(string text)
     {
-        return new TextBlock { Text = text, Classes = { "muted" }, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
+        return new TextBlock { Text = text, Classes = { "muted" }, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
     }
 
     /// <summary>App shell pages.</summary>

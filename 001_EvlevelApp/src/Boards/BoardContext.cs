@@ -35,8 +35,8 @@ public sealed class BoardContext
     /// <summary>
     /// Keyed by list id; a list's scroll offset survives re-renders of the board.
     /// </summary>
-    public Dictionary<string, Avalonia.Vector> ColumnScroll { get; } = new();
-    public Avalonia.Vector BoardScroll { get; set; }
+    public Dictionary<string, Vector> ColumnScroll { get; } = new();
+    public Vector BoardScroll { get; set; }
     /// <summary>
     /// Set once when the context is created, then changed only by whoever assigns it.
     /// </summary>

@@ -227,7 +227,7 @@ public sealed class BoardPage : UserControl
                 body.Content = BoardUi.V(12,
                         BoardUi.Empty("alert", "Couldn’t load this board", msg),
                         UiKit.Button("Try again", () => model.Refresh(), "quiet").With(b => b.HorizontalAlignment = HorizontalAlignment.Center))
-                    .With<StackPanel>(x => x.VerticalAlignment = VerticalAlignment.Center);
+                    .With(x => x.VerticalAlignment = VerticalAlignment.Center);
             return;
         }
 
@@ -237,7 +237,7 @@ public sealed class BoardPage : UserControl
             "list" => BoardAltViews.Table(ctx, visible),
             "calendar" => BoardAltViews.Calendar(ctx, visible),
             "timeline" => BoardAltViews.Timeline(ctx, visible),
-            _ => model.Lists.Count == 0 && ctx.GroupBy == Evlevel.Core.GroupBy.None ? EmptyBoard() : KanbanView.Build(ctx),
+            _ => model.Lists.Count == 0 && ctx.GroupBy == GroupBy.None ? EmptyBoard() : KanbanView.Build(ctx),
         };
     }
 
@@ -250,7 +250,7 @@ public sealed class BoardPage : UserControl
         return BoardUi.V(12,
                 BoardUi.Empty("kanban", "This board has no lists yet", "Add a list to start organising cards."),
                 adder.With(b => b.HorizontalAlignment = HorizontalAlignment.Center))
-            .With<StackPanel>(x => x.VerticalAlignment = VerticalAlignment.Center);
+            .With(x => x.VerticalAlignment = VerticalAlignment.Center);
     }
 
     private void Toolbar()
@@ -280,10 +280,10 @@ public sealed class BoardPage : UserControl
         if (f.ActiveCount > 0) filters.Res(Button.ForegroundProperty, "Accent");
         else filters.ClearValue(Button.ForegroundProperty);
 
-        Button group = BoardUi.ToolButton("layers", ctx.GroupBy == Evlevel.Core.GroupBy.None ? null : ctx.GroupBy.ToString(),
+        Button group = BoardUi.ToolButton("layers", ctx.GroupBy == GroupBy.None ? null : ctx.GroupBy.ToString(),
             () => { }, "Group by (swimlanes)");
         MenuFlyout md = new();
-        foreach (Evlevel.Core.GroupBy g in Enum.GetValues<Evlevel.Core.GroupBy>())
+        foreach (GroupBy g in Enum.GetValues<GroupBy>())
             md.Items.Add(BoardUi.Item(Grouping.Label(g), () => { ctx.GroupBy = g; Render(); }, null, true, g == ctx.GroupBy));
         group.Flyout = md;
 

@@ -47,7 +47,7 @@ public sealed class HomePage : UserControl
 
         Control header = Cols("*,Auto", 8, 
             V(4,
-                With(Text(greeting), t => { t.FontSize = 15; Res(t, Avalonia.Controls.TextBlock.ForegroundProperty, "Text3"); }),
+                With(Text(greeting), t => { t.FontSize = 15; Res(t, TextBlock.ForegroundProperty, "Text3"); }),
                 With(Text(app.Me?.DisplayName, "display"), t => t.FontSize = 30)),
             With(IconButton("refresh", "Refresh", () => Load(), 16), b => b.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top));
 
@@ -154,7 +154,7 @@ public sealed class HomePage : UserControl
         if (c.Priority is { } pr) ToolTip.SetTip(pip, $"{Priorities.Label(pr)} priority");
 
         var copy = V(2, Res(new TextBlock { Text = c.Title, FontSize = 13.5, FontWeight = FontWeight.Medium, TextTrimming = TextTrimming.CharacterEllipsis, TextDecorations = done ? TextDecorations.Strikethrough : null },
-                              Avalonia.Controls.TextBlock.ForegroundProperty, done ? "Text3" : "Text"),
+                              TextBlock.ForegroundProperty, done ? "Text3" : "Text"),
                        Text($"{c.BoardTitle} · {c.ListTitle}", "small"));
 
         var row = new Border
@@ -173,7 +173,7 @@ public sealed class HomePage : UserControl
             if (e.InitialPressMouseButton != MouseButton.Left) return;
             // Walking up from the press source lets a click on the icon inside the check button
             // still count as a press on the button.
-            if (e.Source is Avalonia.Visual pressTarget && !IsIn(pressTarget, check)) app.OpenCardId = c.Id;
+            if (e.Source is Visual pressTarget && !IsIn(pressTarget, check)) app.OpenCardId = c.Id;
         };
         row.ContextMenu = new ContextMenu { Items = { Item("Open", () => app.OpenCardId = c.Id, "external"), Item(done ? "Mark incomplete" : "Mark complete", () => Toggle(c, !done), "check-circle"), Item("Copy link", () => CardOps.CopyLink(app, row, c.Id), "link") } };
         return row;
@@ -182,8 +182,8 @@ public sealed class HomePage : UserControl
     /// <summary>
     /// True when v is parent itself or any visual ancestor of it.
     /// </summary>
-    private static bool IsIn(Avalonia.Visual v, Avalonia.Visual parent)
-    { for (Avalonia.Visual? x = v; x != null; x = x.GetVisualParent()) if (x == parent) return true; return false; }
+    private static bool IsIn(Visual v, Visual parent)
+    { for (Visual? x = v; x != null; x = x.GetVisualParent()) if (x == parent) return true; return false; }
 
     private void Toggle(MyWorkCard c, bool done)
     {

@@ -37,22 +37,22 @@ public static class MarkdownView
         MarkdownBlock.Task k      => TaskRow(k, toggleTask),
         MarkdownBlock.Quote q     => BoardUi.Cols("Auto,*", 8, new Control[]
         {
-            Ui.ResourceBindings.Res(new Border { Width = 3 }, Border.BackgroundProperty, "BorderHi"),
+            ResourceBindings.Res(new Border { Width = 3 }, Border.BackgroundProperty, "BorderHi"),
             BoardUi.With(Inline(q.Text, 13.5, "Text3"), x => x.FontStyle = FontStyle.Italic),
         }),
-        MarkdownBlock.Code c      => Ui.ResourceBindings.Res(new Border
+        MarkdownBlock.Code c      => ResourceBindings.Res(new Border
         {
             Padding = new Thickness(10), CornerRadius = new CornerRadius(6),
             Child = BoardUi.With(new SelectableTextBlock { Text = c.Text, FontSize = 12, TextWrapping = TextWrapping.Wrap },
                        t => t.FontFamily = Application.Current?.FindResource("GeistMono") as FontFamily ?? FontFamily.Default),
         }, Border.BackgroundProperty, "Surface3"),
-        _ => Ui.ResourceBindings.Res(new Border { Height = 1, Margin = new Thickness(0, 4) }, Border.BackgroundProperty, "Border"),
+        _ => ResourceBindings.Res(new Border { Height = 1, Margin = new Thickness(0, 4) }, Border.BackgroundProperty, "Border"),
     };
 
     /// <summary>Marker | body — the shape every list line takes (bullet, number, or checkbox).</summary>
     static Control Lead(string mark, Control body) => BoardUi.Cols("Auto,*", 7, new Control[]
     {
-        Ui.ResourceBindings.Res(new TextBlock { Text = mark, FontSize = 13.5, MinWidth = 10 }, TextBlock.ForegroundProperty, "Text3"),
+        ResourceBindings.Res(new TextBlock { Text = mark, FontSize = 13.5, MinWidth = 10 }, TextBlock.ForegroundProperty, "Text3"),
         body,
     });
 
@@ -62,7 +62,7 @@ public static class MarkdownView
         // without offering a click that does nothing.
         var box = new Button
         {
-            Content = Ui.UiKit.Icon(t.Done ? "square-check" : "square", 15, t.Done ? "Accent" : "Text3"),
+            Content = UiKit.Icon(t.Done ? "square-check" : "square", 15, t.Done ? "Accent" : "Text3"),
             Classes = { "ghost" }, Padding = new Thickness(0), VerticalAlignment = VerticalAlignment.Top,
             Margin = new Thickness(0, 2, 0, 0), IsEnabled = toggle is not null,
         };
@@ -85,7 +85,7 @@ public static class MarkdownView
         var block = new SelectableTextBlock { FontSize = size, TextWrapping = TextWrapping.Wrap, FontWeight = weight ?? FontWeight.Regular };
         // The foreground is bound to a theme resource rather than set once, so text recolours when
         // the theme changes.
-        Ui.ResourceBindings.Res(block, TextBlock.ForegroundProperty, brush);
+        ResourceBindings.Res(block, TextBlock.ForegroundProperty, brush);
         foreach (var r in Markdown.Inline(s))
         {
             // A run with a link renders as a button and ignores the bold, italic and code flags.

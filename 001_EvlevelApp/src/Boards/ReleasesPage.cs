@@ -19,7 +19,7 @@ public sealed class ReleasesPage : UserControl
     private readonly AppViewModel app;
     private readonly ContentControl listHost = new();
     private readonly ContentControl detailHost = new();
-    private System.Collections.Generic.List<Release>? releases;
+    private List<Release>? releases;
     private string? error;
     private string? selected;
 
@@ -127,7 +127,7 @@ public sealed class ReleasesPage : UserControl
         if (!string.IsNullOrWhiteSpace(r.Description))
             body.Children.Add(MarkdownView.Render(r.Description));
         // A null card list is treated as empty so the count and the empty hint still render.
-        var cards = r.Cards ?? new System.Collections.Generic.List<Release.ReleaseCard>();
+        var cards = r.Cards ?? new List<Release.ReleaseCard>();
         body.Children.Add(BoardUi.Section($"Cards · {cards.Count}"));
         if (cards.Count == 0)
         {

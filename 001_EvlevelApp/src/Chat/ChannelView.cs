@@ -36,7 +36,7 @@ public sealed class ChannelView : UserControl
     readonly ContentControl header = new();
     readonly ContentControl footer = new();
     readonly ContentControl threadHost = new();
-    readonly Border threadDivider = new Border { Width = 1, IsVisible = false }.Res<Border>(Border.BackgroundProperty, "Border");
+    readonly Border threadDivider = new Border { Width = 1, IsVisible = false }.Res(Border.BackgroundProperty, "Border");
     readonly TextBlock typing = TypingLine();
     readonly UploadQueue uploads = new();
     string? threadShown;
@@ -46,7 +46,7 @@ public sealed class ChannelView : UserControl
     bool loadingFirst = true;
     bool opened;
     // Rebuilds the intro row in place.
-    System.Action? refreshIntro;
+    Action? refreshIntro;
     /// <summary>Which call the header was last built for.</summary>
     string? callKey;
 
@@ -63,7 +63,7 @@ public sealed class ChannelView : UserControl
         Margin = new Thickness(18, 2, 16, 3),
         Height = 18, // a fixed line: the typing line appearing must never move the messages
         TextTrimming = TextTrimming.CharacterEllipsis,
-    }.Res<TextBlock>(TextBlock.ForegroundProperty, "Text3");
+    }.Res(TextBlock.ForegroundProperty, "Text3");
 
     public ChannelView(AppViewModel app, string id)
     {
@@ -106,7 +106,7 @@ public sealed class ChannelView : UserControl
         var dock = new DockPanel();
         DockPanel.SetDock(header, Dock.Top);
         dock.Children.Add(header);
-        var divider = Ui.UiKit.Divider(false);
+        var divider = UiKit.Divider(false);
         DockPanel.SetDock(divider, Dock.Top);
         dock.Children.Add(divider);
         DockPanel.SetDock(footer, Dock.Bottom);
@@ -148,7 +148,7 @@ public sealed class ChannelView : UserControl
             {
                 host.Content = new ProgressBar { IsIndeterminate = true, Width = 120, Height = 3, MinHeight = 3,
                     Margin = new Thickness(0, 14), HorizontalAlignment = HorizontalAlignment.Center }
-                    .Res<ProgressBar>(Avalonia.Controls.Primitives.TemplatedControl.ForegroundProperty, "Accent");
+                    .Res(TemplatedControl.ForegroundProperty, "Accent");
                 return;
             }
 
@@ -159,11 +159,11 @@ public sealed class ChannelView : UserControl
                 "app" => ("Evlevel", "Mentions, assignments and reminders from Evlevel arrive here."),
                 _ => ("#" + c.Name, $"This is the very beginning of #{c.Name}.{(string.IsNullOrEmpty(c.Topic) ? "" : " " + c.Topic)}"),
             };
-            inner.Children.Add(ChatUi.With(Ui.UiKit.Text(title), t => { t.FontSize = 20; t.FontWeight = FontWeight.Bold; }));
-            inner.Children.Add(ChatUi.With(Ui.UiKit.Wrap(body, "muted"), t => t.FontSize = 13.5));
+            inner.Children.Add(ChatUi.With(UiKit.Text(title), t => { t.FontSize = 20; t.FontWeight = FontWeight.Bold; }));
+            inner.Children.Add(ChatUi.With(UiKit.Wrap(body, "muted"), t => t.FontSize = 13.5));
             // The add-people offer appears only when you are alone in the channel.
             if (ChatDialogs.CanAddPeople(app, c) && c.MemberIds.Count <= 1)
-                inner.Children.Add(ChatUi.With(Ui.UiKit.Button("Add people", () => app.Show("addPeople:" + c.Id), "brand"),
+                inner.Children.Add(ChatUi.With(UiKit.Button("Add people", () => app.Show("addPeople:" + c.Id), "brand"),
                     b => { b.Margin = new Thickness(0, 8, 0, 0); b.HorizontalAlignment = HorizontalAlignment.Left; }));
             host.Content = inner;
         }
@@ -301,7 +301,7 @@ public sealed class ChannelView : UserControl
         {
             // Keys are "channel|root"; an empty root part means typing in the channel itself,
             // anything else a thread.
-            if (key == id + "|") typing.Text = Evlevel.Core.TypingText.For(Chat.Typers(id));
+            if (key == id + "|") typing.Text = TypingText.For(Chat.Typers(id));
             else if (thread is { } t && key == id + "|" + t.RootId) t.SyncTyping();
         });
     }
@@ -327,16 +327,16 @@ public sealed class ChannelView : UserControl
         {
             "app" => ChatUi.AppIcon(20) as Control,
             "dm" when c.MemberIds.Count <= 2 && c.Partner(Chat.MeId) is { } pid => ChatUi.Avatar(app, pid, 22, true),
-            _ => Ui.UiKit.Icon(c.Kind == "private" ? "lock" : c.IsDm ? "users" : "hash", 17, "Text2"),
+            _ => UiKit.Icon(c.Kind == "private" ? "lock" : c.IsDm ? "users" : "hash", 17, "Text2"),
         };
         icon.VerticalAlignment = VerticalAlignment.Center;
-        var label = ChatUi.With(Ui.UiKit.Text(c.IsChannel ? c.Name : Chat.Title(c)), t =>
+        var label = ChatUi.With(UiKit.Text(c.IsChannel ? c.Name : Chat.Title(c)), t =>
         {
             t.FontSize = 15;
             t.FontWeight = FontWeight.Bold;
         });
         var title = new StackPanel { Spacing = 1, VerticalAlignment = VerticalAlignment.Center, Children = { label } };
-        if (Subtitle(c) is { Length: > 0 } sub) title.Children.Add(Ui.UiKit.Text(sub, "small"));
+        if (Subtitle(c) is { Length: > 0 } sub) title.Children.Add(UiKit.Text(sub, "small"));
 
         var actions = ChatUi.Row(2);
         actions.VerticalAlignment = VerticalAlignment.Center;
@@ -348,28 +348,28 @@ public sealed class ChannelView : UserControl
         {
             if (CallButton() is { } callButton) actions.Children.Add(callButton);
             // Pinned messages: everything saved here for later.
-            var pins = Ui.UiKit.IconButton("pin", "Pinned messages", () => { });
+            var pins = UiKit.IconButton("pin", "Pinned messages", () => { });
             pins.Flyout = PinnedFlyout(c);
             actions.Children.Add(pins);
             if (c.IsDm)
-                actions.Children.Add(Ui.UiKit.IconButton("info", "Conversation details", () => app.Show("channelDetails:" + id)));
+                actions.Children.Add(UiKit.IconButton("info", "Conversation details", () => app.Show("channelDetails:" + id)));
             else
             {
                 var members = new Button { Classes = { "ghost" }, Content = ChatUi.Row(5,
-                    Ui.UiKit.Icon("users", 16, "Text3"),
-                    ChatUi.With(Ui.UiKit.Text(c.MemberIds.Count.ToString()), t => t.VerticalAlignment = VerticalAlignment.Center)) };
+                    UiKit.Icon("users", 16, "Text3"),
+                    ChatUi.With(UiKit.Text(c.MemberIds.Count.ToString()), t => t.VerticalAlignment = VerticalAlignment.Center)) };
                 ToolTip.SetTip(members, "Channel details and members");
                 members.Click += (_, _) => app.Show("channelDetails:" + id);
                 actions.Children.Add(members);
                 if (ChatDialogs.CanAddPeople(app, c))
-                    actions.Children.Add(Ui.UiKit.IconButton("user-plus", "Add people to this channel", () => app.Show("addPeople:" + id)));
+                    actions.Children.Add(UiKit.IconButton("user-plus", "Add people to this channel", () => app.Show("addPeople:" + id)));
             }
         }
 
         var row = ChatUi.Columns("Auto,*,Auto", icon, title, actions);
         row.ColumnSpacing = 10;
         header.Content = new Border { Padding = new Thickness(18, 10, 12, 10), Child = row, MinHeight = 56 }
-            .Res<Border>(Avalonia.Controls.Border.BackgroundProperty, "Bg");
+            .Res(Border.BackgroundProperty, "Bg");
     }
 
     /// <summary>Which call the header is currently showing: my own, one somebody started, or none.</summary>
@@ -396,7 +396,7 @@ public sealed class ChannelView : UserControl
         // A call is running here: join it rather than starting a second one.
         if (Chat.LiveCall(id) is { } live)
             return CallPill($"Join call · {CallLogic.InCallCount(live)}", "Join the call going on here", () => calls.Join(live));
-        var btn = Ui.UiKit.IconButton("phone", "Start a call", () => { });
+        var btn = UiKit.IconButton("phone", "Start a call", () => { });
         var flyout = new MenuFlyout();
         flyout.Items.Add(ChatUi.Item("Voice call", () => calls.Start(id, false), "phone"));
         flyout.Items.Add(ChatUi.Item("Video call", () => calls.Start(id, true), "video"));
@@ -404,10 +404,10 @@ public sealed class ChannelView : UserControl
         return btn;
     }
 
-    static Button CallPill(string label, string tip, System.Action run)
+    static Button CallPill(string label, string tip, Action run)
     {
         var content = ChatUi.Row(6, new Icon { Kind = "phone", Size = 14, Foreground = Brushes.White },
-            ChatUi.With(Ui.UiKit.Text(label), t =>
+            ChatUi.With(UiKit.Text(label), t =>
             {
                 t.Foreground = Brushes.White;
                 t.FontWeight = FontWeight.SemiBold;
@@ -450,7 +450,7 @@ public sealed class ChannelView : UserControl
         var flyout = new Flyout { Placement = PlacementMode.BottomEdgeAlignedRight,
             Content = new StackPanel { Width = 380, Spacing = 10, Children =
             {
-                ChatUi.With(Ui.UiKit.Text("Pinned messages"), t => { t.FontWeight = FontWeight.SemiBold; t.FontSize = 14; }),
+                ChatUi.With(UiKit.Text("Pinned messages"), t => { t.FontWeight = FontWeight.SemiBold; t.FontSize = 14; }),
                 new ScrollViewer { MaxHeight = 420, Content = body },
             } } };
 
@@ -460,18 +460,18 @@ public sealed class ChannelView : UserControl
         {
             body.Children.Clear();
             body.Children.Add(new ProgressBar { IsIndeterminate = true, Height = 3, MinHeight = 3 });
-            System.Collections.Generic.List<Message> pins;
+            List<Message> pins;
             try { pins = await app.Api.Pins(c.Id); }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 body.Children.Clear();
-                body.Children.Add(Ui.UiKit.Wrap(e.Message, "error"));
+                body.Children.Add(UiKit.Wrap(e.Message, "error"));
                 return;
             }
             body.Children.Clear();
             if (pins.Count == 0)
             {
-                body.Children.Add(Ui.UiKit.Wrap("Nothing pinned yet. Use ⋯ › Pin on a message to keep it handy here.", "muted"));
+                body.Children.Add(UiKit.Wrap("Nothing pinned yet. Use ⋯ › Pin on a message to keep it handy here.", "muted"));
                 return;
             }
             foreach (var m in pins)
@@ -480,22 +480,22 @@ public sealed class ChannelView : UserControl
                 // before the card it sits in.
                 Border? card = null;
                 var meta = ChatUi.Columns("Auto,*,Auto,Auto",
-                    ChatUi.With(Ui.UiKit.Text(Chat.Name(m.AuthorId)), t => { t.FontWeight = FontWeight.SemiBold; t.FontSize = 12.5; }),
-                    ChatUi.With(Ui.UiKit.Text(Format.DateTimeShort(m.CreatedAt), "small"),
+                    ChatUi.With(UiKit.Text(Chat.Name(m.AuthorId)), t => { t.FontWeight = FontWeight.SemiBold; t.FontSize = 12.5; }),
+                    ChatUi.With(UiKit.Text(Format.DateTimeShort(m.CreatedAt), "small"),
                         t => t.VerticalAlignment = VerticalAlignment.Center),
-                    Ui.UiKit.Button("Jump", () => { flyout.Hide(); Chat.Jump(m); }, "link"),
-                    Ui.UiKit.Button("Unpin", () =>
+                    UiKit.Button("Jump", () => { flyout.Hide(); Chat.Jump(m); }, "link"),
+                    UiKit.Button("Unpin", () =>
                     {
                         Chat.SetPinned(m, false);
                         body.Children.Remove(card!);
                     }, "link"));
-                var text = ChatUi.With(Ui.UiKit.Wrap(ChatUi.Preview(Chat, m)),
-                    t => { t.FontSize = 12.5; t.MaxLines = 4; t.Res<TextBlock>(TextBlock.ForegroundProperty, "Text2"); });
+                var text = ChatUi.With(UiKit.Wrap(ChatUi.Preview(Chat, m)),
+                    t => { t.FontSize = 12.5; t.MaxLines = 4; t.Res(TextBlock.ForegroundProperty, "Text2"); });
                 card = new Border
                 {
                     Padding = new Thickness(8), CornerRadius = new CornerRadius(6),
                     Child = ChatUi.Column(4, meta, text),
-                }.Res<Border>(Avalonia.Controls.Border.BackgroundProperty, "Surface2");
+                }.Res(Border.BackgroundProperty, "Surface2");
                 body.Children.Add(card);
             }
         };
@@ -521,7 +521,7 @@ public sealed class ChannelView : UserControl
         if (c.IsApp)
         {
             footer.Content = new Border { Padding = new Thickness(18, 14), Child =
-                Ui.UiKit.Wrap("Evlevel tells you here when you’re mentioned or assigned, and delivers your reminders.", "muted") };
+                UiKit.Wrap("Evlevel tells you here when you’re mentioned or assigned, and delivers your reminders.", "muted") };
             return;
         }
 
@@ -529,8 +529,8 @@ public sealed class ChannelView : UserControl
         {
             footer.Content = new Border { Padding = new Thickness(18, 14), Child =
                 ChatUi.Row(12,
-                    ChatUi.With(Ui.UiKit.Text("You blocked " + Chat.Name(pid) + ".", "muted"), t => t.VerticalAlignment = VerticalAlignment.Center),
-                    Ui.UiKit.Button("Unblock", () => Chat.Unblock(pid), "quiet")) };
+                    ChatUi.With(UiKit.Text("You blocked " + Chat.Name(pid) + ".", "muted"), t => t.VerticalAlignment = VerticalAlignment.Center),
+                    UiKit.Button("Unblock", () => Chat.Unblock(pid), "quiet")) };
             return;
         }
 
@@ -538,7 +538,7 @@ public sealed class ChannelView : UserControl
         // upload queue survive.
         composer ??= new Composer(app, c, null, uploads, c.IsDm ? "Message " + Chat.Title(c) : "Message #" + c.Name, true);
 
-        typing.Text = Evlevel.Core.TypingText.For(Chat.Typers(id));
+        typing.Text = TypingText.For(Chat.Typers(id));
         // Back from the blocked bar: the typing line and composer still sit in the footer built before it.
         (composer.Parent as Panel)?.Children.Clear();
         footer.Content = new StackPanel { Margin = new Thickness(0, 0, 0, 12), Children = { typing, composer } };
@@ -563,7 +563,7 @@ public sealed class ChannelView : UserControl
 
     /// <summary>Wraps a view so files can be dropped onto it wherever you are in the conversation; the
     /// dashed hint only shows while a file is actually hovering it.</summary>
-    static Control DropTarget(Control content, System.Func<Composer?> target, bool enabled)
+    static Control DropTarget(Control content, Func<Composer?> target, bool enabled)
     {
         var hint = new Border
         {
@@ -572,12 +572,12 @@ public sealed class ChannelView : UserControl
             BorderBrush = new SolidColorBrush(ChatUi.ColorOf("Accent"), 1),
             Background = ChatUi.Tint("Accent", 0.06),
             IsVisible = false, IsHitTestVisible = false,
-            Child = ChatUi.With(ChatUi.Row(8, Ui.UiKit.Icon("paperclip", 18, "Accent"),
-                    ChatUi.With(Ui.UiKit.Text("Drop to attach"), t =>
+            Child = ChatUi.With(ChatUi.Row(8, UiKit.Icon("paperclip", 18, "Accent"),
+                    ChatUi.With(UiKit.Text("Drop to attach"), t =>
                     {
                         t.FontSize = 15;
                         t.FontWeight = FontWeight.SemiBold;
-                        t.Res<TextBlock>(TextBlock.ForegroundProperty, "Accent");
+                        t.Res(TextBlock.ForegroundProperty, "Accent");
                     })),
                 r => { r.HorizontalAlignment = HorizontalAlignment.Center; r.VerticalAlignment = VerticalAlignment.Center; }),
         };
@@ -630,7 +630,7 @@ public sealed class ChannelView : UserControl
 
         ChatModel Chat => app.Chat;
 
-        public ThreadPanel(AppViewModel app, Channel channel, MessageItem root, System.Action close)
+        public ThreadPanel(AppViewModel app, Channel channel, MessageItem root, Action close)
         {
             this.app = app;
             this.root = root;
@@ -654,16 +654,16 @@ public sealed class ChannelView : UserControl
             };
 
             var title = ChatUi.Column(1,
-                ChatUi.With(Ui.UiKit.Text("Thread"), t => { t.FontWeight = FontWeight.SemiBold; t.FontSize = 14; }),
-                Ui.UiKit.Text(ChatUi.ConversationTitle(Chat, channel), "small"));
+                ChatUi.With(UiKit.Text("Thread"), t => { t.FontWeight = FontWeight.SemiBold; t.FontSize = 14; }),
+                UiKit.Text(ChatUi.ConversationTitle(Chat, channel), "small"));
             var head = new Border
-                { Padding = new Thickness(14, 10, 10, 10), Child = ChatUi.Columns("*,Auto", title, Ui.UiKit.IconButton("x", "Close thread", close, 15)),
+                { Padding = new Thickness(14, 10, 10, 10), Child = ChatUi.Columns("*,Auto", title, UiKit.IconButton("x", "Close thread", close, 15)),
                   MinHeight = 56 };
 
             var dock = new DockPanel();
             DockPanel.SetDock(head, Dock.Top);
             dock.Children.Add(head);
-            var divider = Ui.UiKit.Divider(false);
+            var divider = UiKit.Divider(false);
             DockPanel.SetDock(divider, Dock.Top);
             dock.Children.Add(divider);
 
@@ -679,7 +679,7 @@ public sealed class ChannelView : UserControl
             dock.Children.Add(list);
 
             Content = ChannelView.DropTarget(dock, () => composer, composer != null);
-            this.Res<ThreadPanel>(TemplatedControl.BackgroundProperty, "Surface");
+            this.Res(TemplatedControl.BackgroundProperty, "Surface");
 
             KeyDown += (_, e) =>
             {
@@ -696,7 +696,7 @@ public sealed class ChannelView : UserControl
         /// <summary>The "n replies" rule under the root; updates when a reply arrives.</summary>
         static Control RepliesCount(ObservableCollection<MessageItem> replies)
         {
-            var t = Ui.UiKit.Text("", "small");
+            var t = UiKit.Text("", "small");
             void Refresh() => t.Text = $"{replies.Count} {(replies.Count == 1 ? "reply" : "replies")}";
             Refresh();
             NotifyCollectionChangedEventHandler h = (_, _) => Refresh();
@@ -704,13 +704,13 @@ public sealed class ChannelView : UserControl
             // detached.
             t.AttachedToVisualTree += (_, _) => { replies.CollectionChanged += h; Refresh(); };
             t.DetachedFromVisualTree += (_, _) => replies.CollectionChanged -= h;
-            var line = ChatUi.With(Ui.UiKit.Divider(false), d => d.VerticalAlignment = VerticalAlignment.Center);
+            var line = ChatUi.With(UiKit.Divider(false), d => d.VerticalAlignment = VerticalAlignment.Center);
             var row = ChatUi.Columns("Auto,*", t, line);
             row.Margin = new Thickness(16, 6);
             return row;
         }
 
-        public void SyncTyping() => typing.Text = Evlevel.Core.TypingText.For(Chat.Typers(root.Model.ChannelId, root.Id));
+        public void SyncTyping() => typing.Text = TypingText.For(Chat.Typers(root.Model.ChannelId, root.Id));
 
         /// <summary>Scrolls to a reply and blinks it, if this panel shows that thread.</summary>
         public bool FocusMessage(string id) => list.Focus(id);

@@ -41,7 +41,7 @@ public static class ChatDialogs {
     static Border Scroll(Control content, double height) {
         var b = new Border { Height = height, CornerRadius = new CornerRadius(8),
                              BorderThickness = new Thickness(1), Padding = new Thickness(4) };
-        b.Child = new ScrollViewer { Content = content, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled };
+        b.Child = new ScrollViewer { Content = content, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
         return b;
     }
 

@@ -87,13 +87,13 @@ public sealed class Composer : UserControl
         Input.AddHandler(InputElement.KeyDownEvent, OnKey, RoutingStrategies.Tunnel);
         Input.TextChanged += (_, _) => TextChanged();
         Input.GotFocus += (_, _) => box.BorderBrush = ChatUi.Tint("Accent", 0.55);
-        Input.LostFocus += (_, _) => Ui.ResourceBindings.Res(box, Border.BorderBrushProperty, "Border");
+        Input.LostFocus += (_, _) => ResourceBindings.Res(box, Border.BorderBrushProperty, "Border");
 
         stripScroll = new ScrollViewer { Content = strip, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
                                          VerticalScrollBarVisibility = ScrollBarVisibility.Disabled,
                                          Margin = new Thickness(8, 8, 8, 0), IsVisible = false };
 
-        uploadError = Ui.ResourceBindings.Res(new TextBlock { FontSize = 11.5, Margin = new Thickness(12, 6, 12, 0), IsVisible = false, TextWrapping = TextWrapping.Wrap }, TextBlock.ForegroundProperty, "Err");
+        uploadError = ResourceBindings.Res(new TextBlock { FontSize = 11.5, Margin = new Thickness(12, 6, 12, 0), IsVisible = false, TextWrapping = TextWrapping.Wrap }, TextBlock.ForegroundProperty, "Err");
 
         send = new Button { Content = new Icon { Kind = "send", Size = 15, Foreground = Brushes.White }, Classes = { "brand" }, Padding = new Thickness(10, 6) };
         AutomationProperties.SetName(send, "Send");
@@ -145,7 +145,7 @@ public sealed class Composer : UserControl
         codeMenu.Items.Add(new MenuItem { Header = "Plain text" });
         code.Flyout = codeMenu;
         previewButton = UiKit.IconButton("eye", "Preview how it will look", TogglePreview);
-        var hint = Ui.ResourceBindings.Res(new TextBlock
+        var hint = ResourceBindings.Res(new TextBlock
         { Text = thread is null ? "Enter to send · Shift+Enter for a new line · Markdown works" : "", FontSize = 10.5,
           VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Right,
           TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(8, 0) }, TextBlock.ForegroundProperty, "Text4");
@@ -157,15 +157,15 @@ public sealed class Composer : UserControl
 
         previewScroll = new ScrollViewer { MaxHeight = 260, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
                                            VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Margin = new Thickness(10,10,10,8) };
-        var previewLabel = Ui.ResourceBindings.Res(new TextBlock
+        var previewLabel = ResourceBindings.Res(new TextBlock
         { Text = "PREVIEW", FontSize = 9.5, FontWeight = FontWeight.Bold,
           HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top,
           Margin = new Thickness(6), IsHitTestVisible = false }, TextBlock.ForegroundProperty, "Text4");
-        previewBox = Ui.ResourceBindings.Res(new Border { CornerRadius = new CornerRadius(6), Margin = new Thickness(8, 8, 8, 0), IsVisible = false,
+        previewBox = ResourceBindings.Res(new Border { CornerRadius = new CornerRadius(6), Margin = new Thickness(8, 8, 8, 0), IsVisible = false,
             Child = new Panel { Children = { previewScroll, previewLabel } } }, Border.BackgroundProperty, "Surface");
 
         // A card with a border and a faintly lifted background; the accent shows on focus.
-        box = Ui.ResourceBindings.Res(Ui.ResourceBindings.Res(new Border
+        box = ResourceBindings.Res(ResourceBindings.Res(new Border
         {
             CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(1),
             Child = new StackPanel { Children = { previewBox, stripScroll, uploadError, Input, tools } },
@@ -176,7 +176,7 @@ public sealed class Composer : UserControl
         {
             PlacementTarget = box, Placement = PlacementMode.TopEdgeAlignedLeft,
             IsLightDismissEnabled = true, VerticalOffset = -6,
-            Child = Ui.ResourceBindings.Res(Ui.ResourceBindings.Res(new Border
+            Child = ResourceBindings.Res(ResourceBindings.Res(new Border
             {
                 Padding = new Thickness(4), CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(1),
                 MinWidth = 320, BoxShadow = BoxShadows.Parse("0 4 14 0 #40000000"),
@@ -388,10 +388,10 @@ public sealed class Composer : UserControl
             var s = suggestions[n];
             Control leading = s.UserId is { } uid
                 ? ChatUi.Avatar(app, uid, 22, true)
-                : ChatUi.With(Ui.UiKit.Icon(s.Icon, 16, "Text3"), x => x.Margin = new Thickness(3, 0));
+                : ChatUi.With(UiKit.Icon(s.Icon, 16, "Text3"), x => x.Margin = new Thickness(3, 0));
             var grid = ChatUi.Columns("Auto,Auto,*", leading,
-                ChatUi.With(Ui.UiKit.Text(s.Title), t => { t.FontWeight = FontWeight.Medium; t.VerticalAlignment = VerticalAlignment.Center; }),
-                ChatUi.With(Ui.UiKit.Text(s.Subtitle, "small"), t => t.VerticalAlignment = VerticalAlignment.Center));
+                ChatUi.With(UiKit.Text(s.Title), t => { t.FontWeight = FontWeight.Medium; t.VerticalAlignment = VerticalAlignment.Center; }),
+                ChatUi.With(UiKit.Text(s.Subtitle, "small"), t => t.VerticalAlignment = VerticalAlignment.Center));
             var row = new Button
             {
                 Content = grid, Classes = { "ghost" }, HorizontalAlignment = HorizontalAlignment.Stretch,
@@ -615,35 +615,35 @@ public sealed class Composer : UserControl
     {
         Control thumb = item.Preview is { } bmp
             ? new Image { Source = bmp, Width = 34, Height = 34, Stretch = Stretch.UniformToFill }
-            : ChatUi.With(Ui.UiKit.Icon("file", 16, "Text3"), i => i.HorizontalAlignment = HorizontalAlignment.Center);
-        var thumbBox = Ui.ResourceBindings.Res(new Border
+            : ChatUi.With(UiKit.Icon("file", 16, "Text3"), i => i.HorizontalAlignment = HorizontalAlignment.Center);
+        var thumbBox = ResourceBindings.Res(new Border
         {
             Width = 34, Height = 34, CornerRadius = new CornerRadius(5), ClipToBounds = true,
             Child = thumb,
         }, Border.BackgroundProperty, "Surface2");
 
         var detail = new StackPanel { Spacing = 3, VerticalAlignment = VerticalAlignment.Center, Width = 140 };
-        detail.Children.Add(ChatUi.With(Ui.UiKit.Text(item.Name), t => { t.FontSize = 12; t.FontWeight = FontWeight.Medium; }));
+        detail.Children.Add(ChatUi.With(UiKit.Text(item.Name), t => { t.FontSize = 12; t.FontWeight = FontWeight.Medium; }));
         switch (item.State)
         {
             case UploadState.Uploading:
                 // Progress is a fraction from 0 to 1.
-                detail.Children.Add(Ui.ResourceBindings.Res(new ProgressBar { Minimum = 0, Maximum = 1, Value = item.Progress, Height = 4, MinHeight = 4, Width = 120, HorizontalAlignment = HorizontalAlignment.Left },
+                detail.Children.Add(ResourceBindings.Res(new ProgressBar { Minimum = 0, Maximum = 1, Value = item.Progress, Height = 4, MinHeight = 4, Width = 120, HorizontalAlignment = HorizontalAlignment.Left },
                     TemplatedControl.ForegroundProperty, "Accent"));
                 break;
             case UploadState.Done:
-                detail.Children.Add(ChatUi.With(Ui.UiKit.Text(Format.Bytes(item.Size), "small"), t => t.FontSize = 10.5));
+                detail.Children.Add(ChatUi.With(UiKit.Text(Format.Bytes(item.Size), "small"), t => t.FontSize = 10.5));
                 break;
             case UploadState.Failed:
-                var fail = ChatUi.With(Ui.UiKit.Text("Failed"), t => { t.FontSize = 10.5; Ui.ResourceBindings.Res(t, TextBlock.ForegroundProperty, "Err"); });
+                var fail = ChatUi.With(UiKit.Text("Failed"), t => { t.FontSize = 10.5; ResourceBindings.Res(t, TextBlock.ForegroundProperty, "Err"); });
                 ToolTip.SetTip(fail, item.Error);
-                var retry = Ui.UiKit.Button("Retry", () => uploads.Retry(item), "link");
+                var retry = UiKit.Button("Retry", () => uploads.Retry(item), "link");
                 retry.FontSize = 10.5;
                 detail.Children.Add(ChatUi.Row(6, fail, retry));
                 break;
         }
 
-        var remove = Ui.UiKit.IconButton("x", "Remove " + item.Name, () => uploads.Remove(item), 12);
+        var remove = UiKit.IconButton("x", "Remove " + item.Name, () => uploads.Remove(item), 12);
         remove.VerticalAlignment = VerticalAlignment.Center;
 
         var card = new Border
@@ -651,6 +651,6 @@ public sealed class Composer : UserControl
             Padding = new Thickness(6), CornerRadius = new CornerRadius(7), BorderThickness = new Thickness(1),
             Child = ChatUi.Row(8, thumbBox, detail, remove),
         };
-        return Ui.ResourceBindings.Res(Ui.ResourceBindings.Res(card, Border.BackgroundProperty, "Surface"), Border.BorderBrushProperty, "Border");
+        return ResourceBindings.Res(ResourceBindings.Res(card, Border.BackgroundProperty, "Surface"), Border.BorderBrushProperty, "Border");
     }
 }

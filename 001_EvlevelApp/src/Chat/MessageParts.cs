@@ -125,7 +125,7 @@ namespace Evlevel.App.Chat
 
             // A name without an extension gives an empty string. That entry, like an empty size,
             // is filtered out below, so no stray " · " appears.
-            string ext = System.IO.Path.GetExtension(a.Name).TrimStart('.').ToUpperInvariant();
+            string ext = Path.GetExtension(a.Name).TrimStart('.').ToUpperInvariant();
             var meta = string.Join(" · ", new[] { Format.Bytes(a.Size), ext }.Where(s => !string.IsNullOrEmpty(s)));
 
             var text = new StackPanel { Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
@@ -304,7 +304,7 @@ namespace Evlevel.App.Chat
                         .Res(Border.BackgroundProperty, "Surface2");
             var text = ChatUi.Column(2, ChatUi.With(Text(title), t => { t.FontWeight = FontWeight.SemiBold; }));
             text.VerticalAlignment = VerticalAlignment.Center;
-            if (active) text.Children.Add(Text($"{Evlevel.Core.CallLogic.InCallCount(call)} in the call", "small"));
+            if (active) text.Children.Add(Text($"{CallLogic.InCallCount(call)} in the call", "small"));
             var inner = ChatUi.Row(10, bubble, text);
             if (active) inner.Children.Add(CallAction(app, call));
             var card = new Border { Child = inner, Padding = new Thickness(10), CornerRadius = new CornerRadius(10), HorizontalAlignment = HorizontalAlignment.Left };

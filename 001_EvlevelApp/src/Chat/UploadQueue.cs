@@ -82,7 +82,7 @@ public sealed class UploadQueue
     public void AddImage(Bitmap image, string? workspaceId, ApiClient api)
     {
         if (!Accept(workspaceId, api)) return;
-        var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"Pasted image {DateTime.Now:yyyy-MM-dd HH.mm.ss}.png");
+        var path = Path.Combine(Path.GetTempPath(), $"Pasted image {DateTime.Now:yyyy-MM-dd HH.mm.ss}.png");
         image.Save(path);
         Start(new UploadItem
         {

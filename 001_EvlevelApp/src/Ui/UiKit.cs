@@ -8,7 +8,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
-using global::Avalonia.Data;
 using Evlevel.App.Controls;
 
 namespace Evlevel.App.Ui;
@@ -39,7 +38,7 @@ public static class UiKit
 
     public static Icon Icon(string kind, double size = 16, string token = "Text3")
     {
-        var icon = new Evlevel.App.Controls.Icon
+        var icon = new Icon
         {
             Kind = kind,
             Size = size,
@@ -82,7 +81,7 @@ public static class UiKit
     {
         var inner = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
         var fg = new SolidColorBrush(color);
-        if (dot) inner.Children.Add(new global::Avalonia.Controls.Shapes.Ellipse { Width = 6, Height = 6, Fill = fg, VerticalAlignment = VerticalAlignment.Center });
+        if (dot) inner.Children.Add(new Ellipse { Width = 6, Height = 6, Fill = fg, VerticalAlignment = VerticalAlignment.Center });
         if (icon is not null) inner.Children.Add(new Icon { Kind = icon, Size = 11, Foreground = fg, VerticalAlignment = VerticalAlignment.Center });
         inner.Children.Add(new TextBlock { Text = text, FontSize = 11, FontWeight = FontWeight.Medium, Foreground = fg });
         return new Border
@@ -91,7 +90,7 @@ public static class UiKit
             Child = inner,
             Background = new SolidColorBrush(color, 0.08),
             BorderBrush = new SolidColorBrush(color, 0.28),
-            HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left
+            HorizontalAlignment = HorizontalAlignment.Left
         };
     }
 
@@ -100,7 +99,7 @@ public static class UiKit
 
     public static Border Card(Control child, double padding = 12)
     {
-        var b = new Border { Child = child, Padding = new Avalonia.Thickness(padding) };
+        var b = new Border { Child = child, Padding = new Thickness(padding) };
         b.Classes.Add("card");
         return b;
     }
@@ -124,7 +123,7 @@ public static class UiKit
             CanResize = height is not null,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
             ShowInTaskbar = false,
-            Content = new Border { Padding = new Avalonia.Thickness(22), Child = content }
+            Content = new Border { Padding = new Thickness(22), Child = content }
         };
         if (height is { } h) window.Height = h;
         // Escape closes regardless of focus inside the dialog, without any result value.

@@ -940,7 +940,7 @@ public sealed partial class ChatModel : ObservableObject
     }
 
     public CallInfo? LiveCall(string channelId) => Conversation(channelId) is { } list
-        ? Evlevel.Core.CallLogic.LiveCall(list.Select(x => x.Model)) : null;
+        ? CallLogic.LiveCall(list.Select(x => x.Model)) : null;
 
     private void UpdateCallCard(CallInfo call)
     {

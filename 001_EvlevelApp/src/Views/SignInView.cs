@@ -1,3 +1,5 @@
+using Avalonia.Layout;
+using Avalonia.Media;
 using System;
 using Avalonia;
 using Avalonia.Controls;
@@ -29,37 +31,37 @@ public sealed class SignInView : UserControl
         // Any other DataContext, including null, leaves the previous content in place.
         if (DataContext is not AppViewModel app) return;
 
-        var panel = new StackPanel { Width = 380, Spacing = 14, HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Center, VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center };
+        var panel = new StackPanel { Width = 380, Spacing = 14, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
 
-        panel.Children.Add(new Avalonia.Controls.Image
+        panel.Children.Add(new Image
         {
             Source = new Bitmap(AssetLoader.Open(new Uri("avares://Evlevel/Assets/evlevel-256.png"))),
             Width = 72,
             Height = 72,
-            HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Center
+            HorizontalAlignment = HorizontalAlignment.Center
         });
 
-        panel.Children.Add(new TextBlock { Text = "Welcome to Evlevel", Classes = { "display" }, HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Center });
-        panel.Children.Add(new TextBlock { Text = "Projects and team chat in one place.", Classes = { "muted" }, HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Center });
+        panel.Children.Add(new TextBlock { Text = "Welcome to Evlevel", Classes = { "display" }, HorizontalAlignment = HorizontalAlignment.Center });
+        panel.Children.Add(new TextBlock { Text = "Projects and team chat in one place.", Classes = { "muted" }, HorizontalAlignment = HorizontalAlignment.Center });
 
         var signIn = UiKit.Button("Sign in with your browser", app.BeginSignIn, "brand", "large");
-        signIn.HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Stretch;
-        signIn.HorizontalContentAlignment = global::Avalonia.Layout.HorizontalAlignment.Center;
+        signIn.HorizontalAlignment = HorizontalAlignment.Stretch;
+        signIn.HorizontalContentAlignment = HorizontalAlignment.Center;
 
-        var waiting = new StackPanel { Spacing = 10, HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Center };
-        waiting.Children.Add(new Avalonia.Controls.ProgressBar { IsIndeterminate = true, Width = 200 });
-        waiting.Children.Add(new TextBlock { Text = "Finish signing in in your browser…", Classes = { "muted" }, HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Center });
+        var waiting = new StackPanel { Spacing = 10, HorizontalAlignment = HorizontalAlignment.Center };
+        waiting.Children.Add(new ProgressBar { IsIndeterminate = true, Width = 200 });
+        waiting.Children.Add(new TextBlock { Text = "Finish signing in in your browser…", Classes = { "muted" }, HorizontalAlignment = HorizontalAlignment.Center });
         // Starts sign-in again rather than resuming, so a lost browser tab can be replaced without
         // cancelling first.
         var again = UiKit.Button("Open the browser again", app.BeginSignIn, "link");
-        again.HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Center;
+        again.HorizontalAlignment = HorizontalAlignment.Center;
         var cancel = UiKit.Button("Cancel", app.CancelSignIn, "quiet");
-        cancel.HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Center;
+        cancel.HorizontalAlignment = HorizontalAlignment.Center;
         waiting.Children.Add(again);
         waiting.Children.Add(cancel);
 
-        var note = new TextBlock { Text = "You’ll sign in on evlevel.com, then come straight back here. Don’t have an account? Create one there — it’s free.", Classes = { "small" }, TextWrapping = global::Avalonia.Media.TextWrapping.Wrap, TextAlignment = global::Avalonia.Media.TextAlignment.Center };
-        var error = new TextBlock { Classes = { "error" }, TextWrapping = global::Avalonia.Media.TextWrapping.Wrap, TextAlignment = global::Avalonia.Media.TextAlignment.Center };
+        var note = new TextBlock { Text = "You’ll sign in on evlevel.com, then come straight back here. Don’t have an account? Create one there — it’s free.", Classes = { "small" }, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center };
+        var error = new TextBlock { Classes = { "error" }, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center };
 
         panel.Children.Add(signIn);
         panel.Children.Add(waiting);
@@ -88,6 +90,6 @@ public sealed class SignInView : UserControl
         // view.
         Sync();
         // Bound through a resource observable so the background follows theme switches.
-        Content = new Avalonia.Controls.Border { Child = panel }.Res<Avalonia.Controls.Border>(Avalonia.Controls.Border.BackgroundProperty, "Bg");
+        Content = new Border { Child = panel }.Res(Border.BackgroundProperty, "Bg");
     }
 }

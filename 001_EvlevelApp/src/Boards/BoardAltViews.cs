@@ -62,7 +62,7 @@ public static class BoardAltViews
 					{
 						if (on) t.Res(TextBlock.ForegroundProperty, "Text");
 					}),
-						on ? UiKit.Icon(ctx.Ascending ? "chevron-up" : "chevron-down", size: 11, token: "Text2") : null!),
+						on ? UiKit.Icon(ctx.Ascending ? "chevron-up" : "chevron-down", size: 11, token: "Text2") : null),
 				};
 				btn.Click += (_, _) =>
 				{
@@ -123,21 +123,21 @@ public static class BoardAltViews
 				TextDecorations = done ? TextDecorations.Strikethrough : null,
 				VerticalAlignment = VerticalAlignment.Center,
 			}.Res(TextBlock.ForegroundProperty, done ? "Text3" : "Text"),
-			m.IsBlocked(c) ? UiKit.Icon("hand", size: 11, token: "Err") : null!);
+			m.IsBlocked(c) ? UiKit.Icon("hand", size: 11, token: "Err") : null);
 
 		var bar = BoardUi.Cols(TableCols, 10,
 			header,
 			BoardUi.H(6,
 				new Ellipse { Width = 7, Height = 7, Fill = BoardUi.B(BoardUi.ListColor(list?.Color)), VerticalAlignment = VerticalAlignment.Center },
 				BoardUi.With(UiKit.Text(list?.Title, "muted"), t => t.VerticalAlignment = VerticalAlignment.Center)),
-			c.Priority is { } p ? BoardUi.With(UiKit.Chip(Priorities.Label(p), BoardUi.PriorityColor(p), true), x => x.VerticalAlignment = VerticalAlignment.Center) : null!,
+			c.Priority is { } p ? BoardUi.With(UiKit.Chip(Priorities.Label(p), BoardUi.PriorityColor(p), true), x => x.VerticalAlignment = VerticalAlignment.Center) : null,
 			BoardUi.DuePill(c.DueDate, c.CompletedAt) is { } due
 				? BoardUi.With(due, x =>
 				{
 					x.VerticalAlignment = VerticalAlignment.Center;
 					x.HorizontalAlignment = HorizontalAlignment.Left;
 				})
-				: null!,
+				: null,
 			BoardUi.With(UiKit.Text(c.StoryPoints?.ToString() ?? "—", "muted"), t => t.VerticalAlignment = VerticalAlignment.Center),
 			BoardUi.With(BoardUi.Avatars((c.Assignees ?? []).Select(a => (a.User.Name, a.User.AvatarUrl)), 18),
 				x => x.HorizontalAlignment = HorizontalAlignment.Left));
@@ -146,7 +146,7 @@ public static class BoardAltViews
 		{
 			Child = bar, Padding = new(20, 8), Background = Brushes.Transparent,
 			BorderThickness = new(0, 0, 0, 1), Cursor = new Cursor(StandardCursorType.Hand), Focusable = true,
-		}, b => b.Res(Border.BorderBrushProperty, "Border"))!;
+		}, b => b.Res(Border.BorderBrushProperty, "Border"));
 		row.PointerEntered += delegate { row.Res(Border.BackgroundProperty, "Hover"); };
 		row.PointerExited += delegate { row.Background = Brushes.Transparent; };
 		row.PointerReleased += (_, e) =>
@@ -194,8 +194,8 @@ public static class BoardAltViews
 
 		var head = BoardUi.Cols("Auto,*,Auto,Auto", 10,
 			BoardUi.With(UiKit.Text(month.ToString("MMMM yyyy", System.Globalization.CultureInfo.CurrentCulture), "display"), t => t.FontSize = 20),
-			null!,
-			undated > 0 ? BoardUi.With(UiKit.Text($"{undated} without a due date", "small"), t => t.VerticalAlignment = VerticalAlignment.Center) : null!,
+			null,
+			undated > 0 ? BoardUi.With(UiKit.Text($"{undated} without a due date", "small"), t => t.VerticalAlignment = VerticalAlignment.Center) : null,
 			nav);
 
 		var weekdays = new UniformGrid { Columns = 7 };
@@ -351,7 +351,7 @@ public static class BoardAltViews
 				{
 					b.Click += (_, _) => ctx.Open(card.Id);
 					b.ContextMenu = KanbanView.CardMenu(ctx, card, b);
-				})!;
+				});
 			label.Children.Add(new Border { Height = RowHeight, Child = content });
 		}
 		var due = new Border { Child = label, BorderThickness = new(0, 0, 1, 0) }
@@ -409,7 +409,7 @@ public static class BoardAltViews
 			DispatcherPriority.Loaded);
 		var chart = BoardUi.Cols("Auto,*", 0, due, hscroll);
 		// The chart is omitted when no card is scheduled, leaving only the unscheduled chips.
-		var pane = BoardUi.V(0, rows.Count > 0 ? chart : null!);
+		var pane = BoardUi.V(0, rows.Count > 0 ? chart : null);
 
 		if (unscheduled.Count > 0)
 		{

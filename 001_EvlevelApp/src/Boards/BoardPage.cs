@@ -83,12 +83,11 @@ public sealed class BoardPage : UserControl
         Panel searchBox = new();
         searchBox.Children.Add(search);
         searchBox.Children.Add(UiKit.Icon("search", 13, "Text4").With(i => { i.Margin = new Thickness(9, 0, 0, 0); i.HorizontalAlignment = HorizontalAlignment.Left; i.IsHitTestVisible = false; }));
-        Control searchChrome = searchBox;
-        searchChrome.VerticalAlignment = VerticalAlignment.Center;
-        ToolTip.SetTip(searchChrome, "Filter cards (Ctrl+F)");
+        searchBox.VerticalAlignment = VerticalAlignment.Center;
+        ToolTip.SetTip(searchBox, "Filter cards (Ctrl+F)");
 
         modesHost.Margin = new Thickness(14, 0, 0, 0);
-        toolbar.Content = BoardUi.Bar(BoardUi.Cols("Auto,Auto,*,Auto,Auto,Auto,Auto", 6, titleHost, modesHost, null, searchChrome, mineHost, filtersButton, actionsHost),
+        toolbar.Content = BoardUi.Bar(BoardUi.Cols("Auto,Auto,*,Auto,Auto,Auto,Auto", 6, titleHost, modesHost, null, searchBox, mineHost, filtersButton, actionsHost),
             "Surface", new Thickness(20, 10, 14, 10));
 
         DockPanel root = new();
@@ -271,14 +270,13 @@ public sealed class BoardPage : UserControl
 
         // The filters button is reused rather than rebuilt so its flyout, set once in the
         // constructor, keeps working across renders.
-        Button filters = filtersButton;
-        filters.Content = BoardUi.H(6,
+        filtersButton.Content = BoardUi.H(6,
             new Icon { Kind = "filter", Size = 14 },
             new TextBlock { Text = f.ActiveCount > 0 ? $"Filters ({f.ActiveCount})" : "Filters", VerticalAlignment = VerticalAlignment.Center });
         // The foreground is cleared rather than set so the button returns to its themed default
         // once filters are reset.
-        if (f.ActiveCount > 0) filters.Res(Button.ForegroundProperty, "Accent");
-        else filters.ClearValue(Button.ForegroundProperty);
+        if (f.ActiveCount > 0) filtersButton.Res(Button.ForegroundProperty, "Accent");
+        else filtersButton.ClearValue(Button.ForegroundProperty);
 
         Button group = BoardUi.ToolButton("layers", ctx.GroupBy == GroupBy.None ? null : ctx.GroupBy.ToString(),
             () => { }, "Group by (swimlanes)");

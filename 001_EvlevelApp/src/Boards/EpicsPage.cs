@@ -121,7 +121,7 @@ public sealed class EpicsPage : UserControl
             Items =
             {
                 BoardUi.Item("Edit…", () => Edit(e), "pencil"),
-                BoardUi.Sub("Status", Epic.Statuses.Select(s => (object)BoardUi.Item(Epic.StatusLabel(s),
+                BoardUi.Sub("Status", Epic.Statuses.Select(s => BoardUi.Item(Epic.StatusLabel(s),
                     () => Save(e.Id, new EpicDraft(null, null, null, s, null)), null, true, s == e.Status))),
                 BoardUi.Item("Delete…", () => Delete(e), "trash"),
             },

@@ -154,7 +154,7 @@ public static class KanbanView
         var menu = new MenuFlyout();
         menu.Items.Add(BoardUi.Item("Rename…", () => BoardUi.ShowModal(BoardPanels.Prompt("Rename list", "Title", list.Title, "Rename",
             t => m.UpdateList(list.Id, new ListPatch(Title: t))), more), "pencil"));
-        menu.Items.Add(BoardUi.Sub("Colour", ListColors.All.Select(hex => (object)BoardUi.Item(ListColors.Name(hex),
+        menu.Items.Add(BoardUi.Sub("Colour", ListColors.All.Select(hex => BoardUi.Item(ListColors.Name(hex),
             () => _ = m.UpdateList(list.Id, new ListPatch(Color: hex)), null, true,
             string.Equals(hex, list.Color, StringComparison.OrdinalIgnoreCase)))));
         menu.Items.Add(BoardUi.Item("WIP limit…", () => BoardUi.ShowModal(BoardPanels.Prompt("WIP limit", "Cards at most (0 for none)",
@@ -322,7 +322,7 @@ public static class KanbanView
             {
                 BoardUi.Item("Open", () => ctx.Open(c.Id), "external"),
                 BoardUi.Item(done ? "Mark incomplete" : "Mark complete", () => _ = m.SetComplete(c, !done), "check-circle"),
-                BoardUi.Sub("Move to", m.Lists.Select(l => (object)BoardUi.Item(l.Title,
+                BoardUi.Sub("Move to", m.Lists.Select(l => BoardUi.Item(l.Title,
                     () => _ = m.Move(c.Id, l.Id, l.Cards.Count), null, l.Id != c.ListId, l.Id == c.ListId))),
                 BoardUi.Item("Copy link", () => _ = CardOps.CopyLink(ctx.App, anchor, c.Id), "link"),
                 BoardUi.Item("Duplicate", () => _ = m.Duplicate(c), "copy"),

@@ -108,7 +108,7 @@ public sealed class ReleasesPage : UserControl
         // Selecting only re-renders from the cached list without calling the API.
         btn.Click += (_, _) => { selected = r.Id; Render(); };
         var menu = new ContextMenu();
-        menu.Items.Add(BoardUi.Sub("Status", Release.Statuses.Select(s => (object)BoardUi.Item(Release.StatusLabel(s), () => SetStatus(r, s), null, true, s == r.Status)).ToArray()));
+        menu.Items.Add(BoardUi.Sub("Status", Release.Statuses.Select(s => BoardUi.Item(Release.StatusLabel(s), () => SetStatus(r, s), null, true, s == r.Status)).ToArray()));
         menu.Items.Add(BoardUi.Item("Delete…", () => Delete(r), "trash", true, false));
         btn.ContextMenu = menu;
         return btn;

@@ -325,7 +325,7 @@ public sealed class ChannelView : UserControl
         // The app channel carries the application's own mark instead of a generic icon.
         var icon = c.Kind switch
         {
-            "app" => ChatUi.AppIcon(20) as Control,
+            "app" => ChatUi.AppIcon(20),
             "dm" when c.MemberIds.Count <= 2 && c.Partner(Chat.MeId) is { } pid => ChatUi.Avatar(app, pid, 22, true),
             _ => UiKit.Icon(c.Kind == "private" ? "lock" : c.IsDm ? "users" : "hash", 17, "Text2"),
         };

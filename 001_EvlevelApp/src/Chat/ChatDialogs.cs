@@ -326,7 +326,7 @@ public static class ChatDialogs {
         foreach (string m in c.MemberIds.OrderBy(x => x == me ? 0 : 1).ThenBy(chat.Name, StringComparer.OrdinalIgnoreCase)) {
             // Your own row gets an empty Border as a placeholder so every row keeps the same
             // two-column layout.
-            Control act = m == me ? new Border() : (Control)ChatUi.With(Quiet("Message", async () => {
+            Control act = m == me ? new Border() : ChatUi.With(Quiet("Message", async () => {
                 if (await chat.StartDm([m]) is { } dm) { app.Selection = new SidebarItem.ChannelItem(dm); w!.Close(); }
             }), b => b.VerticalAlignment = VerticalAlignment.Center);
             members.Children.Add(new Border { Padding = new Thickness(6, 4), Child = ChatUi.Columns("*,Auto", Person(app, m, chat.Status(m)?.Label), act) });
@@ -427,7 +427,7 @@ public static class ChatDialogs {
             }
             foreach (string id in pool) {
                 bool on = picked.Contains(id);
-                Control core = on ? (Control)UiKit.Icon("check-circle", 18, "Accent") : new Border();
+                Control core = on ? UiKit.Icon("check-circle", 18, "Accent") : new Border();
                 var row = ListRow(
                     ChatUi.Columns("*,Auto", Person(app, id, chat.People.GetValueOrDefault(id)?.Email), ChatUi.With(core, cc => cc.VerticalAlignment = VerticalAlignment.Center)),
                     () => {
@@ -474,7 +474,7 @@ public static class ChatDialogs {
             Hint(c.Kind == "private" ? "They’ll be able to see this private channel and its history." : "They’ll see the channel in their sidebar and get its messages."),
             chips, search, Bordered(Scroll(list, 300)), error,
             ChatUi.Buttons(Quiet("Cancel", () => w!.Close()), add));
-        if (app.CanInvite) ((StackPanel)body).Children.Add(new Border { BorderThickness = new Thickness(0, 1, 0, 0), Padding = new Thickness(0, 10, 0, 0), Child = ChatUi.With(UiKit.Button($"Not in {app.Workspace?.Name ?? "the workspace"} yet? Invite by email…", () => { w!.Close(); app.Show("invite"); }, "link"), b => b.HorizontalAlignment = HorizontalAlignment.Left) }.Res(Border.BorderBrushProperty, "Border"));
+        if (app.CanInvite) body.Children.Add(new Border { BorderThickness = new Thickness(0, 1, 0, 0), Padding = new Thickness(0, 10, 0, 0), Child = ChatUi.With(UiKit.Button($"Not in {app.Workspace?.Name ?? "the workspace"} yet? Invite by email…", () => { w!.Close(); app.Show("invite"); }, "link"), b => b.HorizontalAlignment = HorizontalAlignment.Left) }.Res(Border.BorderBrushProperty, "Border"));
         w = UiKit.Dialog("Add people to #" + c.Name, body, 500)!;
         w.Opened += (_, _) => search.Focus();
         return w;
@@ -510,7 +510,7 @@ public static class ChatDialogs {
             // people are left out.
             foreach (var (id, u) in chat.People.Where(p => !chat.Blocked.Contains(p.Key) && (q.Length == 0 || p.Value.Name.ToLowerInvariant().Contains(q) || (p.Value.Email?.ToLowerInvariant().Contains(q) ?? false))).OrderBy(name, StringComparer.OrdinalIgnoreCase)) {
                 bool on = picked.Contains(id);
-                Control core = on ? (Control)UiKit.Icon("check-circle", 18, "Accent") : new Border();
+                Control core = on ? UiKit.Icon("check-circle", 18, "Accent") : new Border();
                 var row = ListRow(
                     ChatUi.Columns("*,Auto", Person(app, id, u.Email), ChatUi.With(core, cc => cc.VerticalAlignment = VerticalAlignment.Center)),
                     () => { if (!picked.Remove(id)) picked.Add(id); FillChips(); });
@@ -660,7 +660,7 @@ public static class ChatDialogs {
         var send = Brand("Report", () => { });
         send.Click += async (_, _) => {
             send.IsEnabled = false;
-            string reason = (string)((Control)radios.First(r => r.IsChecked == true)).Tag!;
+            string reason = (string)radios.First(r => r.IsChecked == true).Tag!;
             // When Report returns false the dialog just closes. On success its content is swapped
             // for the thanks message.
             if (!await chat.Report(m, reason, details.Text ?? "")) { w!.Close(); return; }
@@ -794,7 +794,7 @@ public static class ChatDialogs {
             UiKit.Wrap("Mention a group, like @design, to notify everyone in it.", "muted"),
             Bordered(Scroll(list, 300)));
         if (chat.IsAdmin)
-            ((StackPanel)body).Children.Add(ChatUi.With(UiKit.Button("Manage groups on the web…", () => {
+            body.Children.Add(ChatUi.With(UiKit.Button("Manage groups on the web…", () => {
                 app.OpenChatWeb("/w/" + chat.WorkspaceId);
             }, "link"), b => b.HorizontalAlignment = HorizontalAlignment.Left));
         return w = UiKit.Dialog("User groups", body, 480)!;

@@ -2,8 +2,6 @@ namespace Evlevel.App.ViewModels;
 
 public abstract record SidebarItem
 {
-    protected SidebarItem() { }
-
     /// <summary>
     /// Entries without an Id equal every other instance of the same kind.
     /// </summary>

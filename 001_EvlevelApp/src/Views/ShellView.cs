@@ -187,9 +187,7 @@ public sealed class ShellView : UserControl
         {
             // A check icon marks the workspace whose Id matches the current one.
             var item = new MenuItem { Header = w.Name, Icon = w.Id == ws?.Id ? new Icon { Kind = "check", Size = 14 } : null };
-            // Each click handler captures its own workspace.
-            var captured = w;
-            item.Click += async (_, _) => await app.SwitchWorkspace(captured);
+            item.Click += async (_, _) => await app.SwitchWorkspace(w);
             flyout.Items.Add(item);
         }
         flyout.Items.Add(new Separator());

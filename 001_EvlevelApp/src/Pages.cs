@@ -231,9 +231,9 @@ public static class Pages
                 || TopLevel.GetTopLevel(page) is not { } top) return;
             var all = page.GetVisualDescendants().OfType<Border>().ToList();
             var from = all.FirstOrDefault(b => b.Classes.Contains("card") && AutomationProperties.GetName(b) == a[0]);
-            // The drop target is the first border 272 units wide that contains a text block equal
+            // The drop target is the first border as wide as a column that contains a text block equal
             // to the given column title.
-            var to = all.FirstOrDefault(b => b.Width == 272 && b.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == a[1]));
+            var to = all.FirstOrDefault(b => b.Width == Boards.KanbanView.ColumnWidth && b.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == a[1]));
             if (from is null || to is null) { Platform.DebugHooks.Log("drag: not found"); return; }
             var pointer = new Pointer(Pointer.GetNextFreeId(),
                 PointerType.Mouse, true);

@@ -99,7 +99,7 @@ public static class ChatDialogs {
 
             // Recognise names of people already in the workspace, so pasting a teammate's
             // name points at the right member instead of a bare "not an email".
-            var everyone = app.Chat.People.Values.Where(u => u.Id != "evlevel").ToList();
+            var everyone = app.Chat.People.Values.Where(u => u.Id != ChatEmbed.BotUserId).ToList();
             // The loop walks a copy (ToList) because matched entries are removed from invalid
             // while it runs.
             foreach (var email in invalid.ToList()) {
@@ -391,7 +391,7 @@ public static class ChatDialogs {
             var inChannel = (chat.Channel(channelId) ?? c).MemberIds.ToHashSet();
             string q = search.Text ?? "";
             return chat.People
-                .Where(p => p.Key != "evlevel" && p.Key != chat.MeId && !inChannel.Contains(p.Key) && !chat.Blocked.Contains(p.Key) && chat.PeopleRoles.GetValueOrDefault(p.Key) != "GUEST" && PeopleMatch.Matches(q, p.Value.DisplayName, p.Value.Email))
+                .Where(p => p.Key != ChatEmbed.BotUserId && p.Key != chat.MeId && !inChannel.Contains(p.Key) && !chat.Blocked.Contains(p.Key) && chat.PeopleRoles.GetValueOrDefault(p.Key) != "GUEST" && PeopleMatch.Matches(q, p.Value.DisplayName, p.Value.Email))
                 .OrderBy(p => chat.Name(p.Key), StringComparer.OrdinalIgnoreCase)
                 .Select(p => p.Key)
                 .ToList();

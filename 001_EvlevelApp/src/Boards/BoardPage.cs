@@ -12,7 +12,7 @@ using Evlevel.Core;
 
 namespace Evlevel.App.Boards;
 
-/// <summary>The board page (docs/desktop.md §7.2): toolbar, four views, banners, and the live wiring.</summary>
+/// <summary>The board page: toolbar, four views, banners, and the live wiring.</summary>
 public sealed class BoardPage : UserControl
 {
     public static readonly (string Id, string Label, string Icon)[] Modes = [("board", "Board", "kanban"), ("list", "List", "list"), ("calendar", "Calendar", "calendar"), ("timeline", "Timeline", "timeline")];
@@ -79,7 +79,7 @@ public sealed class BoardPage : UserControl
             if (e.Key == Key.Escape) { search.Text = ""; Focus(); }
         };
 
-        // The filter box carries its own magnifier (docs/desktop.md §7.3).
+        // The filter box carries its own magnifier.
         Panel searchBox = new();
         searchBox.Children.Add(search);
         searchBox.Children.Add(UiKit.Icon("search", 13, "Text4").With(i => { i.Margin = new Thickness(9, 0, 0, 0); i.HorizontalAlignment = HorizontalAlignment.Left; i.IsHitTestVisible = false; }));
@@ -316,7 +316,7 @@ public sealed class BoardPage : UserControl
         BoardUi.ShowModal(BoardPanels.NewTaskWindow(ctx, listId), this);
     }
 
-    /// <summary>Presents the archived-cards lister (docs/desktop.md §7.6).</summary>
+    /// <summary>Presents the archived-cards lister.</summary>
     public void ShowArchived() => BoardUi.ShowModal(BoardPanels.ArchivedWindow(ctx), this);
 
     public void StartSprint() => BoardUi.ShowModal(BoardPanels.StartSprintWindow(ctx), this);

@@ -354,7 +354,7 @@ public static class BoardAltViews
 				});
 			label.Children.Add(new Border { Height = RowHeight, Child = content });
 		}
-		var due = new Border { Child = label, BorderThickness = new(0, 0, 1, 0) }
+		var labelColumn = new Border { Child = label, BorderThickness = new(0, 0, 1, 0) }
 			.Res(Border.BackgroundProperty, "Surface")
 			.Res(Border.BorderBrushProperty, "Border");
 
@@ -407,7 +407,7 @@ public static class BoardAltViews
 		hscroll.AttachedToVisualTree += (_, _) => Dispatcher.UIThread.Post(() =>
 			hscroll.Offset = new(saved ?? Math.Max(0, todayX - hscroll.Viewport.Width / 2), 0),
 			DispatcherPriority.Loaded);
-		var chart = BoardUi.Cols("Auto,*", 0, due, hscroll);
+		var chart = BoardUi.Cols("Auto,*", 0, labelColumn, hscroll);
 		// The chart is omitted when no card is scheduled, leaving only the unscheduled chips.
 		var pane = BoardUi.V(0, rows.Count > 0 ? chart : null);
 

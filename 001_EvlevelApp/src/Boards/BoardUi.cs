@@ -133,7 +133,7 @@ public static class BoardUi
     }
 
     /// <summary>The window that owns modals and takes debug input: the open card, else the active or main window.</summary>
-    public static Window? Owner() => CardWindow.Current ?? ConfirmDialog.MainWindow();
+    public static Window? Owner() => CardWindow.Current ?? ConfirmDialog.DefaultOwner();
 
     public static Color PriorityColor(Priority p) => Color.Parse(p switch
     {

@@ -317,7 +317,7 @@ public sealed class CardWindow : Window
             () => _ = Save(new CardPatch().Completed(done ? null : DateTimeOffset.Now)), done ? "Mark incomplete" : "Mark complete", done ? "quiet" : "brand");
 
         var main = BoardUi.V(22, BoardUi.V(8, title, BoardUi.H(8, complete,
-            c.ApprovalStatus is { } a ? UiKit.Chip(Label(a), Approval(a), true).With(x => x.VerticalAlignment = VerticalAlignment.Center) : null)));
+            c.ApprovalStatus is { } a ? UiKit.Chip(ApprovalLabel(a), ApprovalColor(a), true).With(x => x.VerticalAlignment = VerticalAlignment.Center) : null)));
         main.Children.Add(Description(c));
         main.Children.Add(Checklist(c));
         main.Children.Add(Attachments());
@@ -540,7 +540,7 @@ public sealed class CardWindow : Window
         {
             var submit = UiKit.Button("Submit for approval", () => _ = SubmitForApproval(), "quiet");
             return c.ApprovalStatus is null ? submit
-                : BoardUi.V(6, UiKit.Wrap(Label(c.ApprovalStatus) + (string.IsNullOrEmpty(c.ApprovalNotes) ? "" : ": " + c.ApprovalNotes), "small"), submit);
+                : BoardUi.V(6, UiKit.Wrap(ApprovalLabel(c.ApprovalStatus) + (string.IsNullOrEmpty(c.ApprovalNotes) ? "" : ": " + c.ApprovalNotes), "small"), submit);
         }
         var notes = new TextBox { Watermark = "Notes (optional)", AcceptsReturn = true, TextWrapping = TextWrapping.Wrap };
         return BoardUi.V(6, UiKit.Text("Waiting for review", "small"), notes,
@@ -548,9 +548,9 @@ public sealed class CardWindow : Window
                 UiKit.Button("Reject", () => _ = Review(false, notes.Text), "quiet")));
     }
 
-    private static string Label(string status) => status[..1] + status[1..].ToLowerInvariant();
+    private static string ApprovalLabel(string status) => status[..1] + status[1..].ToLowerInvariant();
 
-    private static Color Approval(string status) => BoardUi.C(status == "APPROVED" ? "Ok" : status == "REJECTED" ? "Err" : "Warn");
+    private static Color ApprovalColor(string status) => BoardUi.C(status == "APPROVED" ? "Ok" : status == "REJECTED" ? "Err" : "Warn");
 
     private Control Date(DateTimeOffset? value, Func<DateTimeOffset?, CardPatch> patch)
     {

@@ -116,7 +116,7 @@ public static class Drag
             // Hit-test and translate before Reset, which removes the ghost and clears the hover
             // state; the drop point is in the target's own space.
             var hit     = dragged && top != null ? Find(top, e.GetPosition(top)) : null;
-            var later   = hit is { } h0 && top != null ? top.TranslatePoint(e.GetPosition(top), h0.Item1) : (Point?)null;
+            var dropPoint = hit is { } h0 && top != null ? top.TranslatePoint(e.GetPosition(top), h0.Item1) : (Point?)null;
             Reset();
             pointer?.Capture(null);
             // A press that never moved was a click.
@@ -125,7 +125,7 @@ public static class Drag
                 if (e.InitialPressMouseButton == MouseButton.Left) click();
                 return;
             }
-            if (hit is { } h && later is { } q)
+            if (hit is { } h && dropPoint is { } q)
                 h.Item2.Drop(payload, q);
         };
         // Losing capture mid-drag cancels it without a drop; a lost capture before the threshold

@@ -313,7 +313,7 @@ public sealed class ChannelView : UserControl
         if (target is null) return;
         // The pending jump is cleared only once the list or the thread has actually found the
         // message; otherwise it stays for the next page or thread load.
-        if ((list?.Focus(target) ?? false) || (thread?.FocusMessage(target) ?? false)) Chat.FocusMessageId = null;
+        if ((list?.FocusMessage(target) ?? false) || (thread?.FocusMessage(target) ?? false)) Chat.FocusMessageId = null;
     }
 
     void BuildHeader()
@@ -713,6 +713,6 @@ public sealed class ChannelView : UserControl
         public void SyncTyping() => typing.Text = TypingText.For(Chat.Typers(root.Model.ChannelId, root.Id));
 
         /// <summary>Scrolls to a reply and blinks it, if this panel shows that thread.</summary>
-        public bool FocusMessage(string id) => list.Focus(id);
+        public bool FocusMessage(string id) => list.FocusMessage(id);
     }
 }

@@ -427,9 +427,9 @@ public static class ChatDialogs {
             }
             foreach (string id in pool) {
                 bool on = picked.Contains(id);
-                Control core = on ? UiKit.Icon("check-circle", 18, "Accent") : new Border();
+                Control mark = on ? UiKit.Icon("check-circle", 18, "Accent") : new Border();
                 var row = ListRow(
-                    ChatUi.Columns("*,Auto", Person(app, id, chat.People.GetValueOrDefault(id)?.Email), ChatUi.With(core, cc => cc.VerticalAlignment = VerticalAlignment.Center)),
+                    ChatUi.Columns("*,Auto", Person(app, id, chat.People.GetValueOrDefault(id)?.Email), ChatUi.With(mark, cc => cc.VerticalAlignment = VerticalAlignment.Center)),
                     () => {
                         // Remove returns false when the id wasn't picked, so one press toggles:
                         // picked people are removed and others are added.
@@ -510,9 +510,9 @@ public static class ChatDialogs {
             // people are left out.
             foreach (var (id, u) in chat.People.Where(p => !chat.Blocked.Contains(p.Key) && (q.Length == 0 || p.Value.Name.ToLowerInvariant().Contains(q) || (p.Value.Email?.ToLowerInvariant().Contains(q) ?? false))).OrderBy(name, StringComparer.OrdinalIgnoreCase)) {
                 bool on = picked.Contains(id);
-                Control core = on ? UiKit.Icon("check-circle", 18, "Accent") : new Border();
+                Control mark = on ? UiKit.Icon("check-circle", 18, "Accent") : new Border();
                 var row = ListRow(
-                    ChatUi.Columns("*,Auto", Person(app, id, u.Email), ChatUi.With(core, cc => cc.VerticalAlignment = VerticalAlignment.Center)),
+                    ChatUi.Columns("*,Auto", Person(app, id, u.Email), ChatUi.With(mark, cc => cc.VerticalAlignment = VerticalAlignment.Center)),
                     () => { if (!picked.Remove(id)) picked.Add(id); FillChips(); });
                 list.Children.Add(row);
             }

@@ -95,7 +95,7 @@ public static class ChatUi
     /// <summary>Shows a window modal over the anchor's window, else the active or main one.</summary>
     public static void ShowDialog(Window w, Control? anchor = null)
     {
-        if (((anchor is null ? null : TopLevel.GetTopLevel(anchor) as Window) ?? ConfirmDialog.MainWindow()) is { } owner)
+        if (((anchor is null ? null : TopLevel.GetTopLevel(anchor) as Window) ?? ConfirmDialog.DefaultOwner()) is { } owner)
             w.ShowDialog(owner);
         else w.Show();
     }

@@ -113,10 +113,10 @@ public sealed class Composer : UserControl
         });
         var format = UiKit.IconButton("format", "Formatting", () => { });
         var formatMenu = new MenuFlyout();
-        formatMenu.Items.Add(ChatUi.Item("Bold   **text**", () => Wrap_("**"), "bold"));
-        formatMenu.Items.Add(ChatUi.Item("Italic   _text_", () => Wrap_("_")));
-        formatMenu.Items.Add(ChatUi.Item("Strikethrough   ~~text~~", () => Wrap_("~~")));
-        formatMenu.Items.Add(ChatUi.Item("Inline code   `text`", () => Wrap_("`"), "code"));
+        formatMenu.Items.Add(ChatUi.Item("Bold   **text**", () => WrapSelection("**"), "bold"));
+        formatMenu.Items.Add(ChatUi.Item("Italic   _text_", () => WrapSelection("_")));
+        formatMenu.Items.Add(ChatUi.Item("Strikethrough   ~~text~~", () => WrapSelection("~~")));
+        formatMenu.Items.Add(ChatUi.Item("Inline code   `text`", () => WrapSelection("`"), "code"));
         formatMenu.Items.Add(ChatUi.Item("Link   [text](url)", InsertLink, "link"));
         formatMenu.Items.Add(new Separator());
         formatMenu.Items.Add(ChatUi.Item("Heading   ## ", () => InsertBlock("## ")));
@@ -439,7 +439,7 @@ public sealed class Composer : UserControl
         Input.CaretIndex = a + s.Length;
     }
 
-    void Wrap_(string marker)
+    void WrapSelection(string marker)
     {
         var text = Input.Text ?? "";
         var a = Math.Min(Input.SelectionStart, Input.SelectionEnd);
@@ -571,14 +571,14 @@ public sealed class Composer : UserControl
             // The clipboard DIB has no 14-byte file header, so one is written in front. The first
             // int is the info header size, bit count sits at offset 14 and colours-used at offset
             // 32 of that header.
-            var sig      = BitConverter.ToInt32(dib, 0);
+            var headerSize = BitConverter.ToInt32(dib, 0);
             var bits     = BitConverter.ToInt16(dib, 14);
             var used     = BitConverter.ToInt32(dib, 32);
             // Up to 8 bits per pixel a palette of 4-byte entries follows the header: colours-used
             // entries, or 2^bits when that field is 0 (8 bits, 0 used gives 1024 bytes). A 40-byte
             // header with compression 3 is followed by three 4-byte masks, 12 bytes.
             var palette  = bits <= 8 ? (used == 0 ? 1 << bits : used) * 4
-                         : sig == 40 && BitConverter.ToInt32(dib, 16) == 3 ? 12 : 0; // BITFIELDS masks
+                         : headerSize == 40 && BitConverter.ToInt32(dib, 16) == 3 ? 12 : 0; // BITFIELDS masks
             using var ms = new MemoryStream();
             ms.Write("BM"u8);
             // The file size field is the 14-byte file header plus the whole DIB, e.g. 14 + 4096 =
@@ -587,7 +587,7 @@ public sealed class Composer : UserControl
             ms.Write(new byte[4]);
             // The pixel data offset skips the file header, the info header and the palette: 14 +
             // 40 + 1024 = 1078 for an 8-bit image with a 40-byte header.
-            ms.Write(BitConverter.GetBytes(14 + sig + palette));
+            ms.Write(BitConverter.GetBytes(14 + headerSize + palette));
             ms.Write(dib);
             ms.Position = 0;
             // A failed decode moves on to the next matching format; null comes back only when

@@ -126,15 +126,15 @@ public sealed class MessageList : UserControl
         if (scroll is null) return;
         // Within 48 px of the bottom counts as at the end, so small measure jitter does not
         // release the stick.
-        var fromEnd = scroll.Offset.Y >= scroll.Extent.Height - scroll.Viewport.Height - 48;
+        var atEnd = scroll.Offset.Y >= scroll.Extent.Height - scroll.Viewport.Height - 48;
         // Only an actual offset change is the reader's doing; extent or viewport changes alone
         // leave the stick as it is.
-        if (e.OffsetDelta.Y != 0) stick = fromEnd;       // a deliberate move
+        if (e.OffsetDelta.Y != 0) stick = atEnd;       // a deliberate move
         else if (stick)                                   // extent/bounds only
         {
             // content or viewport changed while stuck: follow the bottom
             if (e.ExtentDelta.Y != 0 || e.ViewportDelta.Y != 0)
-                if (!fromEnd) scroll.ScrollToEnd();
+                if (!atEnd) scroll.ScrollToEnd();
         }
         // prefetch before the top while scrolling up
         if (scroll.Offset.Y < 150 && e.OffsetDelta.Y < 0 && !loading && loadOlder is not null
@@ -166,7 +166,7 @@ public sealed class MessageList : UserControl
     /// only exist near the viewport, so the message is centered via its
     /// container once it is mounted and the model is highlighted for a
     /// moment; false when the message is not in the list.</summary>
-    public bool Focus(string id)
+    public bool FocusMessage(string id)
     {
         var item = source.FirstOrDefault(m => m.Id == id);
         if (item is null) return false;

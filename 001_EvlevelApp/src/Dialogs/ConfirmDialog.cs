@@ -21,13 +21,13 @@ public static class ConfirmDialog
             Children = { UiKit.Button("Cancel", () => w!.Close(false), "quiet"), ok }
         };
         w = UiKit.Dialog(title, new StackPanel { Spacing = 12, Children = { UiKit.Wrap(title, "h2"), UiKit.Wrap(body, "muted"), buttons } }, 400);
-        owner ??= MainWindow();
+        owner ??= DefaultOwner();
         if (owner is null) { w.Show(); return Task.FromResult(false); }
         return w.ShowDialog<bool>(owner);
     }
 
     /// <summary>The window a modal belongs to: the active one, else the main window.</summary>
-    public static Window? MainWindow() =>
+    public static Window? DefaultOwner() =>
         Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime l
             ? l.Windows.FirstOrDefault(x => x.IsActive) ?? l.MainWindow
             : null;

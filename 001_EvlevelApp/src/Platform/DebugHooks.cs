@@ -43,7 +43,7 @@ public static class DebugHooks
     /// When debugging is enabled, write the sign-in URL to the debug folder and return true.
     /// Returns false when debugging is off.
     /// </summary>
-    public static bool SignInUrl(Uri url)
+    public static bool WriteSignInUrl(Uri url)
     {
         // Unlike Log, write failures here propagate to the caller.
         if (Dir is null) return false;

@@ -835,9 +835,9 @@ public sealed partial class ChatModel : ObservableObject
             if (!HasOlder(channelId)) break;
             await LoadOlder(channelId);
         }
-        var miss = Conversation(channelId)!.FirstOrDefault(x => x.Id == id);
-        if (miss == null) app.ShowError("Couldn’t find that message. It may be too old or deleted.");
-        return miss;
+        var found = Conversation(channelId)!.FirstOrDefault(x => x.Id == id);
+        if (found == null) app.ShowError("Couldn’t find that message. It may be too old or deleted.");
+        return found;
     }
 
     public Uri Link(Message m)

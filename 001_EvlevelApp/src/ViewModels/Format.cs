@@ -45,16 +45,16 @@ public static class Format
         var span = d - DateTimeOffset.Now;
         var past = span < TimeSpan.Zero;
         var abs = span.Duration();
-        var core = false;
+        var standalone = false;
         string label;
         // Counts are rounded, so 59.6 minutes reads "60 minutes" and 1.4 days reads "yesterday" or
-        // "tomorrow"; core labels get no "ago" or "in" wrapping.
-        if (abs.TotalSeconds < 45) { label = past ? "just now" : "in a moment"; core = true; }
+        // "tomorrow"; standalone labels get no "ago" or "in" wrapping.
+        if (abs.TotalSeconds < 45) { label = past ? "just now" : "in a moment"; standalone = true; }
         else if (abs.TotalMinutes < 60) { label = Unit((int)Math.Round(abs.TotalMinutes), "minute"); }
         else if (abs.TotalHours < 24) { label = Unit((int)Math.Round(abs.TotalHours), "hour"); }
-        else if (abs.TotalDays < 7) { label = Math.Round(abs.TotalDays) == 1 ? (past ? "yesterday" : "tomorrow") : Unit((int)Math.Round(abs.TotalDays), "day"); core = label is "yesterday" or "tomorrow"; }
+        else if (abs.TotalDays < 7) { label = Math.Round(abs.TotalDays) == 1 ? (past ? "yesterday" : "tomorrow") : Unit((int)Math.Round(abs.TotalDays), "day"); standalone = label is "yesterday" or "tomorrow"; }
         else return Local(d).ToString("d MMM", CultureInfo.CurrentCulture);
-        if (core || abs.TotalDays >= 7) return label;
+        if (standalone || abs.TotalDays >= 7) return label;
         return past ? label + " ago" : "in " + label;
     }
 

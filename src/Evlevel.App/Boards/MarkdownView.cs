@@ -79,7 +79,7 @@ public static class MarkdownView
 
     /// <summary>Inline runs: bold/italic merge as TextElement properties; code becomes a styled run;
     /// links become an inline <see cref="Button"/> that opens the URL in the browser (tooltip shows
-    /// the target), so a reference like "P2US1 — [dev Jira](https://…)" is clickable inline.</summary>
+    /// the target), so a reference like "[a link](https://…)" is clickable inline.</summary>
     public static SelectableTextBlock Inline(string s, double size, string brush, FontWeight? weight = null)
     {
         var block = new SelectableTextBlock { FontSize = size, TextWrapping = TextWrapping.Wrap, FontWeight = weight ?? FontWeight.Regular };

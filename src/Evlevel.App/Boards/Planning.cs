@@ -17,7 +17,7 @@ internal static class Planning
     public static Color ReleaseColor(string s) => BoardUi.C(
         s == "SHIPPED" ? "Ok" : s == "RC" ? "Warn" : "Text3");
 
-    /// <summary>Epic status → theme colour: DONE ok, IN_PROGRESS accent, PLANNED muted.</summary>
+    /// <summary>Epic status → theme colour: DONE ok, IN_PROGRESS accent, anything else muted.</summary>
     public static Color EpicColor(string s) => BoardUi.C(s == "DONE" ? "Ok" : s == "IN_PROGRESS" ? "Accent" : "Text3");
 
     /// <summary>A 403 on these pages is a plan gate, not a crash — say so and keep the page usable.</summary>

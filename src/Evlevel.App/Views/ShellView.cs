@@ -30,7 +30,7 @@ public sealed class ShellView : UserControl
     /// <summary>The app channel's logo, loaded once for every sidebar rebuild.</summary>
     private static readonly Lazy<Avalonia.Media.Imaging.Bitmap> Logo = new(() =>
     {
-        using var stream = AssetLoader.Open(new System.Uri("avares://Evlevel/Assets/evlevel-256.png"));
+        using var stream = AssetLoader.Open(new Uri("avares://Evlevel/Assets/evlevel-256.png"));
         return new Avalonia.Media.Imaging.Bitmap(stream);
     });
 
